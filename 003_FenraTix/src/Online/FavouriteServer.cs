@@ -1,0 +1,13 @@
+namespace FenraTix.Online
+{
+    /// <summary>A server the player keeps among their favourites.</summary>
+    public sealed class FavouriteServer
+    {
+        public string Name { get; set; } = "";
+        public string Address { get; set; } = "";
+        /// <summary>
+        /// 27015 is the default port both here and in LocalProfile.JoinPort.
+        /// </summary>
+        public int Port { get; set; } = 27015;
+    }
+}
