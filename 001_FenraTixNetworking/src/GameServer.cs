@@ -403,7 +403,7 @@ namespace FenraTix.Networking
             foreach (var player in _players)
             {
                 var info = new WelcomeInfo(player.Profile.Id, player.Name, null,
-                    protocolVersion: 1, Settings.ServerName, WorldName);
+                    reason: 1, Settings.ServerName, WorldName);
                 player.Connection.Send(NetMessages.Welcome(info, snapshot));
             }
 
@@ -809,7 +809,7 @@ namespace FenraTix.Networking
                 playerId: profile.Id,
                 displayName: displayName,
                 lastSeenUtc: lastSeen,
-                protocolVersion: 0,
+                reason: 0,
                 Settings.ServerName,
                 WorldName);
 
@@ -959,7 +959,7 @@ namespace FenraTix.Networking
             FlushEmptyTicks();
             Log?.Invoke($"{player.Name} was out of sync at tick {World.Tick}; sending a fresh copy of the world.");
             var info = new WelcomeInfo(player.Profile.Id, player.Name, null,
-                protocolVersion: 1, Settings.ServerName, WorldName);
+                reason: 1, Settings.ServerName, WorldName);
             player.Connection.Send(NetMessages.Welcome(info, Snapshot()));
         }
 

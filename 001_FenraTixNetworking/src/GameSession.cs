@@ -42,7 +42,7 @@ namespace FenraTix.Networking
             // as a stored account, so the local player skips whatever login checks other
             // connections get.
             LoopbackConnection.CreatePair(out LoopbackConnection clientSide, out LoopbackConnection serverSide);
-            host.Accept(serverSide, storedAccount: true);
+            host.Accept(serverSide, isTrusted: true);
             var session = new GameSession(mode, host, new GameClient(clientSide, host.Definitions, login));
             // One update right away lets the host handle the new connection and the client read
             // the first reply before the caller draws anything.

@@ -34,7 +34,7 @@ namespace FenraTix.Networking
         public IReadOnlyList<string> Execute(string line, bool fromConsole = false, PlayerInfo caller = default)
         {
             var output = new List<string>();
-            string[] parts = (line ?? "").Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = (line ?? "").Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0)
             {
                 return output;
@@ -132,7 +132,7 @@ namespace FenraTix.Networking
                     break;
 
                 case "/give":
-                    string[] give = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    string[] give = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     // Underscores are removed before the item name is parsed, so "cast_iron" also
                     // parses; None is refused, and the first name in the list shown, left out by
                     // Skip(1), is taken to be None.
@@ -155,7 +155,7 @@ namespace FenraTix.Networking
                     break;
 
                 case "/unlimited":
-                    string[] unlimited = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    string[] unlimited = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (unlimited.Length < 1 || !int.TryParse(unlimited[0], out int unlimitedPlayer) || unlimitedPlayer <= 0)
                     {
                         output.Add("Usage: /unlimited <player id> [on|off]");
@@ -255,10 +255,10 @@ namespace FenraTix.Networking
                     break;
 
                 case "/bans":
-                    foreach (var ban in Server.Bans.All)
+                    foreach (var entry in Server.Bans.All)
                     {
-                        output.Add($"{ban.Value}{(ban.Name.Length > 0 ? " (" + ban.Name + ")" : "")}  {ban.BannedUtc.ToLocalTime():yyyy-MM-dd}" +
-                                   (ban.Reason.Length > 0 ? "  " + ban.Reason : ""));
+                        output.Add($"{entry.Value}{(entry.Name.Length > 0 ? " (" + entry.Name + ")" : "")}  {entry.BannedUtc.ToLocalTime():yyyy-MM-dd}" +
+                                   (entry.Reason.Length > 0 ? "  " + entry.Reason : ""));
                     }
 
                     if (output.Count == 0)

@@ -50,7 +50,7 @@ namespace FenraTix.Networking
             Server.ProfilesChanged += () => Data.Profiles.Save();
             Server.BansChanged += () => Data.Bans.Save();
             Console = new ServerConsole(this);
-            Server.AdminCommandHandler = (caller, line) => Console.Execute(line, fromRcon: false, caller);
+            Server.AdminCommandHandler = (caller, line) => Console.Execute(line, fromConsole: false, caller);
             TickOfLastSave = world.Tick;
             StartedUtc = DateTime.UtcNow;
             _upsTicks = world.Tick;

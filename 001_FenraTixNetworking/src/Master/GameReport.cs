@@ -80,7 +80,8 @@ namespace FenraTix.Networking.Master
             _lastTick = world.Tick;
 
             var kinds = new Dictionary<string, int>();
-            int crafters = 0, crafting = 0, stations = 0, transport = 0, freight = 0, defences = 0, power = 0;
+            int crafters = 0, crafting = 0;
+            int conveyors = 0, pipes = 0, rail = 0, locomotives = 0, extractors = 0;
             var owned = new Dictionary<int, int>();
             foreach (Entity entity in world.Entities)
             {
@@ -96,23 +97,13 @@ namespace FenraTix.Networking.Master
 
                 switch (entity.Definition.Kind)
                 {
-                    case BuildingKind.Extractor:
-                        stations++;
-                        break;
-                    case BuildingKind.StorageBarrel:
-                        transport++;
-                        break;
-                    case BuildingKind.ConveyorMk2:
-                    case BuildingKind.Splitter:
-                        freight++;
-                        break;
-                    case BuildingKind.Junction:
-                        defences++;
-                        break;
-                    case BuildingKind.NuclearBomb:
-                    case BuildingKind.ConveyorMk3:
-                        power++;
-                        break;
+                    case BuildingKind.Conveyor: conveyors++; break;
+                    case BuildingKind.Pipe: pipes++; break;
+                    case BuildingKind.Rail:
+                    case BuildingKind.RailSignal: rail++; break;
+                    case BuildingKind.Locomotive: locomotives++; break;
+                    case BuildingKind.Drill:
+                    case BuildingKind.Wellhead: extractors++; break;
                 }
 
                 if (entity is CrateEntity crate)
@@ -199,7 +190,7 @@ namespace FenraTix.Networking.Master
                 playerCount = server.Profiles.All.Count,
                 topBuilders = topBuilders,
                 entities = new { total = world.Entities.Count, crafters, crafting, byKind = kinds.OrderByDescending(p => p.Value).ThenBy(p => p.Key).Take(40).Select(p => new { name = p.Key, count = p.Value }).ToList() },
-                throughput = new { stations, transport, freight, defences, power },
+                automation = new { conveyors, pipes, rail, locomotives, extractors },
                 power = new { capacityKw = capacity / 1000.0, demandKw = demand / 1000.0, grids = world.Power.Grids.Count, cableLinks = world.Power.Links.Count },
                 rates = rates.Take(40).ToList(),
                 produced = topProduced,
@@ -488,34 +479,18 @@ namespace FenraTix.Networking.Master
             }
         }
 
-        private static (int R, int G, int B) ColourOf(BuildingKind kind)
+        private static (int R, int G, int B) ColourOf(BuildingKind kind) => kind switch
         {
-            switch (kind)
-            {
-                case BuildingKind.Extractor:
-                case BuildingKind.Drill: case BuildingKind.Gateway:
-                case BuildingKind.Quarry:
-                    return (230, 200, 70);
-                case BuildingKind.MetalExtractor:
-                case BuildingKind.MetalDrill: case BuildingKind.Refinery:
-                case BuildingKind.Smeltery: case BuildingKind.Foundry:
-                case BuildingKind.Assembler: case BuildingKind.AssemblyMatrix:
-                case BuildingKind.MachineMatrix:
-                    return (80, 170, 255);
-                case BuildingKind.Powerplant: case BuildingKind.SolarPanel:
-                case BuildingKind.FusionReactor: case BuildingKind.Batterybank:
-                    return (170, 120, 70);
-                case BuildingKind.ConveyorMk2: case BuildingKind.Splitter: case BuildingKind.Junction:
-                    return (60, 60, 66);
-                case BuildingKind.StorageCrate: case BuildingKind.StorageBarrel:
-                case BuildingKind.ConveyorMk3:
-                    return (90, 220, 220);
-                case BuildingKind.FreightElevator: case BuildingKind.Dam:
-                    return (255, 255, 255);
-                default:
-                    return (240, 120, 40);
-            }
-        }
+            BuildingKind.Conveyor or BuildingKind.Splitter or BuildingKind.Merger or BuildingKind.Sorter => (230, 200, 70),
+            BuildingKind.PowerPole or BuildingKind.StokerBoiler or BuildingKind.HydroTurbine or BuildingKind.SteamPlant
+                or BuildingKind.SolarArray or BuildingKind.Battery or BuildingKind.GeothermalPlant or BuildingKind.FusionCore
+                => (80, 170, 255),
+            BuildingKind.Crate or BuildingKind.Container or BuildingKind.LoadingStation or BuildingKind.UnloadingStation => (170, 120, 70),
+            BuildingKind.Rail or BuildingKind.RailSignal or BuildingKind.Locomotive => (60, 60, 66),
+            BuildingKind.WellPump or BuildingKind.Pipe or BuildingKind.Wellhead => (90, 220, 220),
+            BuildingKind.DropshipPad or BuildingKind.FreightArray => (255, 255, 255),
+            _ => (240, 120, 40),
+        };
 
         private static string Readable(string name)
         {

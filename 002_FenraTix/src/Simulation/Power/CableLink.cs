@@ -1,0 +1,26 @@
+using FenraTix.Simulation.Entities;
+
+namespace FenraTix.Simulation.Power;
+
+/// <summary>
+/// One power cable: from cable point <see cref="PointA"/> of <see cref="A"/> to point
+/// <see cref="PointB"/> of <see cref="B"/>.
+/// </summary>
+public readonly struct CableLink
+{
+    public CableLink(Entity a, int pointA, Entity b, int pointB)
+    {
+        A = a;
+        PointA = pointA;
+        B = b;
+        PointB = pointB;
+    }
+
+    public Entity A { get; }
+    public int PointA { get; }
+    public Entity B { get; }
+    public int PointB { get; }
+
+    /// <summary>The end that is not <paramref name="end"/>.</summary>
+    public Entity Other(Entity end) => ReferenceEquals(end, A) ? B : A;
+}
