@@ -150,7 +150,7 @@ internal sealed class CliListener
             _runner.Post( host =>
             {
                 _runner.Note( "[WellaVelCLI] " + line );
-                result = host.Console.Execute( line, isSilent: true ).ToList();
+                result = host.Console.Execute( line, fromConsole: true ).ToList();
                 done.Set();
             } );
 

@@ -113,7 +113,7 @@ internal static class Program
     {
         // The -data path is baked into the service command line so the service uses the same
         // folder it was installed from.
-        var exe = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "Server.exe");
+        var exe = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Path.Combine(AppContext.BaseDirectory, "Server.exe");
         var arguments = install
             ? $"create WellaVelServer binPath= \"\\\"{exe}\\\" -service -data \\\"{folder.TrimEnd('\\')}\\\"\" start= auto DisplayName= \"WellaVel Server\""
             : "delete WellaVelServer";

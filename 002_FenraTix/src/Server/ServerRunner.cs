@@ -5,13 +5,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using FenraTix.Networking;
-using FenraTix.Networking.Content;
 using FenraTix.Networking.Data;
 using FenraTix.Networking.Identity;
 using FenraTix.Networking.Saves;
 using FenraTix.Simulation;
 using FenraTix.Simulation.Buildings;
-using FenraTix.Simulation.ColonyContracts;
 using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Items;
 
@@ -106,7 +104,7 @@ internal sealed class ServerRunner : IDisposable
     public void Command(string line) => Post(host =>
     {
         Log("> " + line);
-        foreach (var output in host.Console.Execute(line)) Log(output);
+        foreach (var output in host.Console.Execute(line, fromConsole: true)) Log(output);
     });
 
     /// <summary>Takes the next log line the server wrote, if one is waiting.</summary>
@@ -231,9 +229,9 @@ internal sealed class ServerRunner : IDisposable
                 data,
                 settings,
                 _verifier,
-                activeWorld: data.Config.World.ActiveWorld,
-                startSave: startSave,
-                hostPlays: true);
+                worldName: data.Config.World.ActiveWorld,
+                saveName: startSave,
+                listen: true);
             _host.StartMasterLink("dedicated");
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or System.Net.Sockets.SocketException)
