@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using FenraTix.Server;
@@ -15,7 +13,7 @@ namespace FenraTix.Tests;
 public sealed class ServerProgramTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "fenratix-server-" + Guid.NewGuid().ToString("N"));
-    private readonly int _port = FreePortPair();
+    private readonly int _port = Loopback.FreePort();
 
     public ServerProgramTests()
     {
@@ -33,11 +31,11 @@ public sealed class ServerProgramTests : IDisposable
     {
         var runner = new ServerRunner(_folder);
         runner.Start();
-        WaitFor(() => runner.Snapshot?.IsUp == true);
+        Loopback.WaitFor(() => runner.Snapshot?.IsUp == true);
         runner.Command("/save first");
-        WaitFor(() => runner.Snapshot.Tick > 120);
+        Loopback.WaitFor(() => runner.Snapshot.Tick > 120);
         runner.Command("/quit");
-        WaitFor(() => runner.HasStopped);
+        Loopback.WaitFor(() => runner.HasStopped);
 
         string log = Log();
         Assert.Contains("Saved world/first.", log);
@@ -56,7 +54,7 @@ public sealed class ServerProgramTests : IDisposable
         cli.Start();
         try
         {
-            WaitFor(() => Log().Contains("WellaVelCLI can connect"));
+            Loopback.WaitFor(() => Log().Contains("WellaVelCLI can connect"));
             Assert.Equal((0, "World \"world\""), Cli("-password", "secret", "status"));
             Assert.Equal((0, "Wrong admin password."), Cli("-password", "guess", "status"));
         }
@@ -75,7 +73,7 @@ public sealed class ServerProgramTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_folder, "server_config.json"));
         var runner = new ServerRunner(_folder);
         runner.Start();
-        WaitFor(() => runner.HasStopped);
+        Loopback.WaitFor(() => runner.HasStopped);
         Assert.Contains("Cannot read the data folder", Log());
     }
 
@@ -192,39 +190,8 @@ public sealed class ServerProgramTests : IDisposable
         return process.ExitCode;
     }
 
-    private static int FreePortPair()
-    {
-        while (true)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            try
-            {
-                var cli = new TcpListener(IPAddress.Loopback, port + 2);
-                cli.Start();
-                cli.Stop();
-                return port;
-            }
-            catch (SocketException)
-            {
-            }
-        }
-    }
-
-    private static void WaitFor(Func<bool> condition)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(clock.Elapsed.TotalSeconds < 60, "Timed out.");
-            Thread.Sleep(50);
-        }
-    }
-
     /// <summary>Runs the window's message loop until the condition holds.</summary>
-    private static void Pump(Func<bool> condition) => WaitFor(() =>
+    private static void Pump(Func<bool> condition) => Loopback.WaitFor(() =>
     {
         Application.DoEvents();
         return condition();
