@@ -16,9 +16,16 @@ public readonly struct CableLink
         PointB = pointB;
     }
 
+    /// <summary>One end's building.</summary>
     public Entity A { get; }
+
+    /// <summary>The cable point used on <see cref="A"/>.</summary>
     public int PointA { get; }
+
+    /// <summary>The other end's building.</summary>
     public Entity B { get; }
+
+    /// <summary>The cable point used on <see cref="B"/>.</summary>
     public int PointB { get; }
 
     /// <summary>The end that is not <paramref name="end"/>.</summary>

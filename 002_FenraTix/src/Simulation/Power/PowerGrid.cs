@@ -8,6 +8,7 @@ namespace FenraTix.Simulation.Power;
 /// </summary>
 public sealed class PowerGrid
 {
+    /// <summary>The buildings on the grid, in the order the grid was walked.</summary>
     internal readonly List<Entity> Members = new();
 
     /// <summary>What the generators on the grid give, in kW.</summary>
