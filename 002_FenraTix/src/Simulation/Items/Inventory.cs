@@ -106,7 +106,7 @@ public sealed class Inventory
                 _types[i] = ItemType.None;
             }
         }
-        return count - Math.Max(0, left);
+        return count - left;
     }
 
     /// <summary>Writes every slot, in order.</summary>

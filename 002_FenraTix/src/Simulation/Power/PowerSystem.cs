@@ -10,7 +10,6 @@ public sealed class PowerSystem
 {
     private readonly List<CableLink> _links = new();
     private readonly List<PowerGrid> _grids = new();
-    private readonly Dictionary<Entity, PowerGrid> _gridOf = new();
 
     /// <summary>Every grid, ordered by the id of its first building.</summary>
     public IReadOnlyList<PowerGrid> Grids => _grids;
@@ -66,33 +65,31 @@ public sealed class PowerSystem
     private void Rebuild()
     {
         _grids.Clear();
-        _gridOf.Clear();
-        var neighbours = new SortedDictionary<long, List<Entity>>();
-        var byId = new SortedDictionary<long, Entity>();
+        var visited = new HashSet<Entity>();
+        // Keyed by building id, so the grids come out in the same order on every peer.
+        var neighbours = new SortedDictionary<long, (Entity Self, List<Entity> Next)>();
         foreach (CableLink link in _links)
         {
-            Connect(neighbours, byId, link.A, link.B);
-            Connect(neighbours, byId, link.B, link.A);
+            Connect(neighbours, link.A, link.B);
+            Connect(neighbours, link.B, link.A);
         }
-        foreach (Entity start in byId.Values)
+        foreach ((Entity start, _) in neighbours.Values)
         {
-            if (_gridOf.ContainsKey(start))
+            if (!visited.Add(start))
             {
                 continue;
             }
             var grid = new PowerGrid();
             var stack = new Stack<Entity>();
             stack.Push(start);
-            _gridOf[start] = grid;
             while (stack.Count > 0)
             {
                 Entity entity = stack.Pop();
                 grid.Members.Add(entity);
-                foreach (Entity next in neighbours[entity.Id])
+                foreach (Entity next in neighbours[entity.Id].Next)
                 {
-                    if (!_gridOf.ContainsKey(next))
+                    if (visited.Add(next))
                     {
-                        _gridOf[next] = grid;
                         stack.Push(next);
                     }
                 }
@@ -101,13 +98,12 @@ public sealed class PowerSystem
         }
     }
 
-    private static void Connect(SortedDictionary<long, List<Entity>> neighbours, SortedDictionary<long, Entity> byId, Entity from, Entity to)
+    private static void Connect(SortedDictionary<long, (Entity Self, List<Entity> Next)> neighbours, Entity from, Entity to)
     {
-        if (!neighbours.TryGetValue(from.Id, out List<Entity> list))
+        if (!neighbours.TryGetValue(from.Id, out var entry))
         {
-            neighbours[from.Id] = list = new List<Entity>();
-            byId[from.Id] = from;
+            neighbours[from.Id] = entry = (from, new List<Entity>());
         }
-        list.Add(to);
+        entry.Next.Add(to);
     }
 }

@@ -112,7 +112,7 @@ internal sealed class DepotLayout
         }
         int cx = rx * RegionSize + random.Range(Margin, RegionSize - Margin);
         int cz = rz * RegionSize + random.Range(Margin, RegionSize - Margin);
-        if (Math.Max(Math.Abs(cx), Math.Abs(cz)) < StartZone || !IsFlatDryCell(cx, cz))
+        if (Math.Max(Math.Abs(cx), Math.Abs(cz)) < StartZone || !_terrain.IsFlatDry(cx, cz))
         {
             return null;
         }
@@ -136,15 +136,5 @@ internal sealed class DepotLayout
         // Richer deposits are also larger: 13, 21 or 37 cells.
         int radiusSquared = richness == DepotRichness.Motherlode ? 10 : richness == DepotRichness.Rich ? 5 : 4;
         return new Depot(resource, richness, new GridPos(cx, cz), radiusSquared);
-    }
-
-    /// <summary>Whether a deposit may be centred on a cell: dry, with four equal corners.</summary>
-    private bool IsFlatDryCell(int x, int z)
-    {
-        TerrainPoint point = _terrain.Sample(x, z);
-        return !point.IsWater
-            && _terrain.Sample(x + 1, z).Ground == point.Ground
-            && _terrain.Sample(x, z + 1).Ground == point.Ground
-            && _terrain.Sample(x + 1, z + 1).Ground == point.Ground;
     }
 }

@@ -141,6 +141,16 @@ internal sealed class TerrainModel
         return new TerrainPoint(0, -Terrace, WaterKind.None, near);
     }
 
+    /// <summary>Whether the cell at a point is dry with its four corners on one terrace.</summary>
+    internal bool IsFlatDry(int x, int z)
+    {
+        TerrainPoint point = Sample(x, z);
+        return !point.IsWater
+            && Sample(x + 1, z).Ground == point.Ground
+            && Sample(x, z + 1).Ground == point.Ground
+            && Sample(x + 1, z + 1).Ground == point.Ground;
+    }
+
     /// <summary>The biome of a point, from its height, its water and a moisture noise.</summary>
     internal Biome BiomeOf(int x, int z, TerrainPoint point)
     {

@@ -63,18 +63,7 @@ public sealed class WorldMap
     /// Whether buildings may stand on a cell: inside, dry and with four corners on one
     /// terrace. Any other cell is a hill (or water) where only belts may go.
     /// </summary>
-    public bool IsFlat(GridPos cell)
-    {
-        if (!IsInside(cell))
-        {
-            return false;
-        }
-        TerrainPoint point = _terrain.Sample(cell.X, cell.Z);
-        return !point.IsWater
-            && VertexHeight(cell.X + 1, cell.Z) == point.Ground
-            && VertexHeight(cell.X, cell.Z + 1) == point.Ground
-            && VertexHeight(cell.X + 1, cell.Z + 1) == point.Ground;
-    }
+    public bool IsFlat(GridPos cell) => IsInside(cell) && _terrain.IsFlatDry(cell.X, cell.Z);
 
     /// <summary>The biome of a cell.</summary>
     public Biome BiomeAt(GridPos cell)
