@@ -5,7 +5,6 @@
 // (NoLicenseOrExpired, the answer for an account that does not own the game) at the next
 // RunCallbacks; no ticket is ever accepted.
 using System;
-using System.Collections.Generic;
 
 namespace Steamworks
 {
@@ -15,7 +14,7 @@ namespace Steamworks
         /// <summary>The message Init fails with.</summary>
         public const string UnavailableMessage = "no Steam on this machine; this is the Steamworks stand-in";
 
-        private static readonly Queue<SteamId> Pending = new Queue<SteamId>();
+        private static readonly RefusedSessions Pending = new RefusedSessions();
 
         /// <summary>Raised from RunCallbacks with the answer to each auth session: never OK.</summary>
         public static event Action<SteamId, SteamId, AuthResponse> OnValidateAuthTicketResponse;
@@ -58,36 +57,16 @@ namespace Steamworks
         }
 
         /// <summary>Delivers the answers to auth sessions begun so far, each of them a refusal.</summary>
-        public static void RunCallbacks()
-        {
-            while (Pending.Count > 0)
-            {
-                var id = Pending.Dequeue();
-                OnValidateAuthTicketResponse?.Invoke(id, id, AuthResponse.NoLicenseOrExpired);
-            }
-        }
+        public static void RunCallbacks() => Pending.Deliver(OnValidateAuthTicketResponse);
 
         /// <summary>
         /// Takes a ticket for checking; the answer, always a refusal, comes with the next
         /// RunCallbacks. An empty ticket is refused at once.
         /// </summary>
-        public static bool BeginAuthSession(byte[] data, SteamId steamid)
-        {
-            if (data == null || data.Length == 0) return false;
-            Pending.Enqueue(steamid);
-            return true;
-        }
+        public static bool BeginAuthSession(byte[] data, SteamId steamid) => Pending.Begin(data, steamid);
 
         /// <summary>Forgets a session whose answer has not been delivered yet.</summary>
-        public static void EndSession(SteamId steamid)
-        {
-            var keep = Pending.ToArray();
-            Pending.Clear();
-            foreach (var id in keep)
-            {
-                if (id.Value != steamid.Value) Pending.Enqueue(id);
-            }
-        }
+        public static void EndSession(SteamId steamid) => Pending.End(steamid);
 
         /// <summary>Nothing to shut down; sessions not yet answered are dropped.</summary>
         public static void Shutdown() => Pending.Clear();
