@@ -1,3 +1,4 @@
+using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
 
 namespace FenraTix.Simulation.Commands;
@@ -12,6 +13,12 @@ public static class CommandCodec
     private const byte GiveItemsTag = 2;
     private const byte SetUnlimitedMaterialsTag = 3;
     private const byte UnlockNodeTag = 4;
+    private const byte PlaceBuildingTag = 5;
+    private const byte RemoveBuildingTag = 6;
+    private const byte MoveBuildingTag = 7;
+    private const byte MoveItemsTag = 8;
+    private const byte DiscardItemsTag = 9;
+    private const byte SetSorterFilterTag = 10;
 
     /// <summary>Writes one command.</summary>
     public static void Write(BinaryWriter writer, SimCommand command)
@@ -38,6 +45,44 @@ public static class CommandCodec
                 Begin(writer, UnlockNodeTag, command);
                 writer.Write(unlock.NodeId);
                 break;
+            case PlaceBuildingCommand place:
+                Begin(writer, PlaceBuildingTag, command);
+                writer.Write(place.DefinitionId);
+                Write(writer, place.Origin);
+                writer.Write((byte)place.Facing);
+                writer.Write(place.Level);
+                break;
+            case RemoveBuildingCommand remove:
+                Begin(writer, RemoveBuildingTag, command);
+                Write(writer, remove.Origin);
+                writer.Write(remove.Level);
+                break;
+            case MoveBuildingCommand move:
+                Begin(writer, MoveBuildingTag, command);
+                Write(writer, move.From);
+                writer.Write(move.FromLevel);
+                Write(writer, move.To);
+                writer.Write((byte)move.Facing);
+                break;
+            case MoveItemsCommand items:
+                Begin(writer, MoveItemsTag, command);
+                Write(writer, items.Origin);
+                writer.Write(items.ToPlayer);
+                writer.Write((int)items.Type);
+                writer.Write(items.Count);
+                writer.Write((byte)items.Section);
+                break;
+            case DiscardItemsCommand discard:
+                Begin(writer, DiscardItemsTag, command);
+                writer.Write((int)discard.Type);
+                writer.Write(discard.Count);
+                break;
+            case SetSorterFilterCommand filter:
+                Begin(writer, SetSorterFilterTag, command);
+                Write(writer, filter.Origin);
+                writer.Write(filter.Output);
+                writer.Write(filter.Filter);
+                break;
             default:
                 throw new ArgumentException("No wire format for " + command?.GetType().Name + ".", nameof(command));
         }
@@ -62,6 +107,18 @@ public static class CommandCodec
                 return new SetUnlimitedMaterialsCommand(id, reader.ReadInt32(), reader.ReadBoolean());
             case UnlockNodeTag:
                 return new UnlockNodeCommand(id, reader.ReadInt32());
+            case PlaceBuildingTag:
+                return new PlaceBuildingCommand(id, reader.ReadInt32(), ReadPos(reader), ReadDirection(reader), reader.ReadInt32());
+            case RemoveBuildingTag:
+                return new RemoveBuildingCommand(id, ReadPos(reader), reader.ReadInt32());
+            case MoveBuildingTag:
+                return new MoveBuildingCommand(id, ReadPos(reader), reader.ReadInt32(), ReadPos(reader), ReadDirection(reader));
+            case MoveItemsTag:
+                return new MoveItemsCommand(id, ReadPos(reader), reader.ReadBoolean(), ReadItem(reader), reader.ReadInt32(), ReadSection(reader));
+            case DiscardItemsTag:
+                return new DiscardItemsCommand(id, ReadItem(reader), reader.ReadInt32());
+            case SetSorterFilterTag:
+                return new SetSorterFilterCommand(id, ReadPos(reader), reader.ReadInt32(), reader.ReadInt32());
             default:
                 throw new InvalidDataException($"Unknown command type {tag}.");
         }
@@ -71,6 +128,26 @@ public static class CommandCodec
     {
         writer.Write(tag);
         writer.Write(command.PlayerId);
+    }
+
+    private static void Write(BinaryWriter writer, GridPos cell)
+    {
+        writer.Write(cell.X);
+        writer.Write(cell.Z);
+    }
+
+    private static GridPos ReadPos(BinaryReader reader) => new(reader.ReadInt32(), reader.ReadInt32());
+
+    private static Direction ReadDirection(BinaryReader reader)
+    {
+        byte value = reader.ReadByte();
+        return value <= 3 ? (Direction)value : throw new InvalidDataException($"Unknown direction {value}.");
+    }
+
+    private static ContainerSection ReadSection(BinaryReader reader)
+    {
+        byte value = reader.ReadByte();
+        return value <= (byte)ContainerSection.Output ? (ContainerSection)value : throw new InvalidDataException($"Unknown container section {value}.");
     }
 
     private static ItemType ReadItem(BinaryReader reader)

@@ -1,5 +1,7 @@
 using FenraTix.Simulation.Buildings;
+using FenraTix.Simulation.Commands;
 using FenraTix.Simulation.Grid;
+using FenraTix.Simulation.Items;
 
 namespace FenraTix.Simulation.Entities;
 
@@ -26,10 +28,10 @@ public abstract class Entity
     public BuildingDefinition Definition { get; }
 
     /// <summary>The footprint's minimum corner.</summary>
-    public GridPos Origin { get; }
+    public GridPos Origin { get; internal set; }
 
     /// <summary>The front side, which places the ports.</summary>
-    public Direction Facing { get; }
+    public Direction Facing { get; internal set; }
 
     /// <summary>Build level, 0 (the ground) to 3.</summary>
     public int Level { get; }
@@ -39,6 +41,101 @@ public abstract class Entity
 
     /// <summary>The player who built it; 0 or less is nobody.</summary>
     public int OwnerId { get; }
+
+    /// <summary>Whether a cell lies under the footprint.</summary>
+    internal bool Covers(GridPos cell)
+        => cell.X >= Origin.X && cell.X < Origin.X + Size && cell.Z >= Origin.Z && cell.Z < Origin.Z + Size;
+
+    /// <summary>
+    /// A footprint cell by its column, counted from the left looking forward, and its row,
+    /// counted from the back: the layout the ports' columns use.
+    /// </summary>
+    internal GridPos CellAt(int column, int row)
+    {
+        int last = Size - 1;
+        return Facing switch
+        {
+            Direction.East => new GridPos(Origin.X + row, Origin.Z + last - column),
+            Direction.South => new GridPos(Origin.X + last - column, Origin.Z + last - row),
+            Direction.West => new GridPos(Origin.X + last - row, Origin.Z + column),
+            _ => new GridPos(Origin.X + column, Origin.Z + row),
+        };
+    }
+
+    /// <summary>
+    /// Where a port stands: the footprint cell behind it and the way items cross it (inwards for
+    /// an input, outwards for an output). The cell beyond is <c>inside.Step(travel)</c> for an
+    /// output and <c>inside.Step(travel.Opposite())</c> for an input.
+    /// </summary>
+    internal void PortCell(PortDefinition port, out GridPos inside, out Direction travel)
+    {
+        bool front = port.Side == PortSide.Front;
+        inside = CellAt(port.Column, front ? Size - 1 : 0);
+        Direction outwards = front ? Facing : Facing.Opposite();
+        travel = port.Flow == PortFlow.Output ? outwards : outwards.Opposite();
+    }
+
+    /// <summary>
+    /// Whether an item that leaves cell <paramref name="from"/> going <paramref name="travel"/> on
+    /// <paramref name="level"/> comes in here: through an input port unless a subclass says otherwise.
+    /// </summary>
+    internal virtual bool AcceptsFrom(GridPos from, Direction travel, int level)
+        => level == Level && HasPort(PortFlow.Input, from.Step(travel), travel);
+
+    /// <summary>
+    /// Whether this building sends items into <paramref name="cell"/> going
+    /// <paramref name="travel"/> on <paramref name="level"/>: through an output port unless a
+    /// subclass says otherwise.
+    /// </summary>
+    internal virtual bool FeedsInto(GridPos cell, Direction travel, int level)
+        => level == Level && HasPort(PortFlow.Output, cell.Step(travel.Opposite()), travel);
+
+    /// <summary>
+    /// Takes one item handed over from cell <paramref name="from"/>; false leaves it with the
+    /// sender, which tries again later.
+    /// </summary>
+    internal virtual bool TryInsert(SimWorld world, BeltItem item, GridPos from, Direction travel, int level) => false;
+
+    /// <summary>The stock a player reaches in a section of the building's window; null where it has none.</summary>
+    internal virtual Inventory SectionOf(ContainerSection section) => null;
+
+    /// <summary>Adds everything the building holds to <paramref name="into"/>, for the crate left when it goes.</summary>
+    internal virtual void DropContents(List<ItemStack> into)
+    {
+    }
+
+    /// <summary>
+    /// Puts a new item out through one output port onto the belt or into the building beyond;
+    /// true when it was taken.
+    /// </summary>
+    protected bool Output(SimWorld world, PortDefinition port, ItemType type)
+    {
+        PortCell(port, out GridPos inside, out Direction travel);
+        if (!world.Deliver(inside, travel, Level, new BeltItem(world.NextItemId, type, 0)))
+        {
+            return false;
+        }
+        world.NextItemId++;
+        return true;
+    }
+
+    /// <summary>Whether a port of this flow has its footprint cell at <paramref name="inside"/> and items crossing it going <paramref name="travel"/>.</summary>
+    private bool HasPort(PortFlow flow, GridPos inside, Direction travel)
+    {
+        foreach (PortDefinition port in Definition.Ports)
+        {
+            if (port.Flow != flow)
+            {
+                continue;
+            }
+            PortCell(port, out GridPos cell, out Direction way);
+            if (cell == inside && way == travel)
+            {
+                return true;
+            }
+        }
+        return false;
+    }
 
     /// <summary>One tick of the building's work.</summary>
     internal virtual void Update(SimWorld world)
@@ -70,6 +167,16 @@ public abstract class Entity
             case BuildingKind.LoadingStation:
             case BuildingKind.UnloadingStation:
                 return new CrateEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Conveyor:
+                return new ConveyorEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Splitter:
+            case BuildingKind.Merger:
+            case BuildingKind.Sorter:
+                return new SplitterEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Foundation:
+                return new FoundationEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Pipe:
+                return new PipeEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.FreightArray:
                 return new FreightArrayEntity(id, definition, origin, facing, level, ownerId);
             default:

@@ -1,0 +1,32 @@
+using FenraTix.Simulation.Entities;
+using FenraTix.Simulation.Grid;
+
+namespace FenraTix.Simulation.Commands;
+
+/// <summary>
+/// Tears down the building on a cell and level: its cost comes back to the player and what it
+/// held is left in a Crate there. A Foundation goes only once nothing stands on it.
+/// </summary>
+public sealed class RemoveBuildingCommand : SimCommand
+{
+    public RemoveBuildingCommand(int playerId, GridPos origin, int level) : base(playerId)
+    {
+        Origin = origin;
+        Level = level;
+    }
+
+    /// <summary>A cell of the building.</summary>
+    public GridPos Origin { get; }
+
+    /// <summary>The level it stands on.</summary>
+    public int Level { get; }
+
+    internal override void Apply(SimWorld world)
+    {
+        Entity entity = world.EntityAt(Origin, Level);
+        if (entity != null && !(entity is FoundationEntity && world.IsCarrying(entity)))
+        {
+            world.Demolish(entity, PlayerId);
+        }
+    }
+}
