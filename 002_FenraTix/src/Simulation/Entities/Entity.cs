@@ -42,6 +42,12 @@ public abstract class Entity
     /// <summary>The player who built it; 0 or less is nobody.</summary>
     public int OwnerId { get; }
 
+    /// <summary>True while cables join it to a grid.</summary>
+    public bool IsOnPowerGrid { get; internal set; }
+
+    /// <summary>Share of its grid's demand the grid meets, per mille; 0 off the grid.</summary>
+    public int PowerSatisfaction { get; internal set; }
+
     /// <summary>Whether a cell lies under the footprint.</summary>
     internal bool Covers(GridPos cell)
         => cell.X >= Origin.X && cell.X < Origin.X + Size && cell.Z >= Origin.Z && cell.Z < Origin.Z + Size;

@@ -1,3 +1,4 @@
+using FenraTix.Simulation.Buildings;
 using FenraTix.Simulation.Entities;
 
 namespace FenraTix.Simulation.Power;
@@ -35,6 +36,13 @@ public sealed class PowerSystem
             grid.DemandKw = demand;
         }
     }
+
+    /// <summary>
+    /// True for a building that works by hand, at a quarter of its rate, while no powered grid
+    /// drives it: the Drill.
+    /// </summary>
+    public static bool IsHandCranked(Entity entity, SimWorld world)
+        => world.MachinesNeedPower && entity.Definition.Kind == BuildingKind.Drill && entity.PowerSatisfaction == 0;
 
     internal void Save(BinaryWriter writer)
     {
