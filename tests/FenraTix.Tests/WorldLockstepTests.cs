@@ -4,6 +4,7 @@ using FenraTix.Networking;
 using FenraTix.Simulation;
 using FenraTix.Simulation.Buildings;
 using FenraTix.Simulation.Commands;
+using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
 using FenraTix.Simulation.World;
 using Xunit;
@@ -23,6 +24,12 @@ public class WorldLockstepTests
         new GiveItemsCommand(0, 1, ItemType.CastIron, 150),
         new SetUnlimitedMaterialsCommand(0, 1, true),
         new UnlockNodeCommand(0, 7),
+        new PlaceBuildingCommand(1, 14, new GridPos(2, 3), Direction.West, 0),
+        new MoveItemsCommand(1, new GridPos(2, 3), false, ItemType.CastIron, 10, ContainerSection.Main),
+        new MoveBuildingCommand(1, new GridPos(2, 3), 0, new GridPos(-4, 3), Direction.South),
+        new SetSorterFilterCommand(1, new GridPos(1, 1), 2, -2),
+        new RemoveBuildingCommand(1, new GridPos(-4, 3), 0),
+        new DiscardItemsCommand(1, ItemType.CastIron, 5),
     };
 
     [Fact]
@@ -65,7 +72,7 @@ public class WorldLockstepTests
         save.Position = 0;
         SimWorld loaded = SimWorld.Load(Definitions, save);
         Assert.Equal(a.ComputeChecksum(), loaded.ComputeChecksum());
-        Assert.Equal(150, loaded.PlayerInventory(1).CountOf(ItemType.CastIron));
+        Assert.Equal(150 - 10 - 5, loaded.PlayerInventory(1).CountOf(ItemType.CastIron));
         Assert.True(loaded.HasUnlimitedMaterials(1) && loaded.IsNodeUnlocked(2) && loaded.IsNodeUnlocked(3));
         for (int i = 0; i < 300; i++)
         {
