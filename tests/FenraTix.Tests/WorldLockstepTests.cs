@@ -4,6 +4,7 @@ using FenraTix.Networking;
 using FenraTix.Simulation;
 using FenraTix.Simulation.Buildings;
 using FenraTix.Simulation.Commands;
+using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
 using FenraTix.Simulation.World;
@@ -30,6 +31,8 @@ public class WorldLockstepTests
         new SetSorterFilterCommand(1, new GridPos(1, 1), 2, -2),
         new RemoveBuildingCommand(1, new GridPos(-4, 3), 0),
         new DiscardItemsCommand(1, ItemType.CastIron, 5),
+        new SetLogicGateCommand(1, new GridPos(0, 0), LogicMode.Greater, 5),
+        new ToggleSignalCableCommand(1, new GridPos(0, 0), new GridPos(1, 0)),
     };
 
     [Fact]

@@ -1,3 +1,4 @@
+using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
 
@@ -19,6 +20,8 @@ public static class CommandCodec
     private const byte MoveItemsTag = 8;
     private const byte DiscardItemsTag = 9;
     private const byte SetSorterFilterTag = 10;
+    private const byte SetLogicGateTag = 50;
+    private const byte ToggleSignalCableTag = 51;
 
     /// <summary>Writes one command.</summary>
     public static void Write(BinaryWriter writer, SimCommand command)
@@ -83,6 +86,17 @@ public static class CommandCodec
                 writer.Write(filter.Output);
                 writer.Write(filter.Filter);
                 break;
+            case SetLogicGateCommand gate:
+                Begin(writer, SetLogicGateTag, command);
+                Write(writer, gate.Origin);
+                writer.Write((byte)gate.Mode);
+                writer.Write(gate.Threshold);
+                break;
+            case ToggleSignalCableCommand wire:
+                Begin(writer, ToggleSignalCableTag, command);
+                Write(writer, wire.From);
+                Write(writer, wire.To);
+                break;
             default:
                 throw new ArgumentException("No wire format for " + command?.GetType().Name + ".", nameof(command));
         }
@@ -119,6 +133,10 @@ public static class CommandCodec
                 return new DiscardItemsCommand(id, ReadItem(reader), reader.ReadInt32());
             case SetSorterFilterTag:
                 return new SetSorterFilterCommand(id, ReadPos(reader), reader.ReadInt32(), reader.ReadInt32());
+            case SetLogicGateTag:
+                return new SetLogicGateCommand(id, ReadPos(reader), ReadMode(reader), reader.ReadInt32());
+            case ToggleSignalCableTag:
+                return new ToggleSignalCableCommand(id, ReadPos(reader), ReadPos(reader));
             default:
                 throw new InvalidDataException($"Unknown command type {tag}.");
         }
@@ -148,6 +166,12 @@ public static class CommandCodec
     {
         byte value = reader.ReadByte();
         return value <= (byte)ContainerSection.Output ? (ContainerSection)value : throw new InvalidDataException($"Unknown container section {value}.");
+    }
+
+    private static LogicMode ReadMode(BinaryReader reader)
+    {
+        byte value = reader.ReadByte();
+        return value <= (byte)LogicMode.Equal ? (LogicMode)value : throw new InvalidDataException($"Unknown gate mode {value}.");
     }
 
     private static ItemType ReadItem(BinaryReader reader)

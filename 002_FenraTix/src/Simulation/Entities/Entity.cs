@@ -183,6 +183,10 @@ public abstract class Entity
                 return new FoundationEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.Pipe:
                 return new PipeEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.BeltSensor:
+            case BuildingKind.StorageSensor:
+            case BuildingKind.LogicGate:
+                return new LogicEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.FreightArray:
                 return new FreightArrayEntity(id, definition, origin, facing, level, ownerId);
             default:

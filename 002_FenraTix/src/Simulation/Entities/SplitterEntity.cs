@@ -89,7 +89,7 @@ public sealed class SplitterEntity : Entity
 
     internal override void Update(SimWorld world)
     {
-        if (_held == null)
+        if (_held == null || world.IsSwitchedOff(this))
         {
             return;
         }
