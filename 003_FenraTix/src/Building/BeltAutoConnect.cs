@@ -41,7 +41,7 @@ namespace FenraTix.Building
             public bool SameAs(Option other)
                 => other != null
                    && other.Steps.Count == Steps.Count
-                   && Steps.Zip(other.Steps).All(p => p.First.Cell == p.Second.Cell && p.First.Facing == p.Second.Facing);
+                   && Steps.Zip(other.Steps, (a, b) => (First: a, Second: b)).All(p => p.First.Cell == p.Second.Cell && p.First.Facing == p.Second.Facing);
         }
 
         /// <summary>

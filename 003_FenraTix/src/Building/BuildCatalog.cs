@@ -24,9 +24,9 @@ namespace FenraTix.Building
                 case BuildingKind.Drill:
                 case BuildingKind.Smelter:
                 case BuildingKind.Assembler:
-                case BuildingKind.OreCracker:
+                case BuildingKind.Cracker:
                     return BuildCategory.Production;
-                case BuildingKind.Belt:
+                case BuildingKind.Conveyor:
                 case BuildingKind.LiftConveyor:
                 case BuildingKind.Splitter:
                 case BuildingKind.UndergroundBelt:
@@ -35,30 +35,30 @@ namespace FenraTix.Building
                 case BuildingKind.PrioritySplitter:
                     return BuildCategory.Logistics;
                 case BuildingKind.Pipe:
-                case BuildingKind.Pump:
+                case BuildingKind.WellPump:
                 case BuildingKind.FluidTank:
                     return BuildCategory.Fluids;
                 case BuildingKind.Road:
                 case BuildingKind.Rail:
-                case BuildingKind.Station:
+                case BuildingKind.LoadingStation:
                 case BuildingKind.Truck:
                 case BuildingKind.Locomotive:
                 case BuildingKind.Tunnel:
                 case BuildingKind.Helipad:
                     return BuildCategory.Transport;
-                case BuildingKind.Generator:
+                case BuildingKind.StokerBoiler:
                 case BuildingKind.PowerPole:
                 case BuildingKind.RelayTower:
-                case BuildingKind.SolarPanel:
+                case BuildingKind.SolarArray:
                 case BuildingKind.Battery:
                 case BuildingKind.GasTurbine:
                 case BuildingKind.WindTurbine:
-                case BuildingKind.SteamEngine:
+                case BuildingKind.SteamPlant:
                 case BuildingKind.PowerSwitch:
                     return BuildCategory.Power;
                 // Storage pieces join the conveyor pieces under Logistics. Both groups must be
                 // changed together if Logistics is split.
-                case BuildingKind.Storage:
+                case BuildingKind.Container:
                 case BuildingKind.DistributionPalletizer:
                 case BuildingKind.Miniport:
                     return BuildCategory.Logistics;
@@ -104,7 +104,7 @@ namespace FenraTix.Building
             switch (kind)
             {
                 // Logistics: the belt is the everyday tool, then the more advanced pieces.
-                case BuildingKind.Belt: return 0;
+                case BuildingKind.Conveyor: return 0;
                 case BuildingKind.Sorter: return 1;
                 case BuildingKind.LiftConveyor: return 2;
                 case BuildingKind.UndergroundBelt: return 3;
@@ -115,9 +115,9 @@ namespace FenraTix.Building
                 case BuildingKind.Drill: return 0;
                 case BuildingKind.Smelter: return 1;
                 case BuildingKind.Assembler: return 2;
-                case BuildingKind.OreCracker: return 3;
+                case BuildingKind.Cracker: return 3;
                 // Power: the generator, then the pieces that carry its output.
-                case BuildingKind.Generator: return 0;
+                case BuildingKind.StokerBoiler: return 0;
                 case BuildingKind.PowerPole: return 1;
                 case BuildingKind.RelayTower: return 2;
                 // Unlisted kinds share rank 9 and fall back to Id order at the end of their

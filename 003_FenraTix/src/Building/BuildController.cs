@@ -207,7 +207,7 @@ namespace FenraTix.Building
                 depot = World.Map.DepotAt(cell);
             }
             // Oil and geothermal heat cannot be hand-dug; the depot also has to be revealed.
-            var canDig = depot != null && World.IsRevealed(depot) && depot.Resource != ItemType.Oil && depot.Resource != ItemType.GeothermalHeat;
+            var canDig = depot != null && World.IsRevealed(depot) && depot.Resource != ItemType.CrudeHydrocarbons && depot.Resource != ItemType.GeothermalVent;
             if (!canDig || !_primaryAction.IsPressed())
             {
                 _drillTime = 0f;
@@ -349,7 +349,7 @@ namespace FenraTix.Building
                     var saved = PlayerPrefs.GetString(HotbarPrefsKey, null);
                     // Saved slots are ids separated by commas; a missing, unparsable or unknown
                     // id, including -1, leaves the slot empty.
-                    var ids = string.IsNullOrEmpty(saved) ? null : saved.Split(',', StringSplitOptions.None);
+                    var ids = string.IsNullOrEmpty(saved) ? null : saved.Split(new[] { ',' }, StringSplitOptions.None);
                     for (var i = 0; i < HotbarSize; i++)
                     {
                         _hotbar[i] = ids == null
@@ -1118,7 +1118,7 @@ namespace FenraTix.Building
                 // Each level is 1.25 units above the terrain at the cell centre.
                 centre.y = TerrainHeights.CellCentre(World.Map, origin) + PlacementLevel * 1.25f;
             }
-            else if (_selected.Kind == BuildingKind.Train || PlacementLevel > 0)
+            else if (_selected.Kind == BuildingKind.Locomotive || PlacementLevel > 0)
             {
                 centre.y = TerrainHeights.CellCentre(World.Map, origin) + PlacementLevel * 1.25f;
             }
@@ -1247,16 +1247,16 @@ namespace FenraTix.Building
             {
                 case PlacementResult.Occupied: return "Can't build: something is already there";
                 case PlacementResult.NotFlat: return "Can't build: needs flat ground (only belts go over hills)";
-                case PlacementResult.NeedsDepot: return "Can't build: needs a Depot of the right kind (a Drill on ore, a Wellhead on oil, a Geothermal Plant on a vent; G scans for hidden ones)";
+                case PlacementResult.NoDepot: return "Can't build: needs a Depot of the right kind (a Drill on ore, a Wellhead on oil, a Geothermal Plant on a vent; G scans for hidden ones)";
                 case PlacementResult.DepotTaken: return "Can't build: this Depot already has a Drill (only one per Depot)";
-                case PlacementResult.OutOfBounds: return "Can't build: outside the world";
+                case PlacementResult.OutsideWorld: return "Can't build: outside the world";
                 case PlacementResult.Water: return "Can't build: water (only belts cross rivers and lakes)";
                 case PlacementResult.WrongLevel: return "Can't build this on this level (Foundations go on levels 1–3; Drills, pumps and Wellheads on the ground)";
                 case PlacementResult.NeedsFoundation: return "Can't build: on levels 1–3 machines need a Foundation under every cell";
                 case PlacementResult.Locked: return "Locked: unlock it in the Blueprint Matrix (B)";
                 case PlacementResult.NeedsRail: return "Can't build: a train goes on a rail tile (with no train on it)";
                 case PlacementResult.OnlyOne: return "Can't build: there is only one Orbital Freight Array";
-                case PlacementResult.NeedsRiver: return "Can't build: the turbine stands in a river, every cell in flowing water (not a lake or the sea)";
+                case PlacementResult.NeedsWater: return "Can't build: the turbine stands in a river, every cell in flowing water (not a lake or the sea)";
                 default: return null;
             }
         }
@@ -1282,7 +1282,7 @@ namespace FenraTix.Building
                 case DrillEntity drill:
                 {
                     var reason = default(StatusReason);
-                    var status = drill.GetStatus(World, ref reason);
+                    var status = drill.GetStatus(World, out reason);
                     return "Drill: " + Lamp(status, reason, drill) + "\n"
                            + $"{BuildingStyle.ItemName(drill.Resource)}, {drill.Depot.ItemsPerMinute}/min "
                            + "(" + BuildingStyle.RichnessName(drill.Depot.Richness) + " Depot)" + PowerLine(drill);
@@ -1290,7 +1290,7 @@ namespace FenraTix.Building
                 case CrafterEntity crafter:
                 {
                     var reason = default(StatusReason);
-                    var status = crafter.GetStatus(World, ref reason);
+                    var status = crafter.GetStatus(World, out reason);
                     string recipe;
                     if (crafter.Recipe == null) recipe = "no recipe chosen";
                     else if (!crafter.IsWorking) recipe = "recipe: " + BuildingStyle.ItemName(crafter.Recipe.Output.Type);
@@ -1302,7 +1302,7 @@ namespace FenraTix.Building
                 case StokerBoilerEntity boiler:
                 {
                     var reason = default(StatusReason);
-                    var status = boiler.GetStatus(ref reason);
+                    var status = boiler.GetStatus(out reason);
                     return boiler.Definition.Name + ": " + Lamp(status, reason, boiler) + "\n"
                            + $"Giving {boiler.OutputKw / 1000f:0.0} of {boiler.Definition.PowerOutputKw / 1000} MW   ·   {BuildingStyle.ItemName(boiler.FuelType)}: {boiler.Fuel}/10"
                            + "   ·   Water: " + (boiler.HasWater ? "yes" : "no") + PowerLine(boiler);
@@ -1310,7 +1310,7 @@ namespace FenraTix.Building
                 case WellPumpEntity pump:
                 {
                     var reason = default(StatusReason);
-                    var status = pump.GetStatus(ref reason);
+                    var status = pump.GetStatus(out reason);
                     return $"Well Pump (30 L/s): {Lamp(status, reason, pump)}";
                 }
                 case PowerPoleEntity pole:

@@ -21,36 +21,36 @@ namespace FenraTix.Building
         /// </summary>
         public static Color ColorOf(BuildingKind kind) => kind switch
         {
-            BuildingKind.Belt => new Color(0.86f, 0.68f, 0.18f),
-            BuildingKind.StorageCrate => new Color(0.58f, 0.41f, 0.24f),
+            BuildingKind.Conveyor => new Color(0.86f, 0.68f, 0.18f),
+            BuildingKind.Crate => new Color(0.58f, 0.41f, 0.24f),
             BuildingKind.Drill => new Color(0.22f, 0.48f, 0.52f),
-            BuildingKind.Smeltery => new Color(0.52f, 0.29f, 0.23f),
-            BuildingKind.Constructor => new Color(0.45f, 0.47f, 0.52f),
+            BuildingKind.Smelter => new Color(0.52f, 0.29f, 0.23f),
+            BuildingKind.Shaper => new Color(0.45f, 0.47f, 0.52f),
             BuildingKind.Assembler => new Color(0.33f, 0.5f, 0.72f),
             BuildingKind.Splitter => new Color(0.42f, 0.62f, 0.38f),
-            BuildingKind.ItemFilter => new Color(0.3f, 0.55f, 0.7f),
-            BuildingKind.Shredder => new Color(0.35f, 0.55f, 0.3f),
-            BuildingKind.Wire => new Color(0.55f, 0.56f, 0.58f),
-            BuildingKind.Generator => new Color(0.3f, 0.32f, 0.36f),
+            BuildingKind.Sorter => new Color(0.3f, 0.55f, 0.7f),
+            BuildingKind.Recycler => new Color(0.35f, 0.55f, 0.3f),
+            BuildingKind.PowerPole => new Color(0.55f, 0.56f, 0.58f),
+            BuildingKind.StokerBoiler => new Color(0.3f, 0.32f, 0.36f),
             BuildingKind.WellPump => new Color(0.25f, 0.45f, 0.62f),
-            BuildingKind.Factory => new Color(0.8f, 0.42f, 0.16f),
+            BuildingKind.Container => new Color(0.8f, 0.42f, 0.16f),
             BuildingKind.Pipe => new Color(0.42f, 0.56f, 0.66f),
-            BuildingKind.Platform => new Color(0.55f, 0.56f, 0.58f),
-            BuildingKind.ControlModule => new Color(0.3f, 0.5f, 0.72f),
-            BuildingKind.Oilwell => new Color(0.22f, 0.22f, 0.24f),
-            BuildingKind.Chemical => new Color(0.62f, 0.52f, 0.2f),
-            BuildingKind.Track or BuildingKind.TrackSignal => new Color(0.45f, 0.42f, 0.4f),
-            BuildingKind.TrainStation => new Color(0.3f, 0.55f, 0.35f),
-            BuildingKind.ResourceLoader => new Color(0.62f, 0.38f, 0.22f),
-            BuildingKind.Train => new Color(0.75f, 0.18f, 0.15f),
-            BuildingKind.RiverTurbine => new Color(0.2f, 0.42f, 0.62f),
-            BuildingKind.CargoPad => new Color(0.85f, 0.65f, 0.15f),
-            BuildingKind.OrbitalArray => new Color(0.7f, 0.75f, 0.85f),
-            BuildingKind.Powerplant => new Color(0.55f, 0.2f, 0.18f),
-            BuildingKind.SolarPanel => new Color(0.75f, 0.78f, 0.82f),
-            BuildingKind.Accumulator => new Color(0.25f, 0.55f, 0.35f),
-            BuildingKind.Earthsucker => new Color(0.7f, 0.4f, 0.2f),
-            BuildingKind.Fusion => new Color(0.3f, 0.32f, 0.55f),
+            BuildingKind.Foundation => new Color(0.55f, 0.56f, 0.58f),
+            BuildingKind.AnalysisRig => new Color(0.3f, 0.5f, 0.72f),
+            BuildingKind.Wellhead => new Color(0.22f, 0.22f, 0.24f),
+            BuildingKind.Cracker => new Color(0.62f, 0.52f, 0.2f),
+            BuildingKind.Rail or BuildingKind.RailSignal => new Color(0.45f, 0.42f, 0.4f),
+            BuildingKind.LoadingStation => new Color(0.3f, 0.55f, 0.35f),
+            BuildingKind.UnloadingStation => new Color(0.62f, 0.38f, 0.22f),
+            BuildingKind.Locomotive => new Color(0.75f, 0.18f, 0.15f),
+            BuildingKind.HydroTurbine => new Color(0.2f, 0.42f, 0.62f),
+            BuildingKind.DropshipPad => new Color(0.85f, 0.65f, 0.15f),
+            BuildingKind.FreightArray => new Color(0.7f, 0.75f, 0.85f),
+            BuildingKind.SteamPlant => new Color(0.55f, 0.2f, 0.18f),
+            BuildingKind.SolarArray => new Color(0.75f, 0.78f, 0.82f),
+            BuildingKind.Battery => new Color(0.25f, 0.55f, 0.35f),
+            BuildingKind.GeothermalPlant => new Color(0.7f, 0.4f, 0.2f),
+            BuildingKind.FusionCore => new Color(0.3f, 0.32f, 0.55f),
             BuildingKind.BeltSensor => new Color(0.2f, 0.5f, 0.45f),
             BuildingKind.StorageSensor => new Color(0.45f, 0.4f, 0.2f),
             BuildingKind.LogicGate => new Color(0.25f, 0.3f, 0.4f),
@@ -59,7 +59,7 @@ namespace FenraTix.Building
 
         /// <summary>True for a belt: built tile by tile, drawn with an arrow.</summary>
         public static bool IsDrawnAsLine(BuildingDefinition definition) =>
-            definition.Kind == BuildingKind.Belt && !definition.IsRamp;
+            definition.Kind == BuildingKind.Conveyor && !definition.IsRamp;
 
         /// <summary>
         /// The instructions shown next to the building list.
@@ -72,48 +72,48 @@ namespace FenraTix.Building
             // flat pipe text.
             string text = definition.Kind switch
             {
-                BuildingKind.Belt => definition.Rise > 0
+                BuildingKind.Conveyor => definition.Rise > 0
                     ? "Carries items up one level: in at the back on the level you build it on, out at the front one level higher. PageUp/PageDown chooses the level."
                     : definition.Rise < 0
                         ? "Carries items down one level: in at the back one level above the level you build it on, out at the front on it. PageUp/PageDown chooses the level."
                         : "Belt, 1st tier. Press where it starts, drag to where it ends; it connects itself to machines (R: another way). Can be built anywhere, also over hills and water. PageUp/PageDown builds on a higher level, over other belts.",
-                BuildingKind.StorageCrate =>
+                BuildingKind.Crate =>
                     "Your own storage: 10 stacks of 100. Click it to see and move its stacks. Belts do not use it (build a Container for that).",
-                BuildingKind.Factory =>
+                BuildingKind.Container =>
                     "Factory storage (2x2): 50 stacks of 100. Belts fill it through the two green inputs at the back and take items out of the two orange outputs at the front. Click it to see and move its stacks.",
-                BuildingKind.Platform =>
+                BuildingKind.Foundation =>
                     "A floor on levels 1–3 (PageUp/PageDown). Machines on that level stand on Foundations, one under each cell; belts and pipes may lie on them. Remove what stands on it first.",
-                BuildingKind.ControlModule =>
+                BuildingKind.AnalysisRig =>
                     "Prototype Analysis Rig: tests parts fed at its green input to destruction and gives Structural Telemetry for the Blueprint Matrix (B). Iron Rod and Copper Wire 1, Rolled Steel Plate 3, Synthetic Polymer and Pressurized Fuel 4, Structural Girder 5, Micro-Logic Board 10.",
-                BuildingKind.Oilwell =>
+                BuildingKind.Wellhead =>
                     "Pumps crude oil from the oil Depot it stands on into the pipes next to it. Feeds Crackers in its pipes: Thin 1, Rich 2, Motherlode 4. Keep water pumps out of oil pipes.",
-                BuildingKind.Chemical =>
+                BuildingKind.Cracker =>
                     "Makes Synthetic Polymer or Pressurized Fuel from the crude in its pipes (join it to a Wellhead). Output at the orange port. Click it to choose the product.",
-                BuildingKind.Track =>
+                BuildingKind.Rail =>
                     "Rail track: drag to lay it. Tiles next to each other join (corners and junctions too). Trains find the shortest way over it to their next station.",
-                BuildingKind.TrackSignal =>
+                BuildingKind.RailSignal =>
                     "A rail tile with a block signal: a train goes past it only when the stretch of track beyond (up to the next signal) has no other train on it.",
-                BuildingKind.TrainStation =>
+                BuildingKind.LoadingStation =>
                     "Train station (2x2): belts fill it (green inputs); trains stopping on a rail tile beside it are loaded from it. Add it to a train's schedule.",
-                BuildingKind.ResourceLoader =>
+                BuildingKind.UnloadingStation =>
                     "Train station (2x2): trains stopping on a rail tile beside it are unloaded into it; belts take it out (orange outputs). Add it to a train's schedule.",
-                BuildingKind.Train =>
+                BuildingKind.Locomotive =>
                     "A train: a locomotive and 2 freight cars (40 stacks). Place it on a rail tile, then click it to set the stations it runs between.",
-                BuildingKind.RiverTurbine =>
+                BuildingKind.HydroTurbine =>
                     "Run-of-River Turbine (2x2): stands in a river (flowing water, not a lake or the sea) and gives 45–80 MW, more with more water around it. No fuel. Cable it to your grid.",
-                BuildingKind.CargoPad =>
+                BuildingKind.DropshipPad =>
                     "Cargo Dropship Pad (3x3): click it to choose a Colony Supply Contract, then feed what it asks for into the green inputs at the back. When all is in, the dropship lifts off and the team gets Requisition Licenses (for the heavy machinery in the Matrix).",
-                BuildingKind.OrbitalArray =>
+                BuildingKind.FreightArray =>
                     "Orbital Freight Array (5x5): the endgame. Built once. Feed each of its four phases what it needs (green inputs at the back); the fourth completes the game. Click it to see the phase.",
-                BuildingKind.Powerplant =>
+                BuildingKind.SteamPlant =>
                     $"High-Pressure Steam Plant (3x3): burns Pressurized Fuel (green input at the back) for {definition.PowerOutputKw / 1000} MW. Needs water like a Stoker Boiler. Cable it to your grid.",
-                BuildingKind.SolarPanel =>
+                BuildingKind.SolarArray =>
                     $"Solar Array (2x2): up to {definition.PowerOutputKw / 1000} MW at noon, less at dawn and dusk, nothing at night. Pair it with Lithium Batteries.",
-                BuildingKind.Accumulator =>
+                BuildingKind.Battery =>
                     $"Lithium Battery: stores 100 MW·min. Charges from free power left over (solar, hydro, geothermal) and helps out when the grid needs more, up to 20 MW.",
-                BuildingKind.Earthsucker =>
+                BuildingKind.GeothermalPlant =>
                     $"Geothermal Plant (3x3): stands on a Geothermal Vent (find vents with a scan, G) and gives {definition.PowerOutputKw / 1000} MW day and night. No fuel.",
-                BuildingKind.Fusion =>
+                BuildingKind.FusionCore =>
                     $"Fusion Core (5x5): burns Iridium Billets (green input at the back) for {definition.PowerOutputKw / 1000} MW. Needs water.",
                 BuildingKind.BeltSensor =>
                     "Belt Sensor: its signal is the number of items on the belt in front of it. Wire it with the Signal tool (L) to a gate or a machine.",
@@ -125,14 +125,14 @@ namespace FenraTix.Building
                     ? "Pipe Riser: joins the pipes on the level you build it on with those one level higher. PageUp/PageDown chooses the level."
                     : "Water pipe: joins the pipes next to it on its level, and on the ground the Well Pumps and Stoker Boilers next to it. Each boiler needs one pump's water in its network. Drag to lay several; PageUp/PageDown builds on a higher level.",
                 BuildingKind.Drill => "Extracts the Depot it stands on and outputs at the orange port. Only one Drill per Depot. Thin = 30/min, Rich = 60/min, Motherlode = 120/min.",
-                BuildingKind.Shredder => "Recycler (2x2): takes anything into the green input at the back, four a second, no power needed, and turns it into Scrap Credits for the Shop (K): raw materials 1, made things 3, fine parts 8. Put an overflow belt into it.",
-                BuildingKind.ItemFilter =>
+                BuildingKind.Recycler => "Recycler (2x2): takes anything into the green input at the back, four a second, no power needed, and turns it into Scrap Credits for the Shop (K): raw materials 1, made things 3, fine parts 8. Put an overflow belt into it.",
+                BuildingKind.Sorter =>
                     "Sorter: takes items from behind and sends each to the output you chose for it (left, front or right). Click it to choose what each output takes: one material, \"Everything else\", \"Overflow\" (what cannot go its own way because it is full, or because no output takes it) or nothing. An item with nowhere to go waits.",
                 BuildingKind.Splitter => "Takes items from behind and shares them in turn to the left, front and right.",
                 BuildingKind.Merger => "Takes items from the left, back and right in turn and sends them out at the front.",
-                BuildingKind.Wire => $"{definition.CablePoints} connection points, each holding one cable, at most {definition.PoleReach} cells long. "
+                BuildingKind.PowerPole => $"{definition.CablePoints} connection points, each holding one cable, at most {definition.PoleReach} cells long. "
                     + "Click a point, then a point on another pole, machine or boiler. Right click a cable to remove it. Everything joined by cables is one grid.",
-                BuildingKind.Generator => $"Generator: {definition.PowerOutputKw / 1000} MW from Anthracite Coal (fed at the green port at the back) "
+                BuildingKind.StokerBoiler => $"Generator: {definition.PowerOutputKw / 1000} MW from Anthracite Coal (fed at the green port at the back) "
                     + "and water from a Well Pump next to it or joined to it by pipes. Burns only what its grid uses (15 coal/min at full power). Cable it from one of the two connection points on its antenna.",
                 BuildingKind.WellPump => "Hand-Primed Well Pump, 30 L/s: gives water to a Stoker Boiler next to it or through pipes (enough for one at full power). Needs no power.",
                 _ => "Click the placed machine to choose its recipe. Feed the green input port at the back; results leave at the orange output port.",
@@ -192,28 +192,28 @@ namespace FenraTix.Building
         /// </summary>
         public static string ItemName(ItemType type) => type switch
         {
-            ItemType.Coal => "Anthracite Coal",
-            ItemType.Stone => "Basalt Stone",
-            ItemType.Sand => "Silica Sand",
-            ItemType.IronIngot => "Cast Iron",
-            ItemType.CopperIngot => "Refined Copper",
-            ItemType.Glass => "Fused Glass",
-            ItemType.SteelIngot => "Tempered Steel",
-            ItemType.Concrete => "Industrial Concrete",
+            ItemType.AnthraciteCoal => "Anthracite Coal",
+            ItemType.BasaltStone => "Basalt Stone",
+            ItemType.SilicaSand => "Silica Sand",
+            ItemType.CastIron => "Cast Iron",
+            ItemType.RefinedCopper => "Refined Copper",
+            ItemType.FusedGlass => "Fused Glass",
+            ItemType.TemperedSteel => "Tempered Steel",
+            ItemType.IndustrialConcrete => "Industrial Concrete",
             ItemType.IronRod => "Iron Rod",
-            ItemType.Wire => "Copper Wire",
-            ItemType.SteelPlate => "Rolled Steel Plate",
-            ItemType.SteelBeam => "Structural Girder",
-            ItemType.Circuit => "Micro-Logic Board",
-            ItemType.CrudeOil => "Crude Hydrocarbons",
-            ItemType.Plastic => "Synthetic Polymer",
-            ItemType.Fuel => "Pressurized Fuel",
-            ItemType.LithiumBrine => "Lithia Brine",
-            ItemType.GeothermalSource => "Geothermal Vent",
+            ItemType.CopperWire => "Copper Wire",
+            ItemType.RolledSteelPlate => "Rolled Steel Plate",
+            ItemType.StructuralGirder => "Structural Girder",
+            ItemType.MicroLogicBoard => "Micro-Logic Board",
+            ItemType.CrudeHydrocarbons => "Crude Hydrocarbons",
+            ItemType.SyntheticPolymer => "Synthetic Polymer",
+            ItemType.PressurizedFuel => "Pressurized Fuel",
+            ItemType.LithiaBrine => "Lithia Brine",
+            ItemType.GeothermalVent => "Geothermal Vent",
             ItemType.LithiumCarbonate => "Lithium Carbonate",
             ItemType.IridiumBillet => "Iridium Billet",
             ItemType.BatteryCell => "Battery Cell",
-            ItemType.Superconductor => "Superconducting Core",
+            ItemType.SuperconductingCore => "Superconducting Core",
             _ => type.ToString(),
         };
 
@@ -228,40 +228,40 @@ namespace FenraTix.Building
         /// </summary>
         public static Color ItemColor(ItemType type) => type switch
         {
-            ItemType.RawCopper => new Color(0.45f, 0.3f, 0.27f),
-            ItemType.RawIron => new Color(0.62f, 0.3f, 0.2f),
-            ItemType.Coal => new Color(0.09f, 0.09f, 0.1f),
-            ItemType.Stone => new Color(0.3f, 0.31f, 0.33f),
-            ItemType.Sand => new Color(0.86f, 0.8f, 0.62f),
-            ItemType.IronIngot => new Color(0.5f, 0.52f, 0.55f),
-            ItemType.CopperIngot => new Color(0.85f, 0.5f, 0.28f),
-            ItemType.Glass => new Color(0.55f, 0.78f, 0.85f),
-            ItemType.SteelIngot => new Color(0.7f, 0.73f, 0.78f),
-            ItemType.Concrete => new Color(0.68f, 0.68f, 0.64f),
+            ItemType.Cuprite => new Color(0.45f, 0.3f, 0.27f),
+            ItemType.Ferrite => new Color(0.62f, 0.3f, 0.2f),
+            ItemType.AnthraciteCoal => new Color(0.09f, 0.09f, 0.1f),
+            ItemType.BasaltStone => new Color(0.3f, 0.31f, 0.33f),
+            ItemType.SilicaSand => new Color(0.86f, 0.8f, 0.62f),
+            ItemType.CastIron => new Color(0.5f, 0.52f, 0.55f),
+            ItemType.RefinedCopper => new Color(0.85f, 0.5f, 0.28f),
+            ItemType.FusedGlass => new Color(0.55f, 0.78f, 0.85f),
+            ItemType.TemperedSteel => new Color(0.7f, 0.73f, 0.78f),
+            ItemType.IndustrialConcrete => new Color(0.68f, 0.68f, 0.64f),
             ItemType.IronRod => new Color(0.58f, 0.6f, 0.63f),
-            ItemType.Wire => new Color(0.95f, 0.58f, 0.3f),
-            ItemType.SteelPlate => new Color(0.78f, 0.8f, 0.84f),
-            ItemType.SteelBeam => new Color(0.8f, 0.45f, 0.15f),
-            ItemType.CrudeOil => new Color(0.1f, 0.08f, 0.07f),
-            ItemType.Plastic => new Color(0.9f, 0.9f, 0.84f),
-            ItemType.Fuel => new Color(0.85f, 0.25f, 0.18f),
+            ItemType.CopperWire => new Color(0.95f, 0.58f, 0.3f),
+            ItemType.RolledSteelPlate => new Color(0.78f, 0.8f, 0.84f),
+            ItemType.StructuralGirder => new Color(0.8f, 0.45f, 0.15f),
+            ItemType.CrudeHydrocarbons => new Color(0.1f, 0.08f, 0.07f),
+            ItemType.SyntheticPolymer => new Color(0.9f, 0.9f, 0.84f),
+            ItemType.PressurizedFuel => new Color(0.85f, 0.25f, 0.18f),
             ItemType.Bauxite => new Color(0.72f, 0.38f, 0.25f),
-            ItemType.LithiumBrine => new Color(0.7f, 0.85f, 0.88f),
-            ItemType.IridiumOre => new Color(0.8f, 0.82f, 0.9f),
-            ItemType.GeothermalSource => new Color(0.85f, 0.35f, 0.1f),
-            ItemType.Aluminium => new Color(0.82f, 0.84f, 0.86f),
+            ItemType.LithiaBrine => new Color(0.7f, 0.85f, 0.88f),
+            ItemType.Iridium => new Color(0.8f, 0.82f, 0.9f),
+            ItemType.GeothermalVent => new Color(0.85f, 0.35f, 0.1f),
+            ItemType.Duralumin => new Color(0.82f, 0.84f, 0.86f),
             ItemType.LithiumCarbonate => new Color(0.95f, 0.95f, 0.97f),
             ItemType.IridiumBillet => new Color(0.62f, 0.66f, 0.8f),
             ItemType.BatteryCell => new Color(0.25f, 0.65f, 0.4f),
-            ItemType.Superconductor => new Color(0.35f, 0.45f, 0.95f),
+            ItemType.SuperconductingCore => new Color(0.35f, 0.45f, 0.95f),
             _ => new Color(0.2f, 0.55f, 0.3f),
         };
 
         /// <summary>True for the metal items.</summary>
         public static bool IsMetal(ItemType type) =>
-            type is ItemType.IronIngot or ItemType.CopperIngot or ItemType.SteelIngot or ItemType.IronRod
-                or ItemType.Wire or ItemType.SteelPlate or ItemType.SteelBeam
-                or ItemType.Aluminium or ItemType.IridiumBillet;
+            type is ItemType.CastIron or ItemType.RefinedCopper or ItemType.TemperedSteel or ItemType.IronRod
+                or ItemType.CopperWire or ItemType.RolledSteelPlate or ItemType.StructuralGirder
+                or ItemType.Duralumin or ItemType.IridiumBillet;
 
         /// <summary>
         /// The size an item's box is drawn at: a bar for an ingot, a thin bar for a rod,
@@ -271,11 +271,11 @@ namespace FenraTix.Building
         public static UnityEngine.Vector3 ItemSize(ItemType type) => type switch
         {
             ItemType.IronRod => new UnityEngine.Vector3(0.06f, 0.06f, 0.30f),
-            ItemType.Wire => new UnityEngine.Vector3(0.16f, 0.08f, 0.16f),
-            ItemType.SteelPlate => new UnityEngine.Vector3(0.26f, 0.04f, 0.26f),
-            ItemType.SteelBeam => new UnityEngine.Vector3(0.10f, 0.12f, 0.32f),
-            ItemType.Circuit => new UnityEngine.Vector3(0.24f, 0.03f, 0.18f),
-            ItemType.IronIngot or ItemType.CopperIngot or ItemType.Glass or ItemType.SteelIngot or ItemType.Concrete => new UnityEngine.Vector3(0.14f, 0.10f, 0.26f),
+            ItemType.CopperWire => new UnityEngine.Vector3(0.16f, 0.08f, 0.16f),
+            ItemType.RolledSteelPlate => new UnityEngine.Vector3(0.26f, 0.04f, 0.26f),
+            ItemType.StructuralGirder => new UnityEngine.Vector3(0.10f, 0.12f, 0.32f),
+            ItemType.MicroLogicBoard => new UnityEngine.Vector3(0.24f, 0.03f, 0.18f),
+            ItemType.CastIron or ItemType.RefinedCopper or ItemType.FusedGlass or ItemType.TemperedSteel or ItemType.IndustrialConcrete => new UnityEngine.Vector3(0.14f, 0.10f, 0.26f),
             _ => new UnityEngine.Vector3(0.20f, 0.18f, 0.20f),
         };
 

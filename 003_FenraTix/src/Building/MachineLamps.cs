@@ -21,7 +21,7 @@ namespace FenraTix.Building
                     // some capacity, and a missing grid counts as no power.
                     var grid = world.Power.GridOf(pole);
                     var hasSource = grid != null && grid.CapacityKw > 0;
-                    status = hasSource ? MachineStatus.Running : MachineStatus.NoPower;
+                    status = hasSource ? MachineStatus.Working : MachineStatus.Error;
                     reason = hasSource ? StatusReason.None : StatusReason.NoPower;
                     return true;
                 case StokerBoilerEntity boiler:
@@ -39,7 +39,7 @@ namespace FenraTix.Building
                 // Values here are only placeholders for entities with no status; callers should
                 // check the return value first.
                 default:
-                    status = MachineStatus.NoPower;
+                    status = MachineStatus.Error;
                     reason = StatusReason.None;
                     return false;
             }
@@ -53,9 +53,9 @@ namespace FenraTix.Building
         {
             switch (reason)
             {
-                case StatusReason.NoInputs: return " – waiting for input";
-                case StatusReason.NoOutputSpace: return " – output full";
-                case StatusReason.WrongInput: return " – wrong material at the input";
+                case StatusReason.WaitingForInput: return " – waiting for input";
+                case StatusReason.OutputBlocked: return " – output full";
+                case StatusReason.WrongMaterial: return " – wrong material at the input";
                 case StatusReason.NoPower:
                     // Drills still run by hand at a reduced rate without power, so their text
                     // differs from other machines.
@@ -65,14 +65,14 @@ namespace FenraTix.Building
                 case StatusReason.LowPower: return $" – low power ({entity.PowerSatisfaction / 10}%)";
                 case StatusReason.NoFuel: return " – no coal";
                 case StatusReason.NoWater: return " – no water: a Well Pump next to it or joined by pipes";
-                case StatusReason.NotCabled:
+                case StatusReason.NotConnected:
                     if (entity is WellPumpEntity) return " – no Stoker Boiler next to it or in its pipes";
                     // NotCabled also covers missing pipe partners: a pump lacks a boiler and a
                     // wellhead lacks a Cracker.
                     return entity is WellheadEntity ? " – no Cracker in its pipes" : " – not cabled";
-                case StatusReason.OnStandby: return " – standby: nothing on its grid needs power";
-                case StatusReason.ManualDrill: return " – no power: hand-cranked at 25% (cable it for full speed)";
-                case StatusReason.NoOil: return " – no crude: join it by pipes to a Wellhead on an oil Depot";
+                case StatusReason.Standby: return " – standby: nothing on its grid needs power";
+                case StatusReason.HandCranked: return " – no power: hand-cranked at 25% (cable it for full speed)";
+                case StatusReason.NoCrude: return " – no crude: join it by pipes to a Wellhead on an oil Depot";
                 default: return "";
             }
         }

@@ -363,7 +363,7 @@ namespace FenraTix.Building
             // there only to pull interpolation over the rim; it must never
             // read as a shore or as ore.
             if (!map.IsInside(cell))
-                return TerrainMaterials.BiomeColour(Biome.ClayFlat);
+                return TerrainMaterials.BiomeColour(Biome.Meadow);
 
             // Water cells show the bed under the surface.
             if (map.IsWater(cell)) return RiverBed;
@@ -495,11 +495,11 @@ namespace FenraTix.Building
 
                 // On an outcrop, low bytes below 40 make a boulder, about one cell in six, and
                 // those cells grow no tree.
-                if (map.BiomeAt(here) == Biome.BedrockOutcrop && (draw & 0xFF) < 40)
+                if (map.BiomeAt(here) == Biome.Highland && (draw & 0xFF) < 40)
                     boxes.AddBoulder(position, size);
                 // Pine forest and rock take a one-bit coin, every other biome a three-bit one.
                 else if ((draw & 0xFF) < trees)
-                    boxes.AddTree(position, size, needleLeaf: map.BiomeAt(here) is Biome.PineForest or Biome.BedrockOutcrop ? (draw & 0x100) == 0 : (draw & 0x700) == 0);
+                    boxes.AddTree(position, size, conifer: map.BiomeAt(here) is Biome.Forest or Biome.Highland ? (draw & 0x100) == 0 : (draw & 0x700) == 0);
             }
 
             if (!boxes.IsEmpty)
@@ -509,10 +509,10 @@ namespace FenraTix.Building
 
         private static int TreeChance(Biome biome) => biome switch
         {
-            Biome.PineForest => 150,
-            Biome.WillowGrove => 80,
-            Biome.ClayFlat => 55,
-            Biome.BedrockOutcrop => 35,
+            Biome.Forest => 150,
+            Biome.Wetland => 80,
+            Biome.Meadow => 55,
+            Biome.Highland => 35,
             _ => 18,
         };
 

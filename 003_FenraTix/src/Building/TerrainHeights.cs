@@ -45,8 +45,8 @@ namespace FenraTix.Building
         {
             var side = shape switch
             {
-                ConveyorShape.Right => facing.RotatedClockwise(),
-                ConveyorShape.Left => facing.RotatedCounterClockwise(),
+                ConveyorShape.CurveFromRight => facing.RotatedClockwise(),
+                ConveyorShape.CurveFromLeft => facing.RotatedCounterClockwise(),
                 _ => facing.Opposite(),
             };
 

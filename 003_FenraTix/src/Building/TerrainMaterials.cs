@@ -49,10 +49,10 @@ namespace FenraTix.Building
         /// <summary>A biome's base ground colour.</summary>
         public static UnityEngine.Color BiomeColour(Biome biome) => biome switch
         {
-            Biome.PineForest => new UnityEngine.Color(0.24f, 0.39f, 0.18f),
-            Biome.OliveGrove => new UnityEngine.Color(0.58f, 0.55f, 0.33f),
-            Biome.BedrockOutcrop => new UnityEngine.Color(0.47f, 0.46f, 0.38f),
-            Biome.WillowGrove => new UnityEngine.Color(0.28f, 0.46f, 0.32f),
+            Biome.Forest => new UnityEngine.Color(0.24f, 0.39f, 0.18f),
+            Biome.Dry => new UnityEngine.Color(0.58f, 0.55f, 0.33f),
+            Biome.Highland => new UnityEngine.Color(0.47f, 0.46f, 0.38f),
+            Biome.Wetland => new UnityEngine.Color(0.28f, 0.46f, 0.32f),
             _ => new UnityEngine.Color(0.36f, 0.49f, 0.23f),
         };
 

@@ -297,7 +297,7 @@ namespace FenraTix.Building
             _farMesh.RecalculateBounds();
             GetComponent<MeshFilter>().sharedMesh = _farMesh;
             _farMaterial = new Material(_surfaceTemplate);
-            _farMaterial.SetColor("_BaseColor", TerrainMaterials.BiomeColour(Biome.Grass) * 0.85f);
+            _farMaterial.SetColor("_BaseColor", TerrainMaterials.BiomeColour(Biome.Meadow) * 0.85f);
             _farMaterial.SetFloat("_Smoothness", 0f);
             _farMaterial.SetFloat("_Metallic", 0f);
             MeshRenderer renderer = GetComponent<MeshRenderer>();

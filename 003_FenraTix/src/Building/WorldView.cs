@@ -576,11 +576,11 @@ namespace FenraTix.Building
                     {
                         foreach (Spinner spinner in view.GetComponentsInChildren<Spinner>(true))
                         {
-                            spinner.enabled = status == MachineStatus.Running;
+                            spinner.enabled = status == MachineStatus.Working;
                         }
                         foreach (Oscillator bob in view.GetComponentsInChildren<Oscillator>(true))
                         {
-                            bob.enabled = status == MachineStatus.Running;
+                            bob.enabled = status == MachineStatus.Working;
                         }
                     }
                 }
@@ -685,7 +685,7 @@ namespace FenraTix.Building
             // An entity with no status lamp always counts as working, so its particles keep
             // running.
             return !_lamps.TryGetValue(id, out LampView lamp)
-                || lamp.Shown == MachineStatus.Running;
+                || lamp.Shown == MachineStatus.Working;
         }
 
         private void UpdateDrone()
@@ -1168,7 +1168,7 @@ namespace FenraTix.Building
                         continue;
                     }
 
-                    bool burning = lamp.Shown == MachineStatus.Running
+                    bool burning = lamp.Shown == MachineStatus.Working
                         && (view.transform.Find("Smoke") != null
                             || view.transform.Find("Sparks") != null);
                     Vector3 sensorPos = lamp.Renderer.transform.position;
@@ -1179,8 +1179,8 @@ namespace FenraTix.Building
                     }
                     else
                     {
-                        Color colour = lamp.Shown != MachineStatus.Running
-                            ? (lamp.Shown == MachineStatus.Starved ? new Color(1f, 0.35f, 0f)
+                        Color colour = lamp.Shown != MachineStatus.Working
+                            ? (lamp.Shown == MachineStatus.Idle ? new Color(1f, 0.35f, 0f)
                                 : new Color(1f, 0.05f, 0.05f))
                             : new Color(0.1f, 1f, 0.15f);
                         // Status glows score 5 worse than a flame at the same distance, so nearby

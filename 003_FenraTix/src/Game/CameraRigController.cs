@@ -84,7 +84,7 @@ namespace FenraTix.Game
         {
             // A null string is treated as empty, which splits into one part and fails the count
             // check below, so the camera is left untouched.
-            string[] parts = (text ?? "").Split(';', StringSplitOptions.None);
+            string[] parts = (text ?? "").Split(new[] { ';' }, StringSplitOptions.None);
             float[] value = new float[5];
             // Exactly five fields are required, in the order PoseText writes them: focus X, focus
             // Z, target distance, yaw, pitch. Any extra or missing separator rejects the whole

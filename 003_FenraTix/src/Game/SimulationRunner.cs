@@ -95,7 +95,7 @@ namespace FenraTix.Game
             WelcomeInfo welcome = Session.Client.Welcome;
             if (welcome == null) return;
 
-            string onServer = Session.Mode == SessionMode.Cell && welcome.ServerName.Length > 0
+            string onServer = Session.Mode == SessionMode.Client && welcome.ServerName.Length > 0
                 ? $" to {welcome.ServerName}"
                 : "";
             Notice?.Invoke(welcome.LastSeenUtc != null
@@ -112,7 +112,7 @@ namespace FenraTix.Game
             GameSession session = Session;
             session.Update(Time.unscaledDeltaTime);
 
-            if (session.Client.State == ClientState.ConnectionLost ||
+            if (session.Client.State == ClientState.Rejected ||
                 session.Client.State == ClientState.Disconnected)
             {
                 EndWithMessage(session.Client.StatusMessage ?? "The connection was lost.");
@@ -208,7 +208,7 @@ namespace FenraTix.Game
                     null,
                     false);
 
-                GameSession session = GameSession.StartLocal(SessionMode.SinglePlayer, host, steam.CreateLocalLogin());
+                GameSession session = GameSession.StartLocal(SessionMode.Solo, host, steam.CreateLocalLogin());
                 _holder = SessionHolder.Create(session);
             }
 
@@ -257,7 +257,7 @@ namespace FenraTix.Game
         }
 
         /// <summary>Whether this player may pause the world: only in a single-player game.</summary>
-        public bool CanPause => Session.Mode == SessionMode.SinglePlayer;
+        public bool CanPause => Session.Mode == SessionMode.Solo;
 
         /// <summary>
         /// Pauses or resumes the world for everyone. Reads the hosted server's state, or false when

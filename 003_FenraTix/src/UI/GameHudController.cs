@@ -207,8 +207,8 @@ namespace FenraTix.UI
             Find<Button>(root, "pause-save").SetEnabled(canSave);
             Find<Label>(root, "pause-note").text = _runner.Session.Mode switch
             {
-                SessionMode.SoloAndHost => "The game is paused while this menu is open.",
-                SessionMode.Hosting => $"Hosting on port {_runner.Session.ListenPort}: the game keeps running for the others.",
+                SessionMode.Solo => "The game is paused while this menu is open.",
+                SessionMode.Host => $"Hosting on port {_runner.Session.ListenPort}: the game keeps running for the others.",
                 _ => "Connected to a server: the game keeps running, and the server saves it.",
             };
 
@@ -427,8 +427,8 @@ namespace FenraTix.UI
                 var client = _runner.Session.Client;
                 var session = _runner.Session.Mode switch
                 {
-                    SessionMode.SoloAndHost => "Solo",
-                    SessionMode.Hosting => $"Host :{_runner.Session.ListenPort}",
+                    SessionMode.Solo => "Solo",
+                    SessionMode.Host => $"Host :{_runner.Session.ListenPort}",
                     _ => client.Welcome?.ServerName ?? "Online",
                 };
                 var desync = client.DesyncTick.HasValue ? $"  ·  <color=#FF2A2A>DESYNC at tick {client.DesyncTick}</color>" : string.Empty;
@@ -899,7 +899,7 @@ namespace FenraTix.UI
             for (var row = 0; row < 20; row++)
             {
                 playerSlots.Add(player != null
-                    ? new SlotView(player.TypeAt(row), player.CountAt(row), ContainerSection.Contents, string.Empty)
+                    ? new SlotView(player.TypeAt(row), player.CountAt(row), ContainerSection.Main, string.Empty)
                     : default);
             }
 
@@ -946,7 +946,7 @@ namespace FenraTix.UI
             _shownPlayerSlots.Clear();
             // Player-side cells carry the section a move into the open container should target:
             // Inputs for crafters and analysis rigs, Contents for everything else.
-            var section = container is CrafterEntity || container is AnalysisRigEntity ? ContainerSection.Inputs : ContainerSection.Contents;
+            var section = container is CrafterEntity || container is AnalysisRigEntity ? ContainerSection.Input : ContainerSection.Main;
             for (var i = 0; i < playerSlots.Count; i++)
             {
                 var slot = playerSlots[i];
@@ -1001,7 +1001,7 @@ namespace FenraTix.UI
                 case CrateEntity crate:
                     for (var i = 0; i < crate.Contents.SlotCount; i++)
                     {
-                        slots.Add(new SlotView(crate.Contents.TypeAt(i), crate.Contents.CountAt(i), ContainerSection.Contents, string.Empty));
+                        slots.Add(new SlotView(crate.Contents.TypeAt(i), crate.Contents.CountAt(i), ContainerSection.Main, string.Empty));
                     }
 
                     break;
@@ -1015,7 +1015,7 @@ namespace FenraTix.UI
                         {
                             if (shown.Add(input.Type))
                             {
-                                slots.Add(new SlotView(input.Type, crafter.InputCount(input.Type), ContainerSection.Inputs, "In"));
+                                slots.Add(new SlotView(input.Type, crafter.InputCount(input.Type), ContainerSection.Input, "In"));
                             }
                         }
                     }
@@ -1026,7 +1026,7 @@ namespace FenraTix.UI
                     {
                         if (crafter.InputCount((ItemType)type) > 0 && shown.Add((ItemType)type))
                         {
-                            slots.Add(new SlotView((ItemType)type, crafter.InputCount((ItemType)type), ContainerSection.Inputs, "In"));
+                            slots.Add(new SlotView((ItemType)type, crafter.InputCount((ItemType)type), ContainerSection.Input, "In"));
                         }
                     }
 
@@ -1041,25 +1041,25 @@ namespace FenraTix.UI
                             continue;
                         }
 
-                        slots.Add(new SlotView(item, crafter.OutputCount(item), ContainerSection.Outputs, "Out"));
+                        slots.Add(new SlotView(item, crafter.OutputCount(item), ContainerSection.Output, "Out"));
                     }
 
                     break;
 
                 case StokerBoilerEntity boiler:
-                    slots.Add(new SlotView(boiler.FuelType, boiler.Fuel, ContainerSection.Contents, "Fuel"));
+                    slots.Add(new SlotView(boiler.FuelType, boiler.Fuel, ContainerSection.Main, "Fuel"));
                     break;
 
                 case DrillEntity drill:
                     // What it has produced and nothing has taken yet.
-                    slots.Add(new SlotView(drill.Depot.Resource, drill.Stored, ContainerSection.Outputs, "Out"));
+                    slots.Add(new SlotView(drill.Depot.Resource, drill.Stored, ContainerSection.Output, "Out"));
                     break;
 
                 case AnalysisRigEntity rig:
                     // Every part it takes, with the telemetry each is worth.
                     foreach (var type in ((ItemType[])Enum.GetValues(typeof(ItemType))).Where(t => AnalysisRigEntity.TelemetryOf(t) > 0))
                     {
-                        slots.Add(new SlotView(type, rig.CountOf(type), ContainerSection.Inputs, $"+{AnalysisRigEntity.TelemetryOf(type)}"));
+                        slots.Add(new SlotView(type, rig.CountOf(type), ContainerSection.Input, $"+{AnalysisRigEntity.TelemetryOf(type)}"));
                     }
 
                     break;
@@ -1345,7 +1345,7 @@ namespace FenraTix.UI
             if (open)
             {
                 // Chat closes without keeping its draft when the pause menu opens.
-                _chat?.Close(remember: false);
+                _chat?.Close(send: false);
             }
 
             UpdateWorldInput();
@@ -1366,7 +1366,7 @@ namespace FenraTix.UI
             var loadName = Find<TextField>(root, "admin-load-name");
 
             // Solo play has nobody else to administer.
-            Find<Button>(root, "pause-admin").style.display = _runner.Session.Mode == SessionMode.SoloAndHost ? DisplayStyle.None : DisplayStyle.Flex;
+            Find<Button>(root, "pause-admin").style.display = _runner.Session.Mode == SessionMode.Solo ? DisplayStyle.None : DisplayStyle.Flex;
 
             BindPauseButton(root, "pause-admin", () =>
             {
@@ -1777,7 +1777,7 @@ namespace FenraTix.UI
 
         public bool IsChatOpen => _chat != null && _chat.IsOpen;
 
-        public void CloseChat() { _chat?.Close(remember: false); UpdateWorldInput(); }
+        public void CloseChat() { _chat?.Close(send: false); UpdateWorldInput(); }
 
         private void BindChat(VisualElement root)
         {
@@ -1830,7 +1830,7 @@ namespace FenraTix.UI
                 if (IsChatOpen)
                 {
                     // Closing with Enter keeps what was typed. Closing any other way does not.
-                    _chat.Close(remember: true);
+                    _chat.Close(send: true);
                 }
                 else
                 {
@@ -1849,7 +1849,7 @@ namespace FenraTix.UI
         private void UpdatePlayersPanel()
         {
             var client = _runner.Session.Client;
-            var multiplayer = _runner.Session.Mode != SessionMode.SoloAndHost;
+            var multiplayer = _runner.Session.Mode != SessionMode.Solo;
             // The signature includes ping, so the list redraws whenever a ping changes. In solo
             // play it is empty, so the hidden panel is built once.
             var signature = multiplayer ? string.Join(";", client.Players.Select(p => $"{p.Id},{p.Name},{p.IsAdmin},{p.PingMs}")) : string.Empty;
@@ -1927,7 +1927,7 @@ namespace FenraTix.UI
                 row.AddToClassList("admin-player-row");
                 // One identity value is reused across rows. If it cannot be parsed, the raw
                 // identity text is shown.
-                var label = PlayerIdentity.TryParse(player.Identity, ref identity) ? identity.Describe() : player.Identity;
+                var label = PlayerIdentity.TryParse(player.Identity, out identity) ? identity.Describe() : player.Identity;
                 row.Add(new Label($"{player.Id}: {player.Name}  [{label}]{(player.IsAdmin ? "  admin" : string.Empty)}{(player.Id == client.PlayerId ? "  (you)" : string.Empty)}"));
 
                 // No buttons against yourself.

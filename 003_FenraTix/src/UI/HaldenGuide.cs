@@ -152,13 +152,13 @@ namespace FenraTix.UI
 
         private static readonly Step[] Steps =
         {
-            new("Hand-drill 10 Ferrite: press F and hold the left button on a Ferrite Depot.", (w, p) => Held(w, p, Simulation.Items.ItemType.OreIron) >= 10 || Any<DrillEntity>(w),
+            new("Hand-drill 10 Ferrite: press F and hold the left button on a Ferrite Depot.", (w, p) => Held(w, p, Simulation.Items.ItemType.Ferrite) >= 10 || Any<DrillEntity>(w),
                 "Ferrite confirmed. Iron-bearing, good grade. Hand drilling will not feed a colony, though. Build a Drill (Q, Production)."),
             new("Build a Drill on a Depot.", (w, _) => Any<DrillEntity>(w),
                 "The Drill is running. Now belt its output into a Blast Kiln: press on the Drill and release on the Kiln, the belt finds its own way."),
-            new("Make Cast Iron in a Blast Kiln, fed by a Beltway.", (w, p) => w.Stats.Produced(Simulation.Items.ItemType.IngotIron) > 0 || Held(w, p, Simulation.Items.ItemType.IngotIron) > 0,
+            new("Make Cast Iron in a Blast Kiln, fed by a Beltway.", (w, p) => w.Stats.Produced(Simulation.Items.ItemType.CastIron) > 0 || Held(w, p, Simulation.Items.ItemType.CastIron) > 0,
                 "First metal of the colony. I have logged it. Next we need wire: a Shaper turns Refined Copper into Copper Wire."),
-            new("Make Copper Wire in a Shaper (Cuprite → Refined Copper → Copper Wire).", (w, p) => w.Stats.Produced(Simulation.Items.ItemType.WireCopper) > 0 || Held(w, p, Simulation.Items.ItemType.WireCopper) > 0,
+            new("Make Copper Wire in a Shaper (Cuprite → Refined Copper → Copper Wire).", (w, p) => w.Stats.Produced(Simulation.Items.ItemType.CopperWire) > 0 || Held(w, p, Simulation.Items.ItemType.CopperWire) > 0,
                 "Wire. Now we can have power. The machines are hand-cranked at a quarter of their speed; a Stoker Boiler with a Well Pump next to it changes that."),
             new("Power your machines: a Stoker Boiler with a Well Pump beside it, coal on a belt, and cables (C).", (w, _) => w.Entities.OfType<StokerBoilerEntity>().Any(b => b.OutputKw > 0),
                 "Grid energised. I can feel the factory hum. To learn more we must study what we make: build a Prototype Analysis Rig."),

@@ -93,7 +93,7 @@ namespace FenraTix.UI
             // This picks every enum value up to Lithium plus a few named extras. It relies on raw
             // materials coming first in the ItemType order, so reordering the enum changes this
             // section.
-            foreach (var type in Items(t => (int)t <= (int)ItemType.Lithium || t == ItemType.CrudeOil || t == ItemType.FoundationBlock || t == ItemType.FuelCell || t == ItemType.ColonyModule).OrderBy(BuildingStyle.ItemName))
+            foreach (var type in Items(t => (int)t <= (int)ItemType.Lithium || t == ItemType.CrudeHydrocarbons || t == ItemType.FoundationBlock || t == ItemType.FuelCell || t == ItemType.ColonyModule).OrderBy(BuildingStyle.ItemName))
             {
                 AddEntry(BuildingStyle.ItemName(type), () => ShowItem(type));
             }
@@ -188,7 +188,7 @@ namespace FenraTix.UI
                 text.Append($"•  building a {definition.Name} ({count})\n");
                 uses++;
             }
-            if (type == ItemType.PowerCable)
+            if (type == ItemType.CopperWire)
             {
                 // The 2 is written directly into the text. It is not read from any cost table.
                 text.Append($"•  power cables ({2} each)\n");
@@ -200,7 +200,7 @@ namespace FenraTix.UI
                 text.Append($"•  Structural Telemetry: {telemetry} per part in the Prototype Analysis Rig\n");
                 uses++;
             }
-            if (type == ItemType.Coal)
+            if (type == ItemType.AnthraciteCoal)
             {
                 text.Append($"•  fuel for the Stoker Boiler (15 per minute at full power)\n");
                 uses++;
@@ -233,7 +233,7 @@ namespace FenraTix.UI
 
             // Crude oil comes from a Wellhead, not a recipe or a drill, so it is handled before
             // the maker lookup. First() throws if no definition has the Cracker kind.
-            if (type == ItemType.CrudeOil)
+            if (type == ItemType.CrudeHydrocarbons)
             {
                 text.Append($"{indent}{name}: pumped by a Wellhead on an oil Depot, through pipes to a Cracker  {LockNote(World.Definitions.First(d => d.Kind == BuildingKind.Cracker))}\n");
                 return;
@@ -268,7 +268,7 @@ namespace FenraTix.UI
             // its only child.
             if (recipe.Inputs.Count == 0)
             {
-                AppendTree(text, ItemType.CrudeOil, depth + 1, path);
+                AppendTree(text, ItemType.CrudeHydrocarbons, depth + 1, path);
             }
             // Removing the item once its branch is done lets the same item expand again on a
             // sibling branch. Only items still on the current path count as a cycle.

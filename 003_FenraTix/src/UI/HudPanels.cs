@@ -6,7 +6,6 @@ using FenraTix.Building;
 using FenraTix.Game;
 using FenraTix.Simulation;
 using FenraTix.Simulation.Buildings;
-using FenraTix.Simulation.ColonyContracts;
 using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Items;
 using FenraTix.Simulation.Power;
@@ -161,7 +160,7 @@ public sealed class HudPanels
         foreach (var entity in world.Entities)
         {
             wanted += entity.Definition.PowerUseKw;
-            if (entity is RenewableEntity renewable && entity.Definition.Kind == BuildingKind.SolarPanel)
+            if (entity is RenewableEntity renewable && entity.Definition.Kind == BuildingKind.SolarArray)
                 sun += renewable.AvailableKw(world);
             else if (entity is BatteryEntity battery)
             {
@@ -177,7 +176,7 @@ public sealed class HudPanels
         // The sun segment also appears at 0 MW whenever any solar panel exists, so nightfall shows
         // a zero rather than hiding the figure. The battery segment is skipped when there are no
         // batteries, which avoids dividing by zero.
-        _powerNote.text = $"wanted {wanted / 1000f:0.#} MW" + (handCranked > 0 ? $"  ·  <color=#F0A030>{handCranked} hand-cranked</color>" : "") + (sun > 0 || world.Entities.Any(e => e.Definition.Kind == BuildingKind.SolarPanel) ? $"  ·  sun {sun / 1000f:0.#} MW" : "") + (batteryCapacityKwh > 0 ? $"  ·  batteries {batteryKwh * 100 / batteryCapacityKwh}%" : "");
+        _powerNote.text = $"wanted {wanted / 1000f:0.#} MW" + (handCranked > 0 ? $"  ·  <color=#F0A030>{handCranked} hand-cranked</color>" : "") + (sun > 0 || world.Entities.Any(e => e.Definition.Kind == BuildingKind.SolarArray) ? $"  ·  sun {sun / 1000f:0.#} MW" : "") + (batteryCapacityKwh > 0 ? $"  ·  batteries {batteryKwh * 100 / batteryCapacityKwh}%" : "");
 
         // Each pump contributes 30 L/s of maximum flow.
         var waterMaxLps = pumps * 30;
@@ -244,7 +243,7 @@ public sealed class HudPanels
         {
             // Only problem-status lamps count. Identical descriptions from different machines
             // merge into one line with a count, and only the four most frequent are shown.
-            if (MachineLamps.TryGetStatus(entity, world, out var status, out var reason) && status == MachineStatus.Problem)
+            if (MachineLamps.TryGetStatus(entity, world, out var status, out var reason) && status == MachineStatus.Error)
             {
                 var text = MachineLamps.Describe(reason, entity);
                 problems[text] = problems.TryGetValue(text, out var count) ? count + 1 : 1;

@@ -184,14 +184,14 @@ namespace FenraTix.UI
       // SessionHolder.
       switch (client.State)
       {
-        case ClientState.Snapshots:
+        case ClientState.Connected:
           GameSession session = _joining;
           _joining = null;
           Launch(session);
           break;
 
         case ClientState.Disconnected:
-        case ClientState.NotLoggedIn:
+        case ClientState.Rejected:
           SetJoinStatus(client.StatusMessage ?? "Could not connect.");
           _joining.Dispose();
           _joining = null;
@@ -221,7 +221,7 @@ namespace FenraTix.UI
         // identity verifier and no mods.
         settings.MaxPlayers = 1; // Solo plays with itself, whatever the config says.
 
-        host = ServerHost.Open(_definitions, data, settings, null, world, save, allowMods: false);
+        host = ServerHost.Open(_definitions, data, settings, null, world, save, listen: false);
         Launch(GameSession.StartLocal(SessionMode.Solo, host, _steam.CreateLocalLogin()));
       }
       catch (Exception exception) when (exception is IOException || exception is InvalidDataException || exception is InvalidOperationException || exception is UnauthorizedAccessException)
@@ -270,7 +270,7 @@ namespace FenraTix.UI
 
       try
       {
-        host = ServerHost.Open(_definitions, data, settings, verifier, world, save, allowMods: true);
+        host = ServerHost.Open(_definitions, data, settings, verifier, world, save, listen: true);
         host.StartMasterLink("host");
         Launch(GameSession.StartLocal(SessionMode.Host, host, _steam.CreateLocalLogin()));
       }

@@ -24,7 +24,7 @@ public sealed class SpawnMenu
   private readonly Label _reply;
   private readonly Toggle _unlimited;
 
-  private ItemType _item = ItemType.IronPlate;
+  private ItemType _item = ItemType.RolledSteelPlate;
   private string? _shownPlayers;
 
 

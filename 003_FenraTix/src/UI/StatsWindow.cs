@@ -259,7 +259,7 @@ namespace FenraTix.UI
                 }
 
                 // Running machines and entities with no status are not counted as stopped.
-                if (reason is StatusReason.Working or StatusReason.None)
+                if (reason is StatusReason.None)
                 {
                     continue;
                 }
@@ -275,7 +275,7 @@ namespace FenraTix.UI
 
             // Reasons are listed in enum order and names alphabetically, so the text does not
             // reorder between refreshes.
-            foreach (var (reason, byKind) in stopped.OrderBy(p => p.Key))
+            foreach (var (reason, byKind) in stopped.OrderBy(p => p.Key).Select(p => (p.Key, p.Value)))
             {
                 text.Append(ReasonText(reason) + ": " + string.Join(", ", byKind.OrderBy(p => p.Key).Select(p => $"{p.Value} {p.Key}")) + "\n");
             }
@@ -291,11 +291,11 @@ namespace FenraTix.UI
         private static string ReasonText(StatusReason reason) => reason switch
         {
             StatusReason.WaitingForInput => "Waiting for input",
-            StatusReason.OutputFull => "Output full",
+            StatusReason.OutputBlocked => "Output full",
             StatusReason.NoPower => "No power",
             StatusReason.LowPower => "Low power",
-            StatusReason.Idle => "Standby (no recipe or switched off)",
-            StatusReason.NoCrudeOil => "No crude oil",
+            StatusReason.Standby => "Standby (no recipe or switched off)",
+            StatusReason.NoCrude => "No crude oil",
             _ => reason.ToString()
         };
     }

@@ -104,7 +104,7 @@ namespace FenraTix.Building.Visuals
             return status switch
             {
                 MachineStatus.Working => LampWorking,
-                MachineStatus.NoResources => LampIdle,
+                MachineStatus.Idle => LampIdle,
                 _ => LampError
             };
         }

@@ -55,7 +55,7 @@ namespace FenraTix.Building.Visuals
                     BuildDrill(parts, materials, paint);
                     break;
 
-                case BuildingKind.BlastKiln:
+                case BuildingKind.Smelter:
                     BuildBlastKiln(parts, materials, paint);
                     break;
 
@@ -67,12 +67,12 @@ namespace FenraTix.Building.Visuals
                     BuildAssembler(parts, materials, paint);
                     break;
 
-                case BuildingKind.Router:
+                case BuildingKind.Splitter:
                     // Three outputs and one input, on the back (down).
                     BuildRouter(parts, materials, paint, new[] { Vector2.left, Vector2.up, Vector2.right }, new[] { Vector2.down });
                     break;
 
-                case BuildingKind.PowerRouter:
+                case BuildingKind.Sorter:
                     BuildRouter(parts, materials, paint, new[] { Vector2.left, Vector2.up, Vector2.right }, new[] { Vector2.down });
                     // Added after BuildRouter, so this sits on top of the router body, whose top
                     // is at about 0.36.
@@ -85,7 +85,7 @@ namespace FenraTix.Building.Visuals
                     BuildRouter(parts, materials, paint, new[] { Vector2.up }, new[] { Vector2.left, Vector2.down, Vector2.right });
                     break;
 
-                case BuildingKind.PowerLine:
+                case BuildingKind.PowerPole:
                     BuildPowerPole(parts, materials, definition);
                     break;
 
@@ -101,7 +101,7 @@ namespace FenraTix.Building.Visuals
                     BuildContainer(parts, materials, paint);
                     break;
 
-                case BuildingKind.FluidPipe:
+                case BuildingKind.Pipe:
                     // A pipe with Rise above zero is drawn as a riser with a second, higher run.
                     BuildPipe(parts, materials, paint, definition.Rise > 0);
                     break;
@@ -111,11 +111,11 @@ namespace FenraTix.Building.Visuals
                     parts.Box(new Vector3(0f, -0.005f, 0f), new Vector3(0.96f, 0.01f, 0.96f), materials.Paint(paint));
                     break;
 
-                case BuildingKind.Analysis:
+                case BuildingKind.AnalysisRig:
                     BuildAnalysisRig(parts, materials, paint);
                     break;
 
-                case BuildingKind.Server:
+                case BuildingKind.Recycler:
                     BuildAnalysisRig(parts, materials, paint);
                     parts.Box(new Vector3(0.3f, 1.35f, 0.3f), new Vector3(0.7f, 0.35f, 0.7f), materials.Hazard);
                     Transform dish = parts.Pivot(parts.Root, new Vector3(0.3f, 1.6f, 0.3f));
@@ -132,25 +132,25 @@ namespace FenraTix.Building.Visuals
                     break;
 
                 case BuildingKind.Rail:
-                case BuildingKind.SignalRail:
+                case BuildingKind.RailSignal:
                     // Placed buildings always use the straight north–south rail; other masks come
                     // only from direct calls to BuildRail.
-                    BuildRail(parts, materials, RailNorth | RailSouth, definition.Kind == BuildingKind.SignalRail);
+                    BuildRail(parts, materials, RailNorth | RailSouth, definition.Kind == BuildingKind.RailSignal);
                     break;
 
-                case BuildingKind.Loader:
-                case BuildingKind.Unloader:
+                case BuildingKind.LoadingStation:
+                case BuildingKind.UnloadingStation:
                     BuildContainer(parts, materials, paint);
                     parts.Box(new Vector3(0f, 1.75f, 0f), new Vector3(1.95f, 0.08f, 1.95f), materials.DarkSteel);
                     parts.Box(new Vector3(0f, 1.62f, 0f), new Vector3(0.12f, 0.2f, 0.12f), materials.Steel);
                     break;
 
-                case BuildingKind.TrainStation:
+                case BuildingKind.Locomotive:
                     // The station is shown as a locomotive model.
                     BuildTrainCar(parts, materials, paint, locomotive: true);
                     break;
 
-                case BuildingKind.Turbine:
+                case BuildingKind.HydroTurbine:
                     BuildTurbine(parts, materials, paint);
                     break;
 
@@ -174,7 +174,7 @@ namespace FenraTix.Building.Visuals
                     BuildBattery(parts, materials, paint);
                     break;
 
-                case BuildingKind.Geothermal:
+                case BuildingKind.GeothermalPlant:
                     BuildGeothermal(parts, materials, paint);
                     break;
 
@@ -182,9 +182,9 @@ namespace FenraTix.Building.Visuals
                     BuildFusionCore(parts, materials, paint);
                     break;
 
-                case BuildingKind.Selector:
-                case BuildingKind.Counter:
-                case BuildingKind.Sensor:
+                case BuildingKind.LogicGate:
+                case BuildingKind.BeltSensor:
+                case BuildingKind.StorageSensor:
                     BuildLogic(parts, materials, paint, definition.Kind);
                     break;
 
@@ -268,7 +268,7 @@ namespace FenraTix.Building.Visuals
                 return points;
             }
 
-            if (definition.Kind == BuildingKind.PowerLine)
+            if (definition.Kind == BuildingKind.PowerPole)
             {
                 // For a relay, floors[0] is top - 0.56 and floors[1] is top - 1.46, so the first
                 // four points hang higher than the rest.
@@ -347,7 +347,7 @@ namespace FenraTix.Building.Visuals
                 return;
             }
 
-            if (definition.Kind != BuildingKind.PowerLine)
+            if (definition.Kind != BuildingKind.PowerPole)
             {
                 Vector3 mast = AntennaMast(definition);
                 // The cylinder runs from FoundationHeight up to mast.y, so its centre is at the
@@ -1024,7 +1024,7 @@ namespace FenraTix.Building.Visuals
         {
             p.Box(new Vector3(0f, 0.05f, 0f), new Vector3(0.7f, 0.1f, 0.7f), m.Concrete);
 
-            if (kind == BuildingKind.Sensor)
+            if (kind == BuildingKind.StorageSensor)
             {
                 p.Box(new Vector3(0f, 0.35f, 0f), new Vector3(0.6f, 0.5f, 0.6f), m.Paint(paint));
                 p.Box(new Vector3(0f, 0.62f, 0f), new Vector3(0.4f, 0.04f, 0.4f), m.StatusGlow);
@@ -1033,7 +1033,7 @@ namespace FenraTix.Building.Visuals
 
             p.Cylinder(new Vector3(0f, 0.5f, 0f), 0.05f, 0.9f, m.DarkSteel);
             p.Box(new Vector3(0f, 0.95f, 0.05f), new Vector3(0.3f, 0.22f, 0.3f), m.Paint(paint));
-            p.Box(new Vector3(0f, 0.95f, 0.21f), new Vector3(0.16f, 0.1f, 0.02f), kind == BuildingKind.Selector ? m.PortInput : m.PortOutput);
+            p.Box(new Vector3(0f, 0.95f, 0.21f), new Vector3(0.16f, 0.1f, 0.02f), kind == BuildingKind.LogicGate ? m.PortInput : m.PortOutput);
         }
 
         private static void Foundation(ModelParts p, BuildingMaterials m, int size)

@@ -17,14 +17,14 @@ namespace FenraTix.Building.Visuals
             float angle = t * HalfPi;
             switch (shape)
             {
-                case ConveyorShape.CurveLeft:
+                case ConveyorShape.CurveFromLeft:
                 {
                     // Curves pivot on a tile corner at radius 0.5, and lateral moves the point
                     // toward or away from that corner.
                     float radius = 0.5f - lateral;
                     return new Vector2(-0.5f + radius * Mathf.Sin(angle), 0.5f - radius * Mathf.Cos(angle));
                 }
-                case ConveyorShape.CurveRight:
+                case ConveyorShape.CurveFromRight:
                 {
                     float radius = 0.5f + lateral;
                     return new Vector2(0.5f - radius * Mathf.Sin(angle), 0.5f - radius * Mathf.Cos(angle));

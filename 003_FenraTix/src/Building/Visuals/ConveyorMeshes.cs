@@ -23,8 +23,8 @@ namespace FenraTix.Building.Visuals
             // A straight belt needs only one quad, while each curve uses 16 quads to approximate
             // its arc.
             Straight = CreateSurface(ConveyorShape.Straight, 1);
-            _curveFromLeft = CreateSurface(ConveyorShape.CurveLeft, CurveSteps);
-            _curveFromRight = CreateSurface(ConveyorShape.CurveRight, CurveSteps);
+            _curveFromLeft = CreateSurface(ConveyorShape.CurveFromLeft, CurveSteps);
+            _curveFromRight = CreateSurface(ConveyorShape.CurveFromRight, CurveSteps);
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace FenraTix.Building.Visuals
         /// directly for straight belts.
         /// </summary>
         public Mesh SurfaceFor(ConveyorShape shape)
-            => shape == ConveyorShape.CurveLeft ? _curveFromLeft : _curveFromRight;
+            => shape == ConveyorShape.CurveFromLeft ? _curveFromLeft : _curveFromRight;
 
         /// <summary>
         /// Destroy defers removal to the end of the frame, and it must run on the main thread.
