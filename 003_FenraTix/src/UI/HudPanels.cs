@@ -249,7 +249,7 @@ public sealed class HudPanels
                 problems[text] = problems.TryGetValue(text, out var count) ? count + 1 : 1;
             }
         }
-        foreach (var (text, count) in problems.OrderByDescending(a => a.Value).Take(4))
+        foreach (var (text, count) in problems.OrderByDescending(a => a.Value).Take(4).Select(a => (a.Key, a.Value)))
             builder.Append($"\n<color=#FF5A4A>⚠ {count} × {text}</color>");
 
         _summary.text = builder.ToString();
