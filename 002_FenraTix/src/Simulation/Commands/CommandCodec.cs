@@ -19,6 +19,8 @@ public static class CommandCodec
     private const byte MoveItemsTag = 8;
     private const byte DiscardItemsTag = 9;
     private const byte SetSorterFilterTag = 10;
+    private const byte ConnectCableTag = 11;
+    private const byte DisconnectCableTag = 12;
 
     /// <summary>Writes one command.</summary>
     public static void Write(BinaryWriter writer, SimCommand command)
@@ -83,6 +85,18 @@ public static class CommandCodec
                 writer.Write(filter.Output);
                 writer.Write(filter.Filter);
                 break;
+            case ConnectCableCommand connect:
+                Begin(writer, ConnectCableTag, command);
+                Write(writer, connect.A);
+                writer.Write(connect.PointA);
+                Write(writer, connect.B);
+                writer.Write(connect.PointB);
+                break;
+            case DisconnectCableCommand disconnect:
+                Begin(writer, DisconnectCableTag, command);
+                Write(writer, disconnect.Origin);
+                writer.Write(disconnect.Point);
+                break;
             default:
                 throw new ArgumentException("No wire format for " + command?.GetType().Name + ".", nameof(command));
         }
@@ -119,6 +133,10 @@ public static class CommandCodec
                 return new DiscardItemsCommand(id, ReadItem(reader), reader.ReadInt32());
             case SetSorterFilterTag:
                 return new SetSorterFilterCommand(id, ReadPos(reader), reader.ReadInt32(), reader.ReadInt32());
+            case ConnectCableTag:
+                return new ConnectCableCommand(id, ReadPos(reader), reader.ReadInt32(), ReadPos(reader), reader.ReadInt32());
+            case DisconnectCableTag:
+                return new DisconnectCableCommand(id, ReadPos(reader), reader.ReadInt32());
             default:
                 throw new InvalidDataException($"Unknown command type {tag}.");
         }

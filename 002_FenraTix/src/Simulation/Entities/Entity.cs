@@ -185,6 +185,23 @@ public abstract class Entity
                 return new PipeEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.FreightArray:
                 return new FreightArrayEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.PowerPole:
+                return new PowerPoleEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.StokerBoiler:
+            case BuildingKind.SteamPlant:
+            case BuildingKind.FusionCore:
+                return new StokerBoilerEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.WellPump:
+                return new WellPumpEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Wellhead:
+                return new WellheadEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.SolarArray:
+            case BuildingKind.GeothermalPlant:
+                return new RenewableEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.HydroTurbine:
+                return new HydroTurbineEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Battery:
+                return new BatteryEntity(id, definition, origin, facing, level, ownerId);
             default:
                 throw new InvalidDataException($"The simulation has no {definition.Name} yet.");
         }

@@ -9,10 +9,26 @@ public sealed class Inventory
     private readonly ItemType[] _types;
     private readonly int[] _counts;
 
+    /// <summary>The one item the slots take; None takes any.</summary>
+    private readonly ItemType _only;
+
+    /// <summary>Most items a slot holds: a stack, unless the holder keeps fewer.</summary>
+    private readonly int _slotLimit = ItemTypes.StackSize;
+
     public Inventory(int slotCount)
     {
         _types = new ItemType[slotCount];
         _counts = new int[slotCount];
+    }
+
+    /// <summary>
+    /// Slots that take only <paramref name="only"/>, at most <paramref name="slotLimit"/> each:
+    /// a boiler's fuel store, which belts and hands fill alike.
+    /// </summary>
+    internal Inventory(int slotCount, ItemType only, int slotLimit) : this(slotCount)
+    {
+        _only = only;
+        _slotLimit = slotLimit;
     }
 
     /// <summary>How many slots there are.</summary>
@@ -58,7 +74,7 @@ public sealed class Inventory
     /// </summary>
     internal int Add(ItemType type, int count)
     {
-        if (type == ItemType.None || count <= 0)
+        if (type == ItemType.None || count <= 0 || (_only != ItemType.None && type != _only))
         {
             return 0;
         }
@@ -73,7 +89,7 @@ public sealed class Inventory
                 {
                     continue;
                 }
-                int moved = Math.Min(left, ItemTypes.StackSize - _counts[i]);
+                int moved = Math.Min(left, _slotLimit - _counts[i]);
                 if (moved > 0)
                 {
                     _types[i] = type;
@@ -134,7 +150,8 @@ public sealed class Inventory
         {
             int type = reader.ReadInt32();
             int count = reader.ReadInt32();
-            if (type < 0 || type >= ItemTypes.Count || count < 0 || count > ItemTypes.StackSize || (type == 0) != (count == 0))
+            if (type < 0 || type >= ItemTypes.Count || count < 0 || count > _slotLimit || (type == 0) != (count == 0)
+                || (_only != ItemType.None && type != 0 && type != (int)_only))
             {
                 throw new InvalidDataException("The save holds a broken inventory slot.");
             }
