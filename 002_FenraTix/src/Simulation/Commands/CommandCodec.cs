@@ -20,6 +20,8 @@ public static class CommandCodec
     private const byte MoveItemsTag = 8;
     private const byte DiscardItemsTag = 9;
     private const byte SetSorterFilterTag = 10;
+    private const byte ConnectCableTag = 11;
+    private const byte DisconnectCableTag = 12;
     private const byte SetLogicGateTag = 50;
     private const byte ToggleSignalCableTag = 51;
 
@@ -86,6 +88,18 @@ public static class CommandCodec
                 writer.Write(filter.Output);
                 writer.Write(filter.Filter);
                 break;
+            case ConnectCableCommand connect:
+                Begin(writer, ConnectCableTag, command);
+                Write(writer, connect.A);
+                writer.Write(connect.PointA);
+                Write(writer, connect.B);
+                writer.Write(connect.PointB);
+                break;
+            case DisconnectCableCommand disconnect:
+                Begin(writer, DisconnectCableTag, command);
+                Write(writer, disconnect.Origin);
+                writer.Write(disconnect.Point);
+                break;
             case SetLogicGateCommand gate:
                 Begin(writer, SetLogicGateTag, command);
                 Write(writer, gate.Origin);
@@ -133,6 +147,10 @@ public static class CommandCodec
                 return new DiscardItemsCommand(id, ReadItem(reader), reader.ReadInt32());
             case SetSorterFilterTag:
                 return new SetSorterFilterCommand(id, ReadPos(reader), reader.ReadInt32(), reader.ReadInt32());
+            case ConnectCableTag:
+                return new ConnectCableCommand(id, ReadPos(reader), reader.ReadInt32(), ReadPos(reader), reader.ReadInt32());
+            case DisconnectCableTag:
+                return new DisconnectCableCommand(id, ReadPos(reader), reader.ReadInt32());
             case SetLogicGateTag:
                 return new SetLogicGateCommand(id, ReadPos(reader), ReadMode(reader), reader.ReadInt32());
             case ToggleSignalCableTag:
