@@ -23,6 +23,8 @@ public class WorldLockstepTests
         new GiveItemsCommand(0, 1, ItemType.CastIron, 150),
         new SetUnlimitedMaterialsCommand(0, 1, true),
         new UnlockNodeCommand(0, 7),
+        new ChooseContractCommand(1, 2),
+        new ShopCommand(1, 3, 4),
     };
 
     [Fact]

@@ -19,6 +19,8 @@ public static class CommandCodec
     private const byte MoveItemsTag = 8;
     private const byte DiscardItemsTag = 9;
     private const byte SetSorterFilterTag = 10;
+    private const byte ChooseContractTag = 40;
+    private const byte ShopTag = 41;
 
     /// <summary>Writes one command.</summary>
     public static void Write(BinaryWriter writer, SimCommand command)
@@ -83,6 +85,15 @@ public static class CommandCodec
                 writer.Write(filter.Output);
                 writer.Write(filter.Filter);
                 break;
+            case ChooseContractCommand choose:
+                Begin(writer, ChooseContractTag, command);
+                writer.Write(choose.Offer);
+                break;
+            case ShopCommand shop:
+                Begin(writer, ShopTag, command);
+                writer.Write(shop.ItemId);
+                writer.Write(shop.Colour);
+                break;
             default:
                 throw new ArgumentException("No wire format for " + command?.GetType().Name + ".", nameof(command));
         }
@@ -119,6 +130,10 @@ public static class CommandCodec
                 return new DiscardItemsCommand(id, ReadItem(reader), reader.ReadInt32());
             case SetSorterFilterTag:
                 return new SetSorterFilterCommand(id, ReadPos(reader), reader.ReadInt32(), reader.ReadInt32());
+            case ChooseContractTag:
+                return new ChooseContractCommand(id, reader.ReadInt32());
+            case ShopTag:
+                return new ShopCommand(id, reader.ReadInt32(), reader.ReadInt32());
             default:
                 throw new InvalidDataException($"Unknown command type {tag}.");
         }

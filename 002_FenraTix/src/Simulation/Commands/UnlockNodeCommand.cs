@@ -27,8 +27,10 @@ public sealed class UnlockNodeCommand : SimCommand
             world.UnlockWithRequirements(node);
             return;
         }
-        if (node.Requires.All(world.IsNodeUnlocked) && world.Telemetry >= node.Cost && world.Contracts.SpendLicenses(node.Licenses))
+        // Refused exactly when the Matrix window shows the player a reason.
+        if (world.UnlockProblem(node) == null)
         {
+            world.Contracts.SpendLicenses(node.Licenses);
             world.Telemetry -= node.Cost;
             world.UnlockWithRequirements(node);
         }

@@ -183,6 +183,8 @@ public abstract class Entity
                 return new FoundationEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.Pipe:
                 return new PipeEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.DropshipPad:
+                return new DropshipPadEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.FreightArray:
                 return new FreightArrayEntity(id, definition, origin, facing, level, ownerId);
             default:
