@@ -33,6 +33,8 @@ public class WorldLockstepTests
         new DiscardItemsCommand(1, ItemType.CastIron, 5),
         new SetLogicGateCommand(1, new GridPos(0, 0), LogicMode.Greater, 5),
         new ToggleSignalCableCommand(1, new GridPos(0, 0), new GridPos(1, 0)),
+        new ChooseContractCommand(1, 2),
+        new ShopCommand(1, 3, 4),
     };
 
     [Fact]

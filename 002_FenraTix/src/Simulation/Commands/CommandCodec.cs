@@ -24,6 +24,8 @@ public static class CommandCodec
     private const byte DisconnectCableTag = 12;
     private const byte SetLogicGateTag = 50;
     private const byte ToggleSignalCableTag = 51;
+    private const byte ChooseContractTag = 40;
+    private const byte ShopTag = 41;
 
     /// <summary>Writes one command.</summary>
     public static void Write(BinaryWriter writer, SimCommand command)
@@ -111,6 +113,15 @@ public static class CommandCodec
                 Write(writer, wire.From);
                 Write(writer, wire.To);
                 break;
+            case ChooseContractCommand choose:
+                Begin(writer, ChooseContractTag, command);
+                writer.Write(choose.Offer);
+                break;
+            case ShopCommand shop:
+                Begin(writer, ShopTag, command);
+                writer.Write(shop.ItemId);
+                writer.Write(shop.Colour);
+                break;
             default:
                 throw new ArgumentException("No wire format for " + command?.GetType().Name + ".", nameof(command));
         }
@@ -155,6 +166,10 @@ public static class CommandCodec
                 return new SetLogicGateCommand(id, ReadPos(reader), ReadMode(reader), reader.ReadInt32());
             case ToggleSignalCableTag:
                 return new ToggleSignalCableCommand(id, ReadPos(reader), ReadPos(reader));
+            case ChooseContractTag:
+                return new ChooseContractCommand(id, reader.ReadInt32());
+            case ShopTag:
+                return new ShopCommand(id, reader.ReadInt32(), reader.ReadInt32());
             default:
                 throw new InvalidDataException($"Unknown command type {tag}.");
         }

@@ -187,6 +187,8 @@ public abstract class Entity
             case BuildingKind.StorageSensor:
             case BuildingKind.LogicGate:
                 return new LogicEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.DropshipPad:
+                return new DropshipPadEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.FreightArray:
                 return new FreightArrayEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.PowerPole:
