@@ -1,3 +1,4 @@
+using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
 
@@ -19,6 +20,7 @@ public static class CommandCodec
     private const byte MoveItemsTag = 8;
     private const byte DiscardItemsTag = 9;
     private const byte SetSorterFilterTag = 10;
+    private const byte SetTrainScheduleTag = 30;
 
     /// <summary>Writes one command.</summary>
     public static void Write(BinaryWriter writer, SimCommand command)
@@ -83,6 +85,15 @@ public static class CommandCodec
                 writer.Write(filter.Output);
                 writer.Write(filter.Filter);
                 break;
+            case SetTrainScheduleCommand schedule:
+                Begin(writer, SetTrainScheduleTag, command);
+                writer.Write(schedule.TrainId);
+                writer.Write(schedule.StationIds.Count);
+                foreach (long station in schedule.StationIds)
+                {
+                    writer.Write(station);
+                }
+                break;
             default:
                 throw new ArgumentException("No wire format for " + command?.GetType().Name + ".", nameof(command));
         }
@@ -119,6 +130,8 @@ public static class CommandCodec
                 return new DiscardItemsCommand(id, ReadItem(reader), reader.ReadInt32());
             case SetSorterFilterTag:
                 return new SetSorterFilterCommand(id, ReadPos(reader), reader.ReadInt32(), reader.ReadInt32());
+            case SetTrainScheduleTag:
+                return new SetTrainScheduleCommand(id, reader.ReadInt64(), ReadStations(reader));
             default:
                 throw new InvalidDataException($"Unknown command type {tag}.");
         }
@@ -148,6 +161,22 @@ public static class CommandCodec
     {
         byte value = reader.ReadByte();
         return value <= (byte)ContainerSection.Output ? (ContainerSection)value : throw new InvalidDataException($"Unknown container section {value}.");
+    }
+
+    /// <summary>A schedule's station ids; a count no schedule can hold is refused before anything is allocated.</summary>
+    private static long[] ReadStations(BinaryReader reader)
+    {
+        int count = reader.ReadInt32();
+        if (count < 0 || count > TrainEntity.MaxStops)
+        {
+            throw new InvalidDataException($"A schedule of {count} stops.");
+        }
+        var stations = new long[count];
+        for (int i = 0; i < count; i++)
+        {
+            stations[i] = reader.ReadInt64();
+        }
+        return stations;
     }
 
     private static ItemType ReadItem(BinaryReader reader)

@@ -5,7 +5,8 @@ namespace FenraTix.Simulation.Commands;
 
 /// <summary>
 /// Tears down the building on a cell and level: its cost comes back to the player and what it
-/// held is left in a Crate there. A Foundation goes only once nothing stands on it.
+/// held is left in a Crate there. A train on the cell goes first; a Foundation goes only once
+/// nothing stands on it.
 /// </summary>
 public sealed class RemoveBuildingCommand : SimCommand
 {
@@ -23,7 +24,8 @@ public sealed class RemoveBuildingCommand : SimCommand
 
     internal override void Apply(SimWorld world)
     {
-        Entity entity = world.EntityAt(Origin, Level);
+        // A train on the cell goes before the rail under it, as a click picks the train first.
+        Entity entity = (Level == 0 ? world.TrainAt(Origin, null) : null) ?? world.EntityAt(Origin, Level);
         if (entity != null && !(entity is FoundationEntity && world.IsCarrying(entity)))
         {
             world.Demolish(entity, PlayerId);

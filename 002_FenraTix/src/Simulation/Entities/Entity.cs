@@ -183,6 +183,11 @@ public abstract class Entity
                 return new FoundationEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.Pipe:
                 return new PipeEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Rail:
+            case BuildingKind.RailSignal:
+                return new RailEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Locomotive:
+                return new TrainEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.FreightArray:
                 return new FreightArrayEntity(id, definition, origin, facing, level, ownerId);
             default:
