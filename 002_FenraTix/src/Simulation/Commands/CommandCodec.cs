@@ -26,6 +26,7 @@ public static class CommandCodec
     private const byte ToggleSignalCableTag = 51;
     private const byte ChooseContractTag = 40;
     private const byte ShopTag = 41;
+    private const byte SetTrainScheduleTag = 30;
 
     /// <summary>Writes one command.</summary>
     public static void Write(BinaryWriter writer, SimCommand command)
@@ -122,6 +123,15 @@ public static class CommandCodec
                 writer.Write(shop.ItemId);
                 writer.Write(shop.Colour);
                 break;
+            case SetTrainScheduleCommand schedule:
+                Begin(writer, SetTrainScheduleTag, command);
+                writer.Write(schedule.TrainId);
+                writer.Write(schedule.StationIds.Count);
+                foreach (long station in schedule.StationIds)
+                {
+                    writer.Write(station);
+                }
+                break;
             default:
                 throw new ArgumentException("No wire format for " + command?.GetType().Name + ".", nameof(command));
         }
@@ -170,6 +180,8 @@ public static class CommandCodec
                 return new ChooseContractCommand(id, reader.ReadInt32());
             case ShopTag:
                 return new ShopCommand(id, reader.ReadInt32(), reader.ReadInt32());
+            case SetTrainScheduleTag:
+                return new SetTrainScheduleCommand(id, reader.ReadInt64(), ReadStations(reader));
             default:
                 throw new InvalidDataException($"Unknown command type {tag}.");
         }
@@ -205,6 +217,20 @@ public static class CommandCodec
     {
         byte value = reader.ReadByte();
         return value <= (byte)LogicMode.Equal ? (LogicMode)value : throw new InvalidDataException($"Unknown gate mode {value}.");
+    /// <summary>A schedule's station ids; a count no schedule can hold is refused before anything is allocated.</summary>
+    private static long[] ReadStations(BinaryReader reader)
+    {
+        int count = reader.ReadInt32();
+        if (count < 0 || count > TrainEntity.MaxStops)
+        {
+            throw new InvalidDataException($"A schedule of {count} stops.");
+        }
+        var stations = new long[count];
+        for (int i = 0; i < count; i++)
+        {
+            stations[i] = reader.ReadInt64();
+        }
+        return stations;
     }
 
     private static ItemType ReadItem(BinaryReader reader)

@@ -189,6 +189,11 @@ public abstract class Entity
                 return new LogicEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.DropshipPad:
                 return new DropshipPadEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Rail:
+            case BuildingKind.RailSignal:
+                return new RailEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Locomotive:
+                return new TrainEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.FreightArray:
                 return new FreightArrayEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.PowerPole:
