@@ -217,6 +217,8 @@ public static class CommandCodec
     {
         byte value = reader.ReadByte();
         return value <= (byte)LogicMode.Equal ? (LogicMode)value : throw new InvalidDataException($"Unknown gate mode {value}.");
+    }
+
     /// <summary>A schedule's station ids; a count no schedule can hold is refused before anything is allocated.</summary>
     private static long[] ReadStations(BinaryReader reader)
     {
