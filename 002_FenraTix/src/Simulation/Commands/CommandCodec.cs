@@ -19,6 +19,9 @@ public static class CommandCodec
     private const byte MoveItemsTag = 8;
     private const byte DiscardItemsTag = 9;
     private const byte SetSorterFilterTag = 10;
+    private const byte SetRecipeTag = 20;
+    private const byte HandMineTag = 21;
+    private const byte ScanTag = 22;
 
     /// <summary>Writes one command.</summary>
     public static void Write(BinaryWriter writer, SimCommand command)
@@ -83,6 +86,19 @@ public static class CommandCodec
                 writer.Write(filter.Output);
                 writer.Write(filter.Filter);
                 break;
+            case SetRecipeCommand recipe:
+                Begin(writer, SetRecipeTag, command);
+                Write(writer, recipe.Origin);
+                writer.Write(recipe.RecipeId);
+                break;
+            case HandMineCommand mine:
+                Begin(writer, HandMineTag, command);
+                Write(writer, mine.Cell);
+                break;
+            case ScanCommand scan:
+                Begin(writer, ScanTag, command);
+                Write(writer, scan.Centre);
+                break;
             default:
                 throw new ArgumentException("No wire format for " + command?.GetType().Name + ".", nameof(command));
         }
@@ -119,6 +135,12 @@ public static class CommandCodec
                 return new DiscardItemsCommand(id, ReadItem(reader), reader.ReadInt32());
             case SetSorterFilterTag:
                 return new SetSorterFilterCommand(id, ReadPos(reader), reader.ReadInt32(), reader.ReadInt32());
+            case SetRecipeTag:
+                return new SetRecipeCommand(id, ReadPos(reader), reader.ReadInt32());
+            case HandMineTag:
+                return new HandMineCommand(id, ReadPos(reader));
+            case ScanTag:
+                return new ScanCommand(id, ReadPos(reader));
             default:
                 throw new InvalidDataException($"Unknown command type {tag}.");
         }

@@ -1,3 +1,4 @@
+using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Items;
 using FenraTix.Simulation.Grid;
 
@@ -39,7 +40,8 @@ public sealed class MoveItemsCommand : SimCommand
         {
             return;
         }
-        Inventory stock = world.BuildingAt(Origin, e => e.SectionOf(Section) != null)?.SectionOf(Section);
+        Entity building = world.BuildingAt(Origin, e => e.SectionOf(Section) != null);
+        Inventory stock = building?.SectionOf(Section);
         if (stock == null)
         {
             return;
@@ -47,6 +49,12 @@ public sealed class MoveItemsCommand : SimCommand
         Inventory player = world.PlayerOf(PlayerId).Inventory;
         Inventory from = ToPlayer ? stock : player;
         Inventory to = ToPlayer ? player : stock;
-        from.Remove(Type, to.Add(Type, Math.Min(Count, from.CountOf(Type))));
+        int count = Math.Min(Count, from.CountOf(Type));
+        if (!ToPlayer)
+        {
+            // A machine takes only what it can use.
+            count = Math.Min(count, building.RoomFor(Section, Type));
+        }
+        from.Remove(Type, to.Add(Type, count));
     }
 }

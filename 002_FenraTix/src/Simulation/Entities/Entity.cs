@@ -105,6 +105,12 @@ public abstract class Entity
     /// <summary>The stock a player reaches in a section of the building's window; null where it has none.</summary>
     internal virtual Inventory SectionOf(ContainerSection section) => null;
 
+    /// <summary>
+    /// How many of an item a player may put into a section by hand; the stock's own slots limit
+    /// it further.
+    /// </summary>
+    internal virtual int RoomFor(ContainerSection section, ItemType type) => int.MaxValue;
+
     /// <summary>Adds everything the building holds to <paramref name="into"/>, for the crate left when it goes.</summary>
     internal virtual void DropContents(List<ItemStack> into)
     {
@@ -123,6 +129,28 @@ public abstract class Entity
         }
         world.NextItemId++;
         return true;
+    }
+
+    /// <summary>
+    /// The item waiting at the front edge of a belt that feeds one of the input ports; None when
+    /// no belt holds one there. A machine that refuses it is jammed.
+    /// </summary>
+    protected ItemType WaitingAtInput(SimWorld world)
+    {
+        foreach (PortDefinition port in Definition.Ports)
+        {
+            if (port.Flow != PortFlow.Input)
+            {
+                continue;
+            }
+            PortCell(port, out GridPos inside, out Direction travel);
+            if (world.EntityAt(inside.Step(travel.Opposite()), Level) is ConveyorEntity belt && belt.FeedsInto(inside, travel, Level)
+                && belt.Items.Count > 0 && belt.Items[0].Progress == SimConstants.SubunitsPerTile)
+            {
+                return belt.Items[0].Type;
+            }
+        }
+        return ItemType.None;
     }
 
     /// <summary>Whether a port of this flow has its footprint cell at <paramref name="inside"/> and items crossing it going <paramref name="travel"/>.</summary>
@@ -168,6 +196,12 @@ public abstract class Entity
             case BuildingKind.Assembler:
             case BuildingKind.Cracker:
                 return new CrafterEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Drill:
+                return new DrillEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.AnalysisRig:
+                return new AnalysisRigEntity(id, definition, origin, facing, level, ownerId);
+            case BuildingKind.Recycler:
+                return new RecyclerEntity(id, definition, origin, facing, level, ownerId);
             case BuildingKind.Crate:
             case BuildingKind.Container:
             case BuildingKind.LoadingStation:
