@@ -22,6 +22,9 @@ public static class CommandCodec
     private const byte SetSorterFilterTag = 10;
     private const byte ConnectCableTag = 11;
     private const byte DisconnectCableTag = 12;
+    private const byte SetRecipeTag = 20;
+    private const byte HandMineTag = 21;
+    private const byte ScanTag = 22;
     private const byte SetLogicGateTag = 50;
     private const byte ToggleSignalCableTag = 51;
     private const byte ChooseContractTag = 40;
@@ -103,6 +106,19 @@ public static class CommandCodec
                 Write(writer, disconnect.Origin);
                 writer.Write(disconnect.Point);
                 break;
+            case SetRecipeCommand recipe:
+                Begin(writer, SetRecipeTag, command);
+                Write(writer, recipe.Origin);
+                writer.Write(recipe.RecipeId);
+                break;
+            case HandMineCommand mine:
+                Begin(writer, HandMineTag, command);
+                Write(writer, mine.Cell);
+                break;
+            case ScanCommand scan:
+                Begin(writer, ScanTag, command);
+                Write(writer, scan.Centre);
+                break;
             case SetLogicGateCommand gate:
                 Begin(writer, SetLogicGateTag, command);
                 Write(writer, gate.Origin);
@@ -172,6 +188,12 @@ public static class CommandCodec
                 return new ConnectCableCommand(id, ReadPos(reader), reader.ReadInt32(), ReadPos(reader), reader.ReadInt32());
             case DisconnectCableTag:
                 return new DisconnectCableCommand(id, ReadPos(reader), reader.ReadInt32());
+            case SetRecipeTag:
+                return new SetRecipeCommand(id, ReadPos(reader), reader.ReadInt32());
+            case HandMineTag:
+                return new HandMineCommand(id, ReadPos(reader));
+            case ScanTag:
+                return new ScanCommand(id, ReadPos(reader));
             case SetLogicGateTag:
                 return new SetLogicGateCommand(id, ReadPos(reader), ReadMode(reader), reader.ReadInt32());
             case ToggleSignalCableTag:
