@@ -293,7 +293,7 @@ public class LogisticsTests
         }
     }
 
-    private static void Pump(GameSession session, int ticks)
+    internal static void Pump(GameSession session, int ticks)
     {
         long until = session.Server.World.Tick + ticks;
         for (int frame = 0; frame < ticks * 4 + 100 && session.Client.World.Tick < until; frame++)
