@@ -4,33 +4,23 @@ using FenraTix.Simulation.Commands;
 using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
-using FenraTix.Simulation.World;
 using Xunit;
+
+using static FenraTix.Tests.Worlds;
 
 namespace FenraTix.Tests;
 
 /// <summary>Sensors, gates and the signal wires that stop and start what they lead to.</summary>
 public class LogicTests
 {
-    private static readonly IReadOnlyList<BuildingDefinition> Definitions = BuildingDefinitions.CreatePrototypeSet();
-
-    private static void Run(SimWorld world, params SimCommand[] commands)
-    {
-        foreach (SimCommand command in commands)
-        {
-            world.Schedule(world.Tick, command);
-        }
-        world.Step();
-    }
-
     private static PlaceBuildingCommand Place(int definition, int x, int z, Direction facing = Direction.East)
         => new(1, definition, new GridPos(x, z), facing, 0);
 
     [Fact]
     public void AGateFedByABeltSensorStopsTheSplitterItIsWiredToAndEachModeGivesItsSignal()
     {
-        var world = new SimWorld(Definitions, WorldGenerator.Generate(256, 42, 7), playerOnly: true);
-        Run(world, new SetUnlimitedMaterialsCommand(0, 1, true), new UnlockNodeCommand(0, 14), new UnlockNodeCommand(0, 1), new GiveItemsCommand(0, 1, ItemType.Ferrite, 20));
+        SimWorld world = FreeWorld();
+        Run(world, new GiveItemsCommand(0, 1, ItemType.Ferrite, 20));
         // Container → belts → Splitter → one belt that ends in nothing; a Belt Sensor looks at that belt.
         Run(world, Place(14, 0, 0), Place(0, 2, 0), Place(0, 3, 0), Place(6, 4, 0), Place(0, 5, 0), Place(34, 5, 1, Direction.South), Place(36, 6, 1));
         GridPos sensor = new(5, 1), gate = new(6, 1), splitter = new(4, 0);

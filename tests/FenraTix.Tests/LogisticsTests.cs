@@ -9,44 +9,14 @@ using FenraTix.Simulation.Items;
 using FenraTix.Simulation.World;
 using Xunit;
 
+using static FenraTix.Tests.Worlds;
+
 namespace FenraTix.Tests;
 
 /// <summary>Building and item logistics: placement, costs, belts, splitters, sorters and storage.</summary>
 public class LogisticsTests
 {
     private const int Beltway = 0, Crate = 1, Drill = 2, Splitter = 6, RampUp = 12, RampDown = 13, Container = 14, Foundation = 17, Sorter = 37, FreightArray = 28, Rail = 21, Locomotive = 25, HydroTurbine = 26;
-
-    private static readonly IReadOnlyList<BuildingDefinition> Definitions = BuildingDefinitions.CreatePrototypeSet();
-
-    /// <summary>A world where player 1 builds for free and knows every node.</summary>
-    private static SimWorld FreeWorld()
-    {
-        var world = new SimWorld(Definitions, WorldGenerator.Generate(256, 42, 7), playerOnly: true);
-        Run(world, new SetUnlimitedMaterialsCommand(0, 1, true));
-        for (int node = 1; node <= 19; node++)
-        {
-            Run(world, new UnlockNodeCommand(0, node));
-        }
-        return world;
-    }
-
-    /// <summary>Applies the commands in one step.</summary>
-    private static void Run(SimWorld world, params SimCommand[] commands)
-    {
-        foreach (SimCommand command in commands)
-        {
-            world.Schedule(world.Tick, command);
-        }
-        world.Step();
-    }
-
-    private static void Steps(SimWorld world, int ticks)
-    {
-        for (int i = 0; i < ticks; i++)
-        {
-            world.Step();
-        }
-    }
 
     private static PlaceBuildingCommand Place(int definition, int x, int z, Direction facing = Direction.East, int level = 0)
         => new(1, definition, new GridPos(x, z), facing, level);

@@ -5,8 +5,9 @@ using FenraTix.Simulation.Commands;
 using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
-using FenraTix.Simulation.World;
 using Xunit;
+
+using static FenraTix.Tests.Worlds;
 
 namespace FenraTix.Tests;
 
@@ -14,38 +15,6 @@ namespace FenraTix.Tests;
 public class PowerTests
 {
     private const int Assembler = 5, Pylon = 8, Boiler = 10, Pump = 11, Pipe = 15, Riser = 16, Solar = 30, Battery = 31, Shaper = 4;
-
-    private static readonly IReadOnlyList<BuildingDefinition> Definitions = BuildingDefinitions.CreatePrototypeSet();
-
-    /// <summary>A world where player 1 builds for free and knows every node.</summary>
-    private static SimWorld FreeWorld()
-    {
-        var world = new SimWorld(Definitions, WorldGenerator.Generate(256, 42, 7), playerOnly: true);
-        Run(world, new SetUnlimitedMaterialsCommand(0, 1, true));
-        for (int node = 1; node <= 19; node++)
-        {
-            Run(world, new UnlockNodeCommand(0, node));
-        }
-        return world;
-    }
-
-    /// <summary>Applies the commands in one step.</summary>
-    private static void Run(SimWorld world, params SimCommand[] commands)
-    {
-        foreach (SimCommand command in commands)
-        {
-            world.Schedule(world.Tick, command);
-        }
-        world.Step();
-    }
-
-    private static void Steps(SimWorld world, int ticks)
-    {
-        for (int i = 0; i < ticks; i++)
-        {
-            world.Step();
-        }
-    }
 
     /// <summary>Builds one building as player 1 and hands it back.</summary>
     private static T Build<T>(SimWorld world, int definition, int x, int z, int level = 0) where T : Entity

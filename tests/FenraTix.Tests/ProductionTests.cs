@@ -5,8 +5,9 @@ using FenraTix.Simulation.Commands;
 using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
-using FenraTix.Simulation.World;
 using Xunit;
+
+using static FenraTix.Tests.Worlds;
 
 namespace FenraTix.Tests;
 
@@ -14,38 +15,6 @@ namespace FenraTix.Tests;
 public class ProductionTests
 {
     private const int Beltway = 0, Drill = 2, BlastKiln = 3, Shaper = 4, Container = 14, AnalysisRig = 18, Recycler = 38;
-
-    private static readonly IReadOnlyList<BuildingDefinition> Definitions = BuildingDefinitions.CreatePrototypeSet();
-
-    /// <summary>A world where player 1 builds for free; <paramref name="allNodes"/> also unlocks the whole Matrix.</summary>
-    private static SimWorld NewWorld(bool allNodes)
-    {
-        var world = new SimWorld(Definitions, WorldGenerator.Generate(512, 42, 7), playerOnly: true);
-        Run(world, new SetUnlimitedMaterialsCommand(0, 1, true));
-        for (int node = 1; node <= 19 && allNodes; node++)
-        {
-            Run(world, new UnlockNodeCommand(0, node));
-        }
-        return world;
-    }
-
-    /// <summary>Applies the commands in one step.</summary>
-    private static void Run(SimWorld world, params SimCommand[] commands)
-    {
-        foreach (SimCommand command in commands)
-        {
-            world.Schedule(world.Tick, command);
-        }
-        world.Step();
-    }
-
-    private static void Steps(SimWorld world, int ticks)
-    {
-        for (int i = 0; i < ticks; i++)
-        {
-            world.Step();
-        }
-    }
 
     /// <summary>
     /// Steps with the given machines (all that use power when none are given) on a grid at
@@ -93,7 +62,7 @@ public class ProductionTests
     [Fact]
     public void DrillsMineAtTheirDepotsRateScaledByPowerByHandAtAQuarterAndStopWhenFull()
     {
-        SimWorld world = NewWorld(false);
+        SimWorld world = FreeWorld(512, allNodes: false);
         bool Ore(Depot d) => world.IsRevealed(d) && d.Resource != ItemType.CrudeHydrocarbons;
         Depot thin = Depots(world, d => Ore(d) && d.Richness == DepotRichness.Thin).First();
         Depot[] rich = Depots(world, d => Ore(d) && d.Richness == DepotRichness.Rich).Take(2).ToArray();
@@ -120,7 +89,7 @@ public class ProductionTests
     [Fact]
     public void CraftersRunLearnedRecipesAtPowerSpeedFromBoundedInputsUntilTheirOutputIsFull()
     {
-        SimWorld world = NewWorld(false);
+        SimWorld world = FreeWorld(512, allNodes: false);
         GridPos kiln = new(0, 0), shaper = new(0, 5);
         Run(world, Place(BlastKiln, 0, 0), Place(Shaper, 0, 5), Place(Container, -3, 0), Place(Beltway, -1, 1),
             new GiveItemsCommand(0, 1, ItemType.Ferrite, 150), new GiveItemsCommand(0, 1, ItemType.RefinedCopper, 60));
@@ -175,7 +144,7 @@ public class ProductionTests
     [Fact]
     public void ScansRevealHiddenDepotsNearbyForDrillsAndTheHandDrill()
     {
-        SimWorld world = NewWorld(false);
+        SimWorld world = FreeWorld(512, allNodes: false);
         Depot hidden = Depots(world, d => d.Resource is ItemType.Bauxite or ItemType.LithiaBrine or ItemType.Iridium).First();
         var centre = new GridPos(hidden.Centre.X + 40, hidden.Centre.Z - 40);
         Depot far = Depots(world, d => !world.IsRevealed(d) && Math.Max(Math.Abs(d.Centre.X - centre.X), Math.Abs(d.Centre.Z - centre.Z)) > 70).First();
@@ -206,7 +175,7 @@ public class ProductionTests
     [Fact]
     public void TheRigTurnsPartsIntoTelemetryAndTheRecyclerTurnsAnythingIntoCredits()
     {
-        SimWorld world = NewWorld(true);
+        SimWorld world = FreeWorld(512);
         GridPos rig = new(0, 0), box = new(0, 5);
         Run(world, Place(AnalysisRig, 0, 0), Place(Container, 0, 5), Place(Recycler, 2, 4),
             new GiveItemsCommand(0, 1, ItemType.MicroLogicBoard, 3), new GiveItemsCommand(0, 1, ItemType.IronRod, 150),
@@ -238,7 +207,7 @@ public class ProductionTests
     [Fact]
     public void AWorldWithARunningFactoryGoesOnWithTheSameChecksumsAfterSaveAndLoad()
     {
-        SimWorld world = NewWorld(true);
+        SimWorld world = FreeWorld(512);
         Depot ferrite = Depots(world, d => d.Resource == ItemType.Ferrite && world.IsRevealed(d)).First();
         int x = ferrite.Centre.X, z = ferrite.Centre.Z;
         GridPos hidden = Depots(world, d => !world.IsRevealed(d)).First().Centre;

@@ -8,6 +8,8 @@ using FenraTix.Simulation.Items;
 using FenraTix.Simulation.World;
 using Xunit;
 
+using static FenraTix.Tests.Worlds;
+
 namespace FenraTix.Tests;
 
 /// <summary>Progression: the Blueprint Matrix, contracts at the Dropship Pad, the Freight Array and the Shop.</summary>
@@ -15,36 +17,7 @@ public class ProgressionTests
 {
     private const int Beltway = 0, Splitter = 6, Container = 14, DropshipPad = 27, FreightArray = 28;
 
-    private static readonly IReadOnlyList<BuildingDefinition> Definitions = BuildingDefinitions.CreatePrototypeSet();
-
     private static SimWorld NewWorld() => new(Definitions, WorldGenerator.Generate(256, 42, 7), playerOnly: true);
-
-    /// <summary>A world where player 1 builds for free and knows every node.</summary>
-    private static SimWorld FreeWorld()
-    {
-        SimWorld world = NewWorld();
-        Run(world, new SetUnlimitedMaterialsCommand(0, 1, true));
-        Run(world, Enumerable.Range(1, 19).Select(node => new UnlockNodeCommand(0, node)).ToArray());
-        return world;
-    }
-
-    /// <summary>Applies the commands in one step.</summary>
-    private static void Run(SimWorld world, params SimCommand[] commands)
-    {
-        foreach (SimCommand command in commands)
-        {
-            world.Schedule(world.Tick, command);
-        }
-        world.Step();
-    }
-
-    private static void Steps(SimWorld world, int ticks)
-    {
-        for (int i = 0; i < ticks; i++)
-        {
-            world.Step();
-        }
-    }
 
     private static PlaceBuildingCommand Place(int definition, int x, int z) => new(1, definition, new GridPos(x, z), Direction.East, 0);
 

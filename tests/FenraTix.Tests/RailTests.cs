@@ -5,8 +5,9 @@ using FenraTix.Simulation.Commands;
 using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
-using FenraTix.Simulation.World;
 using Xunit;
+
+using static FenraTix.Tests.Worlds;
 
 namespace FenraTix.Tests;
 
@@ -14,8 +15,6 @@ namespace FenraTix.Tests;
 public class RailTests
 {
     private const int Rail = 21, Signal = 22, Loading = 23, Unloading = 24, Locomotive = 25;
-
-    private static readonly IReadOnlyList<BuildingDefinition> Definitions = BuildingDefinitions.CreatePrototypeSet();
 
     [Fact]
     public void ATrainTakesTheShorterWayRoundALoopWaitsWhereNoWayLeadsAndLeavesTheRailsUnderIt()
@@ -154,38 +153,11 @@ public class RailTests
         return (train, from, to);
     }
 
-    /// <summary>A world where player 1 builds for free and knows every node.</summary>
-    private static SimWorld FreeWorld()
-    {
-        var world = new SimWorld(Definitions, WorldGenerator.Generate(256, 42, 7), playerOnly: true);
-        Run(world, new SetUnlimitedMaterialsCommand(0, 1, true));
-        Run(world, Enumerable.Range(1, 19).Select(node => (SimCommand)new UnlockNodeCommand(0, node)).ToArray());
-        return world;
-    }
-
     private static PlaceBuildingCommand Place(int definition, int x, int z) => new(1, definition, new GridPos(x, z), Direction.East, 0);
 
     private static SetTrainScheduleCommand Schedule(TrainEntity train, params long[] stations) => new(1, train.Id, stations);
 
     private static TrainEntity TrainOn(SimWorld world, int x, int z) => world.TrainAt(new GridPos(x, z), null) ?? throw new InvalidOperationException($"No train at {x},{z}.");
-
-    /// <summary>Applies the commands in one step.</summary>
-    private static void Run(SimWorld world, params SimCommand[] commands)
-    {
-        foreach (SimCommand command in commands)
-        {
-            world.Schedule(world.Tick, command);
-        }
-        world.Step();
-    }
-
-    private static void Steps(SimWorld world, int ticks)
-    {
-        for (int i = 0; i < ticks; i++)
-        {
-            world.Step();
-        }
-    }
 
     private static bool StepUntil(SimWorld world, Func<bool> done, int ticks)
     {
