@@ -5,6 +5,7 @@ using FenraTix.Simulation.Commands;
 using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
+using FenraTix.Simulation.World;
 using Xunit;
 
 using static FenraTix.Tests.Worlds;
