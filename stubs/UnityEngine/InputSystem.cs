@@ -40,15 +40,13 @@ namespace UnityEngine.InputSystem
             _queuedScroll = 0f;
         }
 
-        // "shift", "ctrl" and "alt" stand for either key of the pair, as in the Input System.
+        // "shift" stands for either shift key, as in the Input System.
         private static IEnumerable<string> Keys(string control)
         {
             yield return control;
-            if (control.Equals("shift", StringComparison.OrdinalIgnoreCase) || control.Equals("ctrl", StringComparison.OrdinalIgnoreCase) || control.Equals("alt", StringComparison.OrdinalIgnoreCase))
-            {
-                yield return "left" + control;
-                yield return "right" + control;
-            }
+            if (!control.Equals("shift", StringComparison.OrdinalIgnoreCase)) yield break;
+            yield return "leftShift";
+            yield return "rightShift";
         }
 
         public static bool IsDown(string control) => Any(Down, control);

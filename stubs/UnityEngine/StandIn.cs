@@ -192,7 +192,7 @@ namespace UnityEngine
 
         /// <summary>The documents whose trees are up: enabled, on active GameObjects.</summary>
         private static IEnumerable<UIDocument> Documents() =>
-            Engine.FindAll<UIDocument>().Where(d => d.enabled && d.rootVisualElement.OwningPanel != null).ToList();
+            Engine.FindAll<UIDocument>().Where(d => d.rootVisualElement.OwningPanel != null).ToList();
 
         private static IEnumerable<VisualElement> ShownElements(VisualElement e)
         {

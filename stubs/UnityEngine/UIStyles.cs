@@ -64,18 +64,14 @@ namespace UnityEngine.UIElements
     public struct StyleLength
     {
         public Length value { get; set; }
-        public StyleKeyword keyword { get; set; }
         public static implicit operator StyleLength(float v) => new StyleLength { value = new Length(v) };
         public static implicit operator StyleLength(Length v) => new StyleLength { value = v };
-        public static implicit operator StyleLength(StyleKeyword keyword) => new StyleLength { keyword = keyword };
     }
 
     public struct StyleFloat
     {
         public float value { get; set; }
-        public StyleKeyword keyword { get; set; }
         public static implicit operator StyleFloat(float v) => new StyleFloat { value = v };
-        public static implicit operator StyleFloat(StyleKeyword keyword) => new StyleFloat { keyword = keyword };
     }
 
     public struct StyleColor
@@ -90,24 +86,18 @@ namespace UnityEngine.UIElements
     {
         public StyleBackground(Background v) : this() => value = v;
         public Background value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public static implicit operator StyleBackground(StyleKeyword keyword) => new StyleBackground { keyword = keyword };
     }
 
     public struct StyleTranslate
     {
         public Translate value { get; set; }
-        public StyleKeyword keyword { get; set; }
         public static implicit operator StyleTranslate(Translate v) => new StyleTranslate { value = v };
-        public static implicit operator StyleTranslate(StyleKeyword keyword) => new StyleTranslate { keyword = keyword };
     }
 
     public struct StyleEnum<T> where T : struct, IConvertible
     {
         public T value { get; set; }
-        public StyleKeyword keyword { get; set; }
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T> { value = v };
-        public static implicit operator StyleEnum<T>(StyleKeyword keyword) => new StyleEnum<T> { keyword = keyword };
     }
 
     /// <summary>An element's inline style.</summary>
