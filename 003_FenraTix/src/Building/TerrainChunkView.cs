@@ -22,6 +22,15 @@ namespace FenraTix.Building
         /// <summary>A tile, and the unit the surface is cut into.</summary>
         public const int Size = 64;
 
+        /// <summary>A leaf's middle, counted from its corner.</summary>
+        public const int ChunkCentreOffset = Size / 2;
+
+        /// <summary>How far one cell's slope runs: to the next cell's corners.</summary>
+        public const int MaxSlopeRun = 1;
+
+        /// <summary>How far from its middle a leaf's edge, with its skirt, reaches.</summary>
+        public const int MaxBluffReach = Size / 2;
+
         /// <summary>The ground's resolution: this many texels along a cell's edge.</summary>
         private const int PixelsPerCell = 2;
 

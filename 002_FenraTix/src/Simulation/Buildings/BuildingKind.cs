@@ -41,4 +41,22 @@ public enum BuildingKind
     LogicGate = 32,
     Sorter = 33,
     Recycler = 34,
+
+    // Kinds the client's build catalogue sorts that no building definition has: they stand after
+    // every kind in use, so no building, save or report meets them.
+    DistributionPalletizer = 35,
+    FluidTank = 36,
+    GasTurbine = 37,
+    Helipad = 38,
+    LiftConveyor = 39,
+    Miniport = 40,
+    OverflowGate = 41,
+    PowerSwitch = 42,
+    PrioritySplitter = 43,
+    RelayTower = 44,
+    Road = 45,
+    Truck = 46,
+    Tunnel = 47,
+    UndergroundBelt = 48,
+    WindTurbine = 49,
 }

@@ -33,4 +33,14 @@ public enum ItemType
     IridiumBillet = 25,
     BatteryCell = 26,
     SuperconductingCore = 27,
+
+    // Names the client's windows test against that are no item: they stand past ItemTypes.Count,
+    // so no stock, belt, recipe or command holds them.
+    BasicFrame = 28,
+    Lithium = 29,
+    FoundationBlock = 30,
+    FuelCell = 31,
+    ColonyModule = 32,
+    Power = 33,
+    StackingMachineV0 = 34,
 }
