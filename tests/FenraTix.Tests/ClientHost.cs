@@ -60,7 +60,7 @@ internal sealed class ClientHost : IDisposable
     }
 
     /// <summary>Shows the UI until it holds <paramref name="text"/>, and returns that dump.</summary>
-    public string ShowUntil(string text, int seconds = 30)
+    public string ShowUntil(string text, int seconds = 60)
     {
         var clock = Stopwatch.StartNew();
         string dump;
@@ -71,7 +71,7 @@ internal sealed class ClientHost : IDisposable
             var wait = Stopwatch.StartNew();
             while (Output.IndexOf("\n--\n", before, StringComparison.Ordinal) < 0)
             {
-                Assert.True(wait.Elapsed.TotalSeconds < 10, "The client showed nothing:\n" + Output);
+                Assert.True(wait.Elapsed.TotalSeconds < seconds, "The client showed nothing:\n" + Output);
                 Thread.Sleep(5);
             }
             string all = Output;

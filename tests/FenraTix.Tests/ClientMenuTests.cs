@@ -43,4 +43,24 @@ public sealed class ClientMenuTests : IDisposable
             Assert.Equal(0, client.WaitForExit());
         }
     }
+
+    [Fact]
+    public void ASoloWorldOpensTicksIsListedWithItsSavesAndLoadsAndDeletesFromTheMenu()
+    {
+        using var client = new ClientHost(_data);
+        client.Send("click play-solo-button", "type solo-seed abc", "click solo-new");
+        client.ShowUntil("The seed must be a whole number");
+        client.Send("click play-solo-button", "type solo-world-name Testland", "type solo-seed 42", "click solo-new");
+        client.ShowUntil("Solo  ·  Testland  ·  08:0");
+        client.Send("wait 60", "key escape", "wait 5", "click pause-main-menu", "wait 30", "click play-solo-button", "click Saves");
+        client.ShowUntil("Testland   ·   seed 42");
+        client.ShowUntil("autosave_01");
+        client.Send("click Load");
+        Assert.Contains("Welcome back", client.ShowUntil("Solo  ·  Testland"));
+
+        client.Send("key escape", "wait 5", "click pause-main-menu", "wait 30", "click play-solo-button", "click Delete", "click Sure?");
+        client.ShowUntil("No worlds yet");
+        client.Send("type solo-world-name  ", "click solo-new");
+        client.ShowUntil("Solo  ·  New world");
+    }
 }
