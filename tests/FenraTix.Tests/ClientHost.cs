@@ -16,14 +16,23 @@ internal sealed class ClientHost : IDisposable
     private readonly StringBuilder _output = new();
 
     public ClientHost(string dataFolder, params (string Name, string Value)[] settings)
+        : this(dataFolder, null, settings)
     {
-        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnityHost.exe") + "\"")
-        {
-            UseShellExecute = false,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
+    }
+
+    /// <param name="namespaceScript">When given, a shell script that prepares network, mount and process
+    /// namespaces of the client's own (unshare) and starts what it needs there, then runs its arguments
+    /// (<c>exec "$@"</c>): the client. All of it ends with the client.</param>
+    public ClientHost(string dataFolder, string namespaceScript, params (string Name, string Value)[] settings)
+    {
+        string client = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnityHost.exe") + "\"";
+        var start = namespaceScript == null
+            ? new ProcessStartInfo("mono", client)
+            : new ProcessStartInfo("unshare", "-rnmpf --mount-proc --kill-child sh \"" + namespaceScript + "\" mono " + client);
+        start.UseShellExecute = false;
+        start.RedirectStandardInput = true;
+        start.RedirectStandardOutput = true;
+        start.RedirectStandardError = true;
         start.EnvironmentVariables["UNITY_STANDIN_DATA"] = dataFolder;
         foreach ((string name, string value) in settings)
         {
@@ -71,7 +80,8 @@ internal sealed class ClientHost : IDisposable
             var wait = Stopwatch.StartNew();
             while (Output.IndexOf("\n--\n", before, StringComparison.Ordinal) < 0)
             {
-                Assert.True(wait.Elapsed.TotalSeconds < 10, "The client showed nothing:\n" + Output);
+                // A frame that makes a world takes a while, so one dump may take as long as the whole wait.
+                Assert.True(wait.Elapsed.TotalSeconds < Math.Max(seconds, 10), "The client showed nothing:\n" + Output);
                 Thread.Sleep(5);
             }
             string all = Output;
