@@ -88,7 +88,8 @@ internal static class Program
             case "": return 0;
             case "click": found = StandIn.Click(line.Substring(6).Trim()); break;
             case "type": found = StandIn.TypeText(first, rest); break;
-            case "toggle": found = StandIn.SetToggle(first, rest == "on"); break;
+            // The last word is on or off; before it, a name or a label (which may hold spaces).
+            case "toggle": found = StandIn.SetToggle(line.Substring(6, Math.Max(6, line.LastIndexOf(' ')) - 6).Trim(), line.EndsWith(" on")); break;
             case "choose": found = StandIn.Choose(first, rest); break;
             case "key": StandIn.KeyDown(first); released.Add(first); break;
             case "hold": StandIn.KeyDown(first); break;

@@ -93,13 +93,20 @@ namespace UnityEngine
 
         /// <summary>
         /// Clicks the shown, enabled element with that name, or else the shown Button with that text,
-        /// in the current UI documents: it takes the focus (or the focus is dropped), gets
-        /// PointerDown and PointerUp, and a Button fires clicked. False when there is none.
+        /// or else what lies under the shown text with that text (its nearest element that does not
+        /// ignore the pointer, as a click on a label with PickingMode.Ignore lands on the element
+        /// beneath it), in the current UI documents: it takes the focus (or the focus is dropped),
+        /// gets PointerDown and PointerUp, and a Button fires clicked. False when there is none.
         /// </summary>
         public static bool Click(string nameOrText)
         {
             VisualElement element = FindShown<VisualElement>(e => e.name == nameOrText)
                 ?? FindShown<Button>(b => PlainText(b) == nameOrText?.Trim());
+            if (element == null)
+            {
+                element = FindShown<TextElement>(t => PlainText(t) == nameOrText?.Trim());
+                while (element != null && element.pickingMode == PickingMode.Ignore) element = element.parent;
+            }
             if (element == null || !element.enabledInHierarchy) return false;
             Panel panel = element.OwningPanel;
             VisualElement focusTarget = element;
@@ -123,10 +130,10 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Sets the shown, enabled Toggle of that name, sending a ChangeEvent when it changes. False when there is none.</summary>
+        /// <summary>Sets the shown, enabled Toggle of that name, or else with that label, sending a ChangeEvent when it changes. False when there is none.</summary>
         public static bool SetToggle(string toggleName, bool value)
         {
-            Toggle toggle = FindShown<Toggle>(t => t.name == toggleName);
+            Toggle toggle = FindShown<Toggle>(t => t.name == toggleName) ?? FindShown<Toggle>(t => (t.label ?? t.text) == toggleName);
             if (toggle == null || !toggle.enabledInHierarchy) return false;
             toggle.value = value;
             return true;
