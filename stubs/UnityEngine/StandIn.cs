@@ -100,14 +100,8 @@ namespace UnityEngine
         /// </summary>
         public static bool Click(string nameOrText)
         {
-            VisualElement element = FindShown<VisualElement>(e => e.name == nameOrText)
-                ?? FindShown<Button>(b => PlainText(b) == nameOrText?.Trim());
-            if (element == null)
-            {
-                element = FindShown<TextElement>(t => PlainText(t) == nameOrText?.Trim());
-                while (element != null && element.pickingMode == PickingMode.Ignore) element = element.parent;
-            }
-            if (element == null || !element.enabledInHierarchy) return false;
+            VisualElement element = Clickable(nameOrText);
+            if (element == null) return false;
             Panel panel = element.OwningPanel;
             VisualElement focusTarget = element;
             while (focusTarget != null && !focusTarget.focusable) focusTarget = focusTarget.parent;
@@ -117,6 +111,35 @@ namespace UnityEngine
             element.SendEvent(new PointerUpEvent { button = 0, pressedButtons = 0, shiftKey = shift });
             (element as Button)?.Click();
             return true;
+        }
+
+        /// <summary>
+        /// Drags with the left button from one element to another, each found as Click finds it:
+        /// PointerDown on the first, PointerMove and PointerUp on the second (a stack onto the
+        /// trash). False when either is missing.
+        /// </summary>
+        public static bool Drag(string from, string to)
+        {
+            VisualElement start = Clickable(from), end = Clickable(to);
+            if (start == null || end == null) return false;
+            bool shift = InputState.IsDown("shift");
+            start.SendEvent(new PointerDownEvent { button = 0, pressedButtons = 1, shiftKey = shift });
+            end.SendEvent(new PointerMoveEvent { pressedButtons = 1, shiftKey = shift });
+            end.SendEvent(new PointerUpEvent { button = 0, pressedButtons = 0, shiftKey = shift });
+            return true;
+        }
+
+        /// <summary>The shown, enabled element Click and Drag act on, or null.</summary>
+        private static VisualElement Clickable(string nameOrText)
+        {
+            VisualElement element = FindShown<VisualElement>(e => e.name == nameOrText)
+                ?? FindShown<Button>(b => PlainText(b) == nameOrText?.Trim());
+            if (element == null)
+            {
+                element = FindShown<TextElement>(t => PlainText(t) == nameOrText?.Trim());
+                while (element != null && element.pickingMode == PickingMode.Ignore) element = element.parent;
+            }
+            return element != null && element.enabledInHierarchy ? element : null;
         }
 
         /// <summary>Types into the shown, enabled TextField of that name: it takes the focus and its value becomes the text (cut to its maxLength), sending a ChangeEvent. False when there is none.</summary>
@@ -139,10 +162,11 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Picks a choice of the shown DropdownField, or a number of the Slider, of that name. False when there is none or the value does not fit.</summary>
+        /// <summary>Picks a choice of the shown DropdownField, or a number of the Slider, of that name (a DropdownField also by its label, as a sorter's outputs). False when there is none or the value does not fit.</summary>
         public static bool Choose(string fieldName, string value)
         {
-            switch (FindShown<VisualElement>(e => e.name == fieldName && (e is DropdownField || e is Slider)))
+            switch (FindShown<VisualElement>(e => e.name == fieldName && (e is DropdownField || e is Slider))
+                ?? FindShown<DropdownField>(d => d.label == fieldName))
             {
                 case DropdownField dropdown when dropdown.enabledInHierarchy && dropdown.choices.Contains(value):
                     dropdown.value = value;
