@@ -118,21 +118,31 @@ public sealed class ClientHudTests : IDisposable
     }
 
     [Fact]
-    public void TheMatrixUnlocksANodeAndTheShopStatsAndHandbookOpen()
+    public void TheMatrixUnlocksANodeTheShopSellsPaintForRecycledCreditsAndStatsAndHandbookShowIt()
     {
         using var client = StartSolo();
         client.Send("key b", "wait 5");
         client.ShowUntil("Needs 15 more Structural Telemetry.");
         client.Send("click Learn as admin", "wait 30");
-        string matrix = client.ShowUntil("Label: Unlocked");
-        Assert.Contains("Label: Logistics I\nLabel: Unlocked", matrix);
+        Assert.Contains("Label: Logistics I\nLabel: Unlocked", client.ShowUntil("Label: Unlocked"));
 
-        client.Send("key escape", "wait 5", "key k", "wait 5");
-        Assert.Contains("(disabled)", client.ShowUntil("Shop   ·   Scrap Credits: 0"));
+        // Logistics I brings the Recycler: a Container belted into one turns Cast Iron into credits.
+        Chat(client, "/unlimited 1");
+        Chat(client, "/give 1 castiron 180");
+        client.Send("key escape", "wait 5", "key q", "wait 5", "click build-tab-Production", "click Recycler", "wait 3", "mouse 960 760", "wait 3",
+            "down 0", "wait 2", "up 0", "wait 10", "down 1", "wait 2", "up 1", "wait 5", "key 6", "wait 3", "mouse 960 540", "wait 3", "down 0", "wait 2",
+            "up 0", "wait 10", "down 1", "wait 2", "up 1", "wait 5", "key 1", "wait 3", "down 0", "wait 5", "mouse 960 650", "wait 5", "mouse 960 760",
+            "wait 5", "up 0", "wait 20", "down 1", "wait 2", "up 1", "wait 5", "mouse 960 540", "wait 3", "down 0", "wait 2", "up 0", "wait 10",
+            "click 100", "wait 60", "click 80", "wait 10", "click machine-close", "wait 5", "key k", "wait 5");
+        client.ShowUntil("Button: Blue drone paint   ·   500 credits\n", 120);
+        client.Send("click Blue drone paint   ·   500 credits", "wait 20");
+        client.Send("click Use Blue", "wait 20");
+        client.ShowUntil("Button: Blue  (on your drone)");
+
         client.Send("key escape", "wait 5", "key t", "wait 5");
-        client.ShowUntil("Nothing made yet.");
-        client.Send("key escape", "wait 5", "key h", "wait 5", "click Ferrite", "wait 5");
-        client.ShowUntil("HOW TO GET IT / Ferrite: mined from Ferrite Depots");
+        client.ShowUntil("Button: Cast Iron   +0 / -");
+        client.Send("key escape", "wait 5", "key h", "wait 5", "click Cast Iron", "wait 5");
+        client.ShowUntil("HOW TO GET IT");
         client.Send("key escape", "wait 5");
         Assert.DoesNotContain("HOW TO GET IT", client.ShowUntil("HALDEN · OBJECTIVE"));
     }
