@@ -1,0 +1,123 @@
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace FenraTix.Tests;
+
+/// <summary>The camera, building and tools of a solo game, driven through the example host as a player uses them.</summary>
+public sealed class ClientBuildTests : IDisposable
+{
+    private readonly string _data = Path.Combine(Path.GetTempPath(), "fenratix-build-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_data, true); } catch (IOException) { }
+    }
+
+    /// <summary>Starts a solo world with seed 42 and waits for its terrain.</summary>
+    private ClientHost StartSolo()
+    {
+        var client = new ClientHost(_data);
+        client.Send("click play-solo-button", "type solo-world-name Bench", "type solo-seed 42", "click solo-new");
+        client.ShowUntil("Solo  ·  Bench  ·  ");
+        client.Send("wait 60");
+        return client;
+    }
+
+    /// <summary>"mouse" at the centre of ground cell (x, z), seen from the rig's start pose (focus 0,0, distance 30, yaw 0, pitch 55, 60° view, 1920×1080).</summary>
+    private static string Aim(double x, double z)
+    {
+        double pitch = 55 * Math.PI / 180, distance = 30, half = Math.Tan(Math.PI / 6);
+        double camY = distance * Math.Sin(pitch), camZ = -distance * Math.Cos(pitch);
+        double dy = -camY, dz = z + 0.5 - camZ;
+        double depth = -dy * Math.Sin(pitch) + dz * Math.Cos(pitch), up = dy * Math.Cos(pitch) + dz * Math.Sin(pitch);
+        double sx = 960 + (x + 0.5) / (depth * half * 1920 / 1080) * 960, sy = 540 + up / (depth * half) * 540;
+        return string.Format(CultureInfo.InvariantCulture, "mouse {0:0} {1:0}", sx, sy);
+    }
+
+    private static string Hover(string dump) => Regex.Match(dump, "#hover-info: (.*)").Groups[1].Value;
+
+    [Fact]
+    public void TheCameraPansZoomsWithinItsLimitsGrabsAndOrbitsAndKeepsItsPoseForTheWorld()
+    {
+        using (var client = StartSolo())
+        {
+            client.Send("hold d", "wait 30", "release d");
+            for (int i = 0; i < 20; i++) client.Send("scroll 1", "wait 1");
+            client.Send("wait 60", "mouse 960 540", "down 2", "wait 2", "mouse 960 340", "wait 2", "up 2", "wait 2",
+                "down 1", "wait 2", "mouse 1000 300", "wait 2", "mouse 1040 260", "wait 2", "up 1", "wait 2");
+            Assert.Contains("Label: 20°", client.ShowUntil("20°"));
+            client.Send("key escape", "wait 5", "click pause-main-menu", "wait 30");
+            client.ShowUntil("play-solo-button");
+            client.Send("quit");
+            Assert.Equal(0, client.WaitForExit());
+        }
+
+        string[] pose = Regex.Match(File.ReadAllText(Path.Combine(_data, "FenraTix", "WellaVel", "PlayerPrefs.txt")), @"camera\|[^\t]*\|Bench\|1\t([^\r\n]*)").Groups[1].Value.Split(';');
+        Assert.True(pose.Length == 5 && float.Parse(pose[0], CultureInfo.InvariantCulture) is > 11f and < 13f, string.Join(";", pose)); // 0.5 s of D at 0.8 × 30 units a second
+        Assert.True(float.Parse(pose[1], CultureInfo.InvariantCulture) > 0f, "the middle-button grab moved the focus north");
+        Assert.Equal("6", pose[2]); // twenty notches in stop at the nearest distance
+        Assert.Equal(new[] { "20", "75" }, new[] { pose[3], pose[4] }); // 80 and 80 pixels at 0.25° a pixel
+
+        using var again = new ClientHost(_data);
+        again.Send("click play-solo-button", "click Play");
+        Assert.Contains("Label: 20°", again.ShowUntil("Welcome back"));
+    }
+
+    [Fact]
+    public void BuildingsArePlacedRefusedWithAReasonOnLevelsDrawnAsBeltLinesAndRemoved()
+    {
+        using var client = StartSolo();
+        client.Send(Aim(0, 0), "key 6", "wait 3");
+        Assert.Contains("Can't afford: missing 30 Cast Iron", Hover(client.ShowUntil("#tool-name: Container")));
+        client.Send("key f9", "wait 2", "click Cast Iron", "click +1000", "key f9", "wait 2");
+        client.ShowUntil("Cast Iron 1000");
+        client.Send("key pageUp", "wait 3");
+        Assert.Contains("need a Foundation under every cell", Hover(client.ShowUntil("Build level 1")));
+        client.Send("key pageDown", "wait 3");
+        client.ShowUntil("Ground level");
+
+        client.Send("down 0", "wait 2", "up 0", "wait 10", "key 6", "wait 5");
+        Assert.Contains("Container (0/5000): empty", client.ShowUntil("Cast Iron 970"));
+        client.Send("key 6", "wait 3");
+        Assert.Contains("Can't build: something is already there", Hover(client.ShowUntil("#tool-name: Container")));
+        client.Send("key 6", "wait 3", "down 1", "wait 2", "up 1", "wait 10");
+        client.ShowUntil("Cast Iron 1000");
+
+        client.Send("key 1", Aim(-6, -4), "wait 3", "down 0", "wait 3", Aim(-2, -4), "wait 3");
+        Assert.Equal("Beltway: 5 cell(s)", Hover(client.ShowUntil("Beltway: 5 cell(s)")));
+        client.Send("up 0", "wait 10", "key 1", "wait 3", Aim(-4, -4), "wait 3");
+        client.ShowUntil("Cast Iron 995");
+        Assert.StartsWith("Beltway: 0 items", Hover(client.ShowUntil("Beltway: 0 items")));
+        client.Send("hold leftShift", "down 1", "wait 2", "up 1", "wait 2", "release leftShift", "wait 10");
+        client.ShowUntil("Cast Iron 1000");
+        client.Send(Aim(-2, -4), "wait 3");
+        Assert.Equal("", Hover(client.ShowUntil("Cast Iron 1000")));
+    }
+
+    [Fact]
+    public void TheMoveSignalHandDrillAndScanToolsDoWhatTheySay()
+    {
+        using var client = StartSolo();
+        client.Send("key f9", "wait 2", "click Cast Iron", "click +100", "key f9", "wait 2", Aim(0, 0), "key 6", "wait 2", "down 0", "wait 2", "up 0", "wait 2", "key 6", "wait 5");
+        client.ShowUntil("Container (0/5000)");
+        client.Send("key m", "wait 3");
+        client.ShowUntil("Move tool: click a building to pick it up");
+        client.Send("down 0", "wait 2", "up 0", "wait 3");
+        client.ShowUntil("Moving Container");
+        client.Send(Aim(4, 0), "wait 3", "down 0", "wait 2", "up 0", "wait 10", "key m", "wait 3", Aim(4, 0), "wait 3");
+        Assert.StartsWith("Container (0/5000)", Hover(client.ShowUntil("Container (0/5000)")));
+        client.Send(Aim(0, 0), "wait 3");
+        Assert.Equal("", Hover(client.ShowUntil("#sim-status")));
+
+        client.Send("key l", "wait 3");
+        client.ShowUntil("Signal tool: click a sensor or a Logic Gate to start a wire");
+        client.Send("key l", "wait 3", "key f", Aim(-22, -14), "wait 3");
+        client.ShowUntil("Hand drill: hold the left button to dig Ferrite");
+        client.Send("down 0", "wait 260", "up 0");
+        client.ShowUntil("Ferrite 2");
+        client.Send("key f", "wait 3", "key g", "wait 3");
+        client.ShowUntil("Scan / 1");
+    }
+}
