@@ -92,14 +92,15 @@ namespace UnityEngine
         public static void Scroll(float y) => InputState.QueueScroll(y);
 
         /// <summary>
-        /// Clicks the shown, enabled element with that name, or else the shown Button with that text,
-        /// in the current UI documents: it takes the focus (or the focus is dropped), gets
+        /// Clicks the shown, enabled element with that name, or else the shown Button with that text
+        /// (its own, or a Label's inside it, as a build menu tile shows its name), in the current UI documents: it takes the focus (or the focus is dropped), gets
         /// PointerDown and PointerUp, and a Button fires clicked. False when there is none.
         /// </summary>
         public static bool Click(string nameOrText)
         {
             VisualElement element = FindShown<VisualElement>(e => e.name == nameOrText)
-                ?? FindShown<Button>(b => PlainText(b) == nameOrText?.Trim());
+                ?? FindShown<Button>(b => PlainText(b) == nameOrText?.Trim())
+                ?? FindShown<Button>(b => ShownElements(b).OfType<Label>().Any(l => PlainText(l) == nameOrText?.Trim()));
             if (element == null || !element.enabledInHierarchy) return false;
             Panel panel = element.OwningPanel;
             VisualElement focusTarget = element;

@@ -120,4 +120,35 @@ public sealed class ClientBuildTests : IDisposable
         client.Send("key f", "wait 3", "key g", "wait 3");
         client.ShowUntil("Scan / 1");
     }
+
+    [Fact]
+    public void APylonFromTheBuildMenuIsCabledToAKilnAndAGateIsSetAndWiredWithTheSignalTool()
+    {
+        using var client = StartSolo();
+        client.Send("key f9", "wait 2");
+        foreach (string item in new[] { "Cast Iron", "Refined Copper", "Copper Wire", "Basalt Stone", "Ferrite", "Iron Rod" })
+            client.Send("click " + item, "click +100");
+        client.Send("key f9", "wait 5", "key q", "wait 2", "click build-tab-Power", "wait 2", "click Pylon", "wait 3");
+        client.ShowUntil("#tool-name: Pylon");
+        client.Send(Aim(0, 0), "wait 2", "down 0", "wait 2", "up 0", "wait 2", "key 8", Aim(5, 0), "wait 2", "down 0", "wait 2", "up 0", "wait 2", "key 8", "wait 5");
+        Assert.StartsWith("Blast Kiln: ", Hover(client.ShowUntil("Blast Kiln: ")));
+
+        client.Send("key c", "wait 2", Aim(0, 0), "wait 2", "down 0", "wait 2", "up 0", "wait 2", Aim(5, 0), "wait 3");
+        client.ShowUntil("Click to connect Pylon (point 1) – Blast Kiln (point 1)  ·  costs 2 Copper Wire");
+        client.Send("down 0", "wait 2", "up 0", "wait 10", "key c", "wait 3");
+        Assert.Contains("Power grid: 6.0 MW wanted", Hover(client.ShowUntil("Copper Wire 98")));
+
+        client.Send("key b", "wait 2", "click Learn everything (admin)", "wait 10", "key b", "wait 2", "key q", "wait 2", "click build-tab-Production", "wait 2", "click Logic Gate", "wait 2", Aim(-3, 0), "wait 2", "down 0", "wait 2", "up 0", "wait 5", "key escape", "wait 3");
+        client.ShowUntil("Logic Gate (AND: 1 when every input is above 0): signal 0");
+        client.Send("down 0", "wait 2", "up 0", "wait 10");
+        client.ShowUntil("Logic Gate (OR: 1 when any input is above 0)");
+        client.Send("down 0", "wait 2", "up 0", "wait 10", "down 0", "wait 2", "up 0", "wait 10");
+        client.ShowUntil("Logic Gate (1 when the inputs add up to more than 0): signal 0");
+        client.Send("hold leftShift", "down 0", "wait 2", "up 0", "wait 2", "release leftShift", "wait 10");
+        client.ShowUntil("Logic Gate (1 when the inputs add up to more than 1): signal 0");
+        client.Send("key l", "wait 2");
+        client.ShowUntil("Signal tool: click to start a wire from this Logic Gate (signal 0)");
+        client.Send("down 0", "wait 2", "up 0", "wait 2", Aim(5, 0), "wait 3");
+        client.ShowUntil("Click: wire (or unwire) Logic Gate → Blast Kiln");
+    }
 }
