@@ -71,6 +71,13 @@ public sealed class ClientBuildTests : IDisposable
         using var client = StartSolo();
         client.Send(Aim(0, 0), "key 6", "wait 3");
         Assert.Contains("Can't afford: missing 30 Cast Iron", Hover(client.ShowUntil("#tool-name: Container")));
+        for (int i = 0; i < 11; i++) client.Send("scroll -1", "wait 1"); // out to 30 × 1.15^11, where a lake and hills are in view
+        client.Send("wait 120", "mouse 490 865", "wait 3");
+        client.ShowUntil("Can't build: water (only belts cross rivers and lakes)");
+        client.Send("mouse 1810 595", "wait 3");
+        client.ShowUntil("Can't build: needs flat ground (only belts go over hills)");
+        for (int i = 0; i < 11; i++) client.Send("scroll 1", "wait 1");
+        client.Send("wait 120");
         client.Send("key f9", "wait 2", "click Cast Iron", "click +1000", "key f9", "wait 2");
         client.ShowUntil("Cast Iron 1000");
         client.Send("key pageUp", "wait 3");
