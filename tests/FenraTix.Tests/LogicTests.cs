@@ -13,9 +13,6 @@ namespace FenraTix.Tests;
 /// <summary>Sensors, gates and the signal wires that stop and start what they lead to.</summary>
 public class LogicTests
 {
-    private static PlaceBuildingCommand Place(int definition, int x, int z, Direction facing = Direction.East)
-        => new(1, definition, new GridPos(x, z), facing, 0);
-
     [Fact]
     public void AGateFedByABeltSensorStopsTheSplitterItIsWiredToAndEachModeGivesItsSignal()
     {

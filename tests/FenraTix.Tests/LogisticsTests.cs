@@ -18,9 +18,6 @@ public class LogisticsTests
 {
     private const int Beltway = 0, Crate = 1, Drill = 2, Splitter = 6, RampUp = 12, RampDown = 13, Container = 14, Foundation = 17, Sorter = 37, FreightArray = 28, Rail = 21, Locomotive = 25, HydroTurbine = 26;
 
-    private static PlaceBuildingCommand Place(int definition, int x, int z, Direction facing = Direction.East, int level = 0)
-        => new(1, definition, new GridPos(x, z), facing, level);
-
     private static PlaceBuildingCommand[] Belts(int fromX, int toX, int z, int level = 0)
         => Enumerable.Range(fromX, toX - fromX + 1).Select(x => Place(Beltway, x, z, Direction.East, level)).ToArray();
 
@@ -259,18 +256,6 @@ public class LogisticsTests
             for (int z = -world.Map.HalfSize; z < world.Map.HalfSize; z++)
             {
                 yield return new GridPos(x, z);
-            }
-        }
-    }
-
-    internal static void Pump(GameSession session, int ticks)
-    {
-        long until = session.Server.World.Tick + ticks;
-        for (int frame = 0; frame < ticks * 4 + 100 && session.Client.World.Tick < until; frame++)
-        {
-            session.Update(1 / 60.0);
-            while (session.Client.TryStep())
-            {
             }
         }
     }

@@ -9,6 +9,8 @@ using FenraTix.Simulation.Power;
 using FenraTix.Simulation.World;
 using Xunit;
 
+using static FenraTix.Tests.Worlds;
+
 namespace FenraTix.Tests;
 
 /// <summary>The factory's jobs in a solo game, driven the way the client drives them.</summary>
@@ -26,7 +28,7 @@ public class ProductionJobTests
         me = session.Client.PlayerId;
         session.Host.Console.Execute($"/unlimited {me} on", fromConsole: true);
         session.Host.Console.Execute("/learn all", fromConsole: true);
-        LogisticsTests.Pump(session, 5);
+        Pump(session, 5);
         return session;
     }
 
@@ -36,7 +38,7 @@ public class ProductionJobTests
         PlacementResult result = world.CheckPlacement(world.Definitions[definition], origin, 0);
         Assert.True(result == PlacementResult.Ok, $"{world.Definitions[definition].Name} at {origin}: {result}");
         session.Client.Submit(new PlaceBuildingCommand(session.Client.PlayerId, definition, origin, facing, 0));
-        LogisticsTests.Pump(session, 1);
+        Pump(session, 1);
     }
 
     private static void Cable(GameSession session, GridPos a, int pointA, GridPos b, int pointB)
@@ -92,7 +94,7 @@ public class ProductionJobTests
         Cable(session, tower, 2, kiln, 0);
         Cable(session, tower, 3, shaper, 0);
         Cable(session, tower, 4, coal, 0);
-        LogisticsTests.Pump(session, 3 * 3600);
+        Pump(session, 3 * 3600);
 
         SimWorld server = session.Server.World;
         var rods = (CrateEntity)server.EntityAt(store);
@@ -102,7 +104,7 @@ public class ProductionJobTests
         Assert.Equal((25000L, 17000L, 1000), (grid.CapacityKw, grid.DemandKw, grid.Satisfaction));
 
         session.Client.Submit(new RemoveBuildingCommand(me, Plus(coal, 4, 1), 0));
-        LogisticsTests.Pump(session, 2 * 3600);
+        Pump(session, 2 * 3600);
         Assert.True(grid.Satisfaction < 1000 && server.EntityAt(kiln).PowerSatisfaction < 1000);
         Assert.Equal(server.ComputeChecksum(), world.ComputeChecksum());
     }
@@ -126,13 +128,13 @@ public class ProductionJobTests
         }
         Depot depot = world.Map.DepotAt(hidden);
         session.Client.Submit(new HandMineCommand(me, hidden));
-        LogisticsTests.Pump(session, 2);
+        Pump(session, 2);
         Assert.False(world.IsRevealed(depot));
         Assert.Equal(0, world.PlayerInventory(me).CountOf(depot.Resource));
 
         session.Client.Submit(new ScanCommand(me, hidden));
         session.Client.Submit(new HandMineCommand(me, hidden));
-        LogisticsTests.Pump(session, 2);
+        Pump(session, 2);
         Assert.True(world.IsRevealed(depot) && world.LastScan.Found > 0 && world.ScanVersion == 1);
         Assert.Equal(1, world.PlayerInventory(me).CountOf(depot.Resource));
     }
@@ -154,7 +156,7 @@ public class ProductionJobTests
         Cable(session, new GridPos(3, 3), 0, new GridPos(3, 0), 0);
         session.Client.Submit(new MoveItemsCommand(me, new GridPos(0, 0), false, ItemType.IronRod, 10, ContainerSection.Main));
         session.Client.Submit(new MoveItemsCommand(me, new GridPos(0, -6), false, ItemType.Ferrite, 8, ContainerSection.Main));
-        LogisticsTests.Pump(session, 1200);
+        Pump(session, 1200);
 
         SimWorld world = session.Server.World;
         Assert.Equal((10L, 8L), (world.Telemetry, world.Credits));
@@ -188,7 +190,7 @@ public class ProductionJobTests
         Cable(session, Plus(well, 0, 2), 0, well, 0);
         Cable(session, well, 1, Plus(well, 2, 0), 0);
         session.Client.Submit(new SetRecipeCommand(me, Plus(well, 2, 0), 30));
-        LogisticsTests.Pump(session, 600);
+        Pump(session, 600);
 
         var cracker = (CrafterEntity)session.Server.World.EntityAt(Plus(well, 2, 0));
         Assert.True(cracker.OutputCount(ItemType.SyntheticPolymer) > 0, cracker.GetStatus(session.Server.World, out StatusReason reason) + " " + reason);

@@ -34,9 +34,6 @@ public class ProductionTests
         }
     }
 
-    private static PlaceBuildingCommand Place(int definition, int x, int z, Direction facing = Direction.East)
-        => new(1, definition, new GridPos(x, z), facing, 0);
-
     private static MoveItemsCommand PutIn(GridPos origin, ItemType type, int count, ContainerSection section)
         => new(1, origin, false, type, count, section);
 

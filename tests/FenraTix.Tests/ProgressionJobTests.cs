@@ -61,21 +61,9 @@ public sealed class ProgressionJobTests : IDisposable
 
     private MoveItemsCommand Fill(GridPos storage, ItemType type, int count) => new(_me, storage, false, type, count, ContainerSection.Main);
 
-    /// <summary>Runs the solo game until <paramref name="done"/> or <paramref name="ticks"/> more ticks; then whether it is done.</summary>
-    private bool PumpUntil(Func<bool> done, int ticks)
-    {
-        long until = Server.Tick + ticks;
-        for (int frame = 0; frame < ticks * 4 + 100 && !done() && Replica.Tick < until; frame++)
-        {
-            _session.Update(1 / 60.0);
-            while (_session.Client.TryStep())
-            {
-            }
-        }
-        return done();
-    }
+    private bool PumpUntil(Func<bool> done, int ticks) => Worlds.Pump(_session, ticks, done);
 
-    private void Pump(int ticks) => PumpUntil(() => false, ticks);
+    private void Pump(int ticks) => Worlds.Pump(_session, ticks);
 
     private void AssertInStep()
     {

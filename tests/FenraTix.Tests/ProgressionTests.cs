@@ -19,8 +19,6 @@ public class ProgressionTests
 
     private static SimWorld NewWorld() => new(Definitions, WorldGenerator.Generate(256, 42, 7), playerOnly: true);
 
-    private static PlaceBuildingCommand Place(int definition, int x, int z) => new(1, definition, new GridPos(x, z), Direction.East, 0);
-
     /// <summary>A Container at 0,0 whose two outputs run two belts each into a Dropship Pad's back at 4,0 and 4,1.</summary>
     private static SimCommand[] ContainerBeltsAndPad() => new SimCommand[]
     {

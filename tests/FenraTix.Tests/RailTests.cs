@@ -153,8 +153,6 @@ public class RailTests
         return (train, from, to);
     }
 
-    private static PlaceBuildingCommand Place(int definition, int x, int z) => new(1, definition, new GridPos(x, z), Direction.East, 0);
-
     private static SetTrainScheduleCommand Schedule(TrainEntity train, params long[] stations) => new(1, train.Id, stations);
 
     private static TrainEntity TrainOn(SimWorld world, int x, int z) => world.TrainAt(new GridPos(x, z), null) ?? throw new InvalidOperationException($"No train at {x},{z}.");

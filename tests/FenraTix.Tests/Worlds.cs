@@ -1,6 +1,8 @@
+using FenraTix.Networking;
 using FenraTix.Simulation;
 using FenraTix.Simulation.Buildings;
 using FenraTix.Simulation.Commands;
+using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.World;
 
 namespace FenraTix.Tests;
@@ -30,6 +32,28 @@ internal static class Worlds
             world.Schedule(world.Tick, command);
         }
         world.Step();
+    }
+
+    /// <summary>Player 1 builds a definition with its origin at (x, z).</summary>
+    internal static PlaceBuildingCommand Place(int definition, int x, int z, Direction facing = Direction.East, int level = 0)
+        => new(1, definition, new GridPos(x, z), facing, level);
+
+    /// <summary>
+    /// Runs a solo game until <paramref name="done"/> holds or the client has stepped
+    /// <paramref name="ticks"/> more ticks; then whether it is done.
+    /// </summary>
+    internal static bool Pump(GameSession session, int ticks, Func<bool> done = null)
+    {
+        done ??= () => false;
+        long until = session.Server.World.Tick + ticks;
+        for (int frame = 0; frame < ticks * 4 + 100 && !done() && session.Client.World.Tick < until; frame++)
+        {
+            session.Update(1 / 60.0);
+            while (session.Client.TryStep())
+            {
+            }
+        }
+        return done();
     }
 
     internal static void Steps(SimWorld world, int ticks)
