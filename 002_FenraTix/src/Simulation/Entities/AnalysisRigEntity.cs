@@ -122,9 +122,6 @@ public sealed class AnalysisRigEntity : Entity
         }
     }
 
-    /// <summary>How fast it may work, per mille: its grid's share, or full speed where machines need no power.</summary>
-    private int PowerPermille(SimWorld world) => world.MachinesNeedPower ? Math.Max(0, Math.Min(PowerSatisfaction, 1000)) : 1000;
-
     internal override void Save(BinaryWriter writer)
     {
         _parts.Save(writer);

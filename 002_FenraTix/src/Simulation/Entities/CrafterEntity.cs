@@ -229,9 +229,6 @@ public sealed class CrafterEntity : Entity
     /// <summary>How many of an item the part in the works used.</summary>
     private int InWorks(ItemType type) => TicksRemaining > 0 ? Recipe.Inputs.Where(i => i.Type == type).Sum(i => i.Count) : 0;
 
-    /// <summary>How fast it may work, per mille: its grid's share, or full speed where machines need no power.</summary>
-    private int PowerPermille(SimWorld world) => world.MachinesNeedPower ? Math.Max(0, Math.Min(PowerSatisfaction, 1000)) : 1000;
-
     internal override void Save(BinaryWriter writer)
     {
         writer.Write(Recipe?.Id ?? -1);

@@ -94,7 +94,7 @@ public sealed class DrillEntity : Entity
         if (Depot != null && !IsBlocked && !world.IsSwitchedOff(this))
         {
             int permille = PowerSystem.IsHandCranked(this, world) ? HandCrankedPermille
-                : world.MachinesNeedPower ? Math.Min(PowerSatisfaction, 1000) : 1000;
+                : PowerPermille(world);
             _progress += Depot.ItemsPerMinute * permille;
             if (_progress >= ProgressPerItem)
             {

@@ -116,6 +116,9 @@ public abstract class Entity
     {
     }
 
+    /// <summary>How fast it may work, per mille: its grid's share, or full speed where machines need no power.</summary>
+    protected int PowerPermille(SimWorld world) => world.MachinesNeedPower ? Math.Max(0, Math.Min(PowerSatisfaction, 1000)) : 1000;
+
     /// <summary>
     /// Puts a new item out through one output port onto the belt or into the building beyond;
     /// true when it was taken.
