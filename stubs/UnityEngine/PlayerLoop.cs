@@ -183,20 +183,8 @@ namespace UnityEngine
             switch (obj)
             {
                 case GameObject go:
-                    var all = new List<GameObject>();
-                    CollectTree(go.transform, all);
                     go.transform.SetParentSilently(null);
-                    var scripts = all.SelectMany(o => o.Components.OfType<MonoBehaviour>()).ToList();
-                    foreach (MonoBehaviour script in scripts) Disable(script);
-                    foreach (MonoBehaviour script in scripts)
-                    {
-                        if (script.Awoken && !script.IsDestroyed) Call(script, script.Messages.OnDestroy);
-                    }
-                    foreach (GameObject o in all)
-                    {
-                        o.IsDestroyed = true;
-                        foreach (Component c in o.Components) c.IsDestroyed = true;
-                    }
+                    DestroyTrees(new[] { go });
                     break;
                 case Transform _:
                     Debug.LogError("Destroying a Transform is not allowed; destroy its GameObject.");
@@ -214,6 +202,24 @@ namespace UnityEngine
                 default:
                     obj.IsDestroyed = true;
                     break;
+            }
+        }
+
+        /// <summary>Destroys whole trees together: every script's OnDisable, then every OnDestroy, then all count as null.</summary>
+        private static void DestroyTrees(IEnumerable<GameObject> roots)
+        {
+            var all = new List<GameObject>();
+            foreach (GameObject root in roots) CollectTree(root.transform, all);
+            var scripts = all.SelectMany(o => o.Components.OfType<MonoBehaviour>()).ToList();
+            foreach (MonoBehaviour script in scripts) Disable(script);
+            foreach (MonoBehaviour script in scripts)
+            {
+                if (script.Awoken && !script.IsDestroyed) Call(script, script.Messages.OnDestroy);
+            }
+            foreach (GameObject o in all)
+            {
+                o.IsDestroyed = true;
+                foreach (Component c in o.Components) c.IsDestroyed = true;
             }
         }
 
@@ -286,10 +292,8 @@ namespace UnityEngine
                 Debug.LogError($"Scene with build index {buildIndex} is not registered.");
                 return;
             }
-            foreach (GameObject go in Objects.ToArray())
-            {
-                if (!go.IsDestroyed && go.transform.parent == null && !go.KeepOnLoad) DestroyNow(go);
-            }
+            // As Unity unloads a scene: every script of it is disabled before any is destroyed.
+            DestroyTrees(Objects.Where(go => !go.IsDestroyed && go.transform.parent == null && !go.KeepOnLoad).ToList());
             Sweep();
             _buildingScene = true;
             try
