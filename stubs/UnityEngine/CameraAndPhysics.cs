@@ -1,6 +1,6 @@
 // Stand-in for Unity's Camera (Camera.main by the MainCamera tag, ScreenPointToRay and
-// WorldToViewportPoint with real projection maths; drawing does nothing) and for physics: the
-// colliders keep their shapes, and every cast finds no hit.
+// WorldToViewportPoint with real projection maths; drawing does nothing) and for physics: ray and
+// sphere casts meet box and sphere colliders; mesh colliders are never hit.
 using System;
 using System.Linq;
 
@@ -82,44 +82,111 @@ namespace UnityEngine
         public Collider collider { get; set; }
     }
 
-    /// <summary>A collision shape; only kept, never hit.</summary>
+    /// <summary>A collision shape that casts can hit.</summary>
     public class Collider : Component
     {
         public bool isTrigger { get; set; }
+
+        /// <summary>Where a ray (direction of length 1) grown by <paramref name="radius"/> first meets the shape: its distance, 0 when it starts inside, or null for none.</summary>
+        internal virtual float? Cast(Vector3 origin, Vector3 direction, float radius) => null;
     }
 
+    /// <summary>A box of <see cref="size"/> around its transform, turned and scaled with it.</summary>
     public sealed class BoxCollider : Collider
     {
         public Vector3 size { get; set; } = Vector3.one;
+
+        internal override float? Cast(Vector3 origin, Vector3 direction, float radius)
+        {
+            // In the box's own space the ray keeps its distances (the direction is scaled too),
+            // and a sphere cast is a ray against the box grown by the radius.
+            Quaternion inverse = Quaternion.Inverse(transform.rotation);
+            Vector3 scale = transform.lossyScale;
+            Vector3 o = Divide(inverse * (origin - transform.position), scale), d = Divide(inverse * direction, scale);
+            Vector3 half = size * 0.5f + Divide(new Vector3(radius, radius, radius), scale);
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
+            if (!Slab(o.x, d.x, Math.Abs(half.x), ref near, ref far) || !Slab(o.y, d.y, Math.Abs(half.y), ref near, ref far)
+                || !Slab(o.z, d.z, Math.Abs(half.z), ref near, ref far) || far < 0f)
+            {
+                return null;
+            }
+            return Math.Max(0f, near);
+        }
+
+        private static Vector3 Divide(Vector3 v, Vector3 by) => new Vector3(v.x / by.x, v.y / by.y, v.z / by.z);
+
+        private static bool Slab(float origin, float direction, float half, ref float near, ref float far)
+        {
+            if (Math.Abs(direction) < 1e-9f) return Math.Abs(origin) <= half;
+            float a = (-half - origin) / direction, b = (half - origin) / direction;
+            near = Math.Max(near, Math.Min(a, b));
+            far = Math.Min(far, Math.Max(a, b));
+            return near <= far;
+        }
     }
 
+    /// <summary>A ball of <see cref="radius"/> (times the largest scale) around its transform.</summary>
     public sealed class SphereCollider : Collider
     {
         public float radius { get; set; } = 0.5f;
+
+        internal override float? Cast(Vector3 origin, Vector3 direction, float radius)
+        {
+            Vector3 scale = transform.lossyScale;
+            float reach = this.radius * Math.Max(Math.Abs(scale.x), Math.Max(Math.Abs(scale.y), Math.Abs(scale.z))) + radius;
+            Vector3 toCentre = transform.position - origin;
+            float along = Vector3.Dot(toCentre, direction), miss = toCentre.sqrMagnitude - along * along;
+            if (miss > reach * reach) return null;
+            float half = (float)Math.Sqrt(reach * reach - miss);
+            return along + half < 0f ? null : Math.Max(0f, along - half);
+        }
     }
 
+    /// <summary>A mesh's shape; casts pass through it (the game then falls back to the ground plane).</summary>
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
     }
 
-    /// <summary>Physics casts. There is no physics here: nothing is ever hit, and the game falls back to the ground plane and the grid.</summary>
+    /// <summary>Ray and sphere casts against the box and sphere colliders of active objects, by layer.</summary>
     public static class Physics
     {
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            return false;
-        }
+        /// <summary>Every layer but 2, "Ignore Raycast".</summary>
+        private const int DefaultRaycastLayers = ~(1 << 2);
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new RaycastHit[0];
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+            => Nearest(Hits(ray.origin, 0f, ray.direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal, true), out hitInfo);
+
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Hits(ray.origin, 0f, ray.direction, maxDistance, layerMask, queryTriggerInteraction, true);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Nearest(Hits(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Hits(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false);
+
+        /// <summary>The colliders the cast meets within reach. A ray does not hit a collider it starts inside; a sphere cast hits it at distance 0.</summary>
+        private static RaycastHit[] Hits(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers, bool ray)
         {
-            hitInfo = default;
-            return false;
+            direction = direction.normalized;
+            var hits = new System.Collections.Generic.List<RaycastHit>();
+            foreach (Collider collider in Engine.FindAll<Collider>())
+            {
+                if ((layerMask & (1 << collider.gameObject.layer)) == 0 || (collider.isTrigger && triggers == QueryTriggerInteraction.Ignore)) continue;
+                float? distance = collider.Cast(origin, direction, radius);
+                if (distance is float d && d <= maxDistance && !(ray && d == 0f))
+                {
+                    hits.Add(new RaycastHit { distance = d, point = origin + direction * d, collider = collider });
+                }
+            }
+            return hits.ToArray();
         }
 
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new RaycastHit[0];
+        private static bool Nearest(RaycastHit[] hits, out RaycastHit hitInfo)
+        {
+            hitInfo = hits.OrderBy(h => h.distance).FirstOrDefault();
+            return hits.Length > 0;
+        }
     }
 }

@@ -129,7 +129,7 @@ public sealed class ClientBuildTests : IDisposable
     }
 
     [Fact]
-    public void APylonFromTheBuildMenuIsCabledToAKilnAndAGateIsSetAndWiredWithTheSignalTool()
+    public void APylonFromTheBuildMenuIsCabledToAKilnAndCutAndAGateIsSetAndWiredWithTheSignalTool()
     {
         using var client = StartSolo();
         client.Send("key f9", "wait 2");
@@ -144,6 +144,10 @@ public sealed class ClientBuildTests : IDisposable
         client.ShowUntil("Click to connect Pylon (point 1) – Blast Kiln (point 1)  ·  costs 2 Copper Wire");
         client.Send("down 0", "wait 2", "up 0", "wait 10", "key c", "wait 3");
         Assert.Contains("Power grid: 6.0 MW wanted", Hover(client.ShowUntil("Copper Wire 98")));
+        client.Send("mouse 1053 608", "wait 3"); // the cable's middle, hung above the ground between the two
+        client.ShowUntil("Cable Pylon – Blast Kiln.   Right click: remove it");
+        client.Send("down 1", "wait 2", "up 1", "wait 10", Aim(5, 0), "wait 3");
+        Assert.DoesNotContain("Power grid", Hover(client.ShowUntil("Blast Kiln: ")));
 
         client.Send("key b", "wait 2", "click Learn everything (admin)", "wait 10", "key b", "wait 2", "key q", "wait 2", "click build-tab-Production", "wait 2", "click Logic Gate", "wait 2", Aim(-3, 0), "wait 2", "down 0", "wait 2", "up 0", "wait 5", "key escape", "wait 3");
         client.ShowUntil("Logic Gate (AND: 1 when every input is above 0): signal 0");
