@@ -39,7 +39,7 @@ public sealed class ClientBuildTests : IDisposable
     private static string Hover(string dump) => Regex.Match(dump, "#hover-info: (.*)").Groups[1].Value;
 
     [Fact]
-    public void TheCameraPansZoomsWithinItsLimitsGrabsAndOrbitsAndKeepsItsPoseForTheWorld()
+    public void TheCameraPansZoomsWithinItsLimitsGrabsAndOrbitsAndKeepsItsPoseForTheWorldAndTheDroneLampIsPutOut()
     {
         using (var client = StartSolo())
         {
@@ -48,13 +48,15 @@ public sealed class ClientBuildTests : IDisposable
             client.Send("wait 60", "mouse 960 540", "down 2", "wait 2", "mouse 960 340", "wait 2", "up 2", "wait 2",
                 "down 1", "wait 2", "mouse 1000 300", "wait 2", "mouse 1040 260", "wait 2", "up 1", "wait 2");
             Assert.Contains("Label: 20°", client.ShowUntil("20°"));
-            client.Send("key escape", "wait 5", "click pause-main-menu", "wait 30");
+            client.Send("key n", "wait 2", "key escape", "wait 5", "click pause-main-menu", "wait 30"); // N puts the drone's lamp out
             client.ShowUntil("play-solo-button");
             client.Send("quit");
             Assert.Equal(0, client.WaitForExit());
         }
 
-        string[] pose = Regex.Match(File.ReadAllText(Path.Combine(_data, "FenraTix", "WellaVel", "PlayerPrefs.txt")), @"camera\|[^\t]*\|Bench\|1\t([^\r\n]*)").Groups[1].Value.Split(';');
+        string prefs = File.ReadAllText(Path.Combine(_data, "FenraTix", "WellaVel", "PlayerPrefs.txt"));
+        Assert.Matches(@"WellaVel\.DroneLamp\t0", prefs);
+        string[] pose = Regex.Match(prefs, @"camera\|[^\t]*\|Bench\|1\t([^\r\n]*)").Groups[1].Value.Split(';');
         Assert.True(pose.Length == 5 && float.Parse(pose[0], CultureInfo.InvariantCulture) is > 11f and < 13f, string.Join(";", pose)); // 0.5 s of D at 0.8 × 30 units a second
         Assert.True(float.Parse(pose[1], CultureInfo.InvariantCulture) > 0f, "the middle-button grab moved the focus north");
         Assert.Equal("6", pose[2]); // twenty notches in stop at the nearest distance
