@@ -1,7 +1,7 @@
 // The engine's part for the game client, on the UnityEngine stand-in: it registers the two scenes
 // with their objects and [SerializeField] wiring, loads the main menu, runs frames at 60 a second,
 // and takes lines on its standard input for the player's hands and eyes:
-//   click <name or button text>     drag <from> > <to>     type <field> <text>     toggle <name> on|off     choose <field> <value>
+//   click <name or button text>     rclick <name or button text>     drag <from> > <to>     type <field> <text>     toggle <name> on|off     choose <field> <value>
 //   key <key>  (press, released next frame)     hold <key>     release <key>
 //   mouse <x> <y>     down <button>     up <button>  (0 left, 1 right, 2 middle)     scroll <steps>
 //   wait <frames>     show  (the visible UI text)     quit
@@ -87,6 +87,7 @@ internal static class Program
         {
             case "": return 0;
             case "click": found = StandIn.Click(line.Substring(6).Trim()); break;
+            case "rclick": found = StandIn.Click(line.Substring(7).Trim(), 1); break;
             case "drag": found = line.IndexOf(" > ") > 4 && StandIn.Drag(line.Substring(5, line.IndexOf(" > ") - 5).Trim(), line.Substring(line.IndexOf(" > ") + 3).Trim()); break;
             case "type": found = StandIn.TypeText(first, rest); break;
             // The last word is on or off; before it, a name or a label (which may hold spaces).

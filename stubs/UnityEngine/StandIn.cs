@@ -96,9 +96,10 @@ namespace UnityEngine
         /// or else what lies under the shown text with that text (its nearest element that does not
         /// ignore the pointer, as a click on a label with PickingMode.Ignore lands on the element
         /// beneath it), in the current UI documents: it takes the focus (or the focus is dropped),
-        /// gets PointerDown and PointerUp, and a Button fires clicked. False when there is none.
+        /// gets PointerDown and PointerUp with that button (0 left, 1 right), and a Button fires
+        /// clicked on the left one. False when there is none.
         /// </summary>
-        public static bool Click(string nameOrText)
+        public static bool Click(string nameOrText, int button = 0)
         {
             VisualElement element = Clickable(nameOrText);
             if (element == null) return false;
@@ -107,16 +108,18 @@ namespace UnityEngine
             while (focusTarget != null && !focusTarget.focusable) focusTarget = focusTarget.parent;
             panel.SetFocus(focusTarget);
             bool shift = InputState.IsDown("shift");
-            element.SendEvent(new PointerDownEvent { button = 0, pressedButtons = 1, shiftKey = shift });
-            element.SendEvent(new PointerUpEvent { button = 0, pressedButtons = 0, shiftKey = shift });
-            (element as Button)?.Click();
+            element.SendEvent(new PointerDownEvent { button = button, pressedButtons = 1 << button, shiftKey = shift });
+            element.SendEvent(new PointerUpEvent { button = button, pressedButtons = 0, shiftKey = shift });
+            if (button == 0) (element as Button)?.Click();
             return true;
         }
 
         /// <summary>
         /// Drags with the left button from one element to another, each found as Click finds it:
         /// PointerDown on the first, PointerMove and PointerUp on the second (a stack onto the
-        /// trash). False when either is missing.
+        /// trash). Nothing is laid out, so the way between them is 100 pixels down the screen: the
+        /// mouse moves that far and rests on the second, which the panel picks there (a building
+        /// onto a hotbar slot). False when either is missing.
         /// </summary>
         public static bool Drag(string from, string to)
         {
@@ -124,6 +127,8 @@ namespace UnityEngine
             if (start == null || end == null) return false;
             bool shift = InputState.IsDown("shift");
             start.SendEvent(new PointerDownEvent { button = 0, pressedButtons = 1, shiftKey = shift });
+            InputState.MousePosition += new Vector2(0f, -100f);
+            end.OwningPanel.PointAt(end, new Vector2(InputState.MousePosition.x, Screen.height - InputState.MousePosition.y));
             end.SendEvent(new PointerMoveEvent { pressedButtons = 1, shiftKey = shift });
             end.SendEvent(new PointerUpEvent { button = 0, pressedButtons = 0, shiftKey = shift });
             return true;

@@ -1,7 +1,8 @@
 // Stand-in for Unity's UI Toolkit runtime documents: UIDocument with its panel, the tree built
 // from a plain UXML file (element types by local name; name, class, text, label, value and a
 // slider's low-value/high-value, a drop-down's choices), focus per panel, and the panel helpers.
-// Nothing is laid out, so picking finds no element and panel space equals screen space.
+// Nothing is laid out: picking finds only the element a drag left the pointer on, and panel space
+// equals screen space.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace UnityEngine.UIElements
     /// <summary>A panel: where a document's tree is shown.</summary>
     public interface IPanel
     {
-        /// <summary>The element under a panel position; null here, as nothing is laid out (so the pointer is never over the UI).</summary>
+        /// <summary>The element under a panel position: the one the pointer was put on there, else null, as nothing is laid out.</summary>
         VisualElement Pick(Vector2 point);
     }
 
@@ -21,13 +22,22 @@ namespace UnityEngine.UIElements
     {
         private readonly UIDocument _document;
         private VisualElement _focused;
+        private VisualElement _pointerOver;
+        private Vector2 _pointerAt;
 
         public Panel(UIDocument document) => _document = document;
 
         /// <summary>Live while its document is enabled on an active, undestroyed GameObject.</summary>
         public bool IsLive => _document != null && _document.enabled && _document.gameObject.activeInHierarchy;
 
-        public VisualElement Pick(Vector2 point) => null;
+        public VisualElement Pick(Vector2 point) => point == _pointerAt && _pointerOver?.OwningPanel == this ? _pointerOver : null;
+
+        /// <summary>Puts the pointer on an element at a panel position, until it moves or the element leaves the panel.</summary>
+        public void PointAt(VisualElement element, Vector2 point)
+        {
+            _pointerOver = element;
+            _pointerAt = point;
+        }
 
         /// <summary>The focused element, while it is still in this panel.</summary>
         public VisualElement Focused => _focused != null && _focused.OwningPanel == this ? _focused : null;
