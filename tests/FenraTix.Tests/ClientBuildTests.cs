@@ -26,7 +26,7 @@ public sealed class ClientBuildTests : IDisposable
     }
 
     /// <summary>"mouse" at the centre of ground cell (x, z), seen from the rig's start pose (focus 0,0, distance 30, yaw 0, pitch 55, 60° view, 1920×1080).</summary>
-    private static string Aim(double x, double z)
+    internal static string Aim(double x, double z)
     {
         double pitch = 55 * Math.PI / 180, distance = 30, half = Math.Tan(Math.PI / 6);
         double camY = distance * Math.Sin(pitch), camZ = -distance * Math.Cos(pitch);
@@ -74,6 +74,26 @@ public sealed class ClientBuildTests : IDisposable
         client.ShowUntil("Cast Iron 1000");
         client.Send(Aim(-2, -4), "wait 3");
         Assert.Equal("", Hover(client.ShowUntil("Cast Iron 1000")));
+    }
+
+    [Fact]
+    public void RAndShiftRTurnWhatIsPlacedAndTheHotbarTakesABuildingDraggedFromTheMenuTillARightClick()
+    {
+        using var client = StartSolo();
+        // R, R, Shift+R: the Container faces east, taking in on its west side and giving out on its east side.
+        client.Send("key f9", "wait 2", "click Cast Iron", "click +100", "key f9", "wait 2", "key 6", "wait 2", "key r", "wait 2", "key r", "wait 2",
+            "hold leftShift", "key r", "wait 2", "release leftShift", Aim(0.5, 0.5), "wait 2", "down 0", "wait 2", "up 0", "wait 10", "key 1", Aim(-1, 0), "wait 3");
+        Assert.Equal("Beltway into Container   ·   R: turn it another way", Hover(client.ShowUntil("Beltway into Container")));
+        client.Send(Aim(2, 0), "wait 3");
+        client.ShowUntil("#hover-info: Beltway from Container");
+
+        string Slot16() => Regex.Match(File.ReadAllText(Path.Combine(_data, "FenraTix", "WellaVel", "PlayerPrefs.txt")), @"WellaVel\.Hotbar\t([^\r\n]*)").Groups[1].Value.Split(',')[15];
+        client.Send("key 1", "wait 2", "key q", "wait 2", "click build-tab-Transport", "drag Rail > S6", "wait 5", "click build-menu-close", "hold leftShift", "key 6", "wait 3", "release leftShift");
+        Assert.Contains("Label: S6\nLabel: Rail\n", client.ShowUntil("#tool-name: Rail"));
+        Assert.Equal("21", Slot16());
+        client.Send("rclick S6", "wait 5");
+        client.ShowUntil("Label: S6\nLabel: S7\n");
+        Assert.Equal("-1", Slot16());
     }
 
     [Fact]

@@ -14,9 +14,9 @@ public sealed class ClientHudTests : IDisposable
     }
 
     /// <summary>Opens a new solo world from the menu and waits for its status line and welcome.</summary>
-    private ClientHost StartSolo()
+    internal static ClientHost StartSolo(string data)
     {
-        var client = new ClientHost(_data);
+        var client = new ClientHost(data);
         client.Send("click play-solo-button", "type solo-world-name Testland", "type solo-seed 42", "click solo-new");
         client.ShowUntil("Welcome, Player!");
         Assert.Contains("  ·  Tick ", client.ShowUntil("Label #sim-status: Solo  ·  Testland  ·  0"));
@@ -24,12 +24,12 @@ public sealed class ClientHudTests : IDisposable
     }
 
     /// <summary>Sends a chat line, as Enter, typing and Enter do.</summary>
-    private static void Chat(ClientHost client, string line) => client.Send("key enter", "wait 5", "type chat-input " + line, "key enter", "wait 20");
+    internal static void Chat(ClientHost client, string line) => client.Send("key enter", "wait 5", "type chat-input " + line, "key enter", "wait 20");
 
     [Fact]
     public void ThePauseMenuSavesByNameLoadsFromTheMenuSavesOnLeavingAndQuits()
     {
-        using var client = StartSolo();
+        using var client = StartSolo(_data);
         client.Send("key escape", "wait 5");
         client.ShowUntil("The game is paused while this menu is open.");
         client.Send("click pause-keys");
@@ -60,7 +60,7 @@ public sealed class ClientHudTests : IDisposable
     [Fact]
     public void ChatReachesTheServerAdminLinesAnswerAsNoticesAndTheTutorialAdvances()
     {
-        using var client = StartSolo();
+        using var client = StartSolo(_data);
         Chat(client, "hello there");
         client.ShowUntil("Label: Player: hello there");
         Assert.Contains("Step 1 of 13", client.ShowUntil("HALDEN · OBJECTIVE"));
@@ -83,7 +83,7 @@ public sealed class ClientHudTests : IDisposable
     [Fact]
     public void TheInventoryMovesStacksToAContainerAndTheTrashAndTheMachinePanelSetsARecipeAndAFilter()
     {
-        using var client = StartSolo();
+        using var client = StartSolo(_data);
         Chat(client, "/unlimited 1");
         Chat(client, "/learn all");
         Chat(client, "/give 1 ferrite 50");
@@ -120,7 +120,7 @@ public sealed class ClientHudTests : IDisposable
     [Fact]
     public void TheMatrixUnlocksANodeTheShopSellsPaintForRecycledCreditsAndStatsAndHandbookShowIt()
     {
-        using var client = StartSolo();
+        using var client = StartSolo(_data);
         client.Send("key b", "wait 5");
         client.ShowUntil("Needs 15 more Structural Telemetry.");
         client.Send("click Learn as admin", "wait 30");
