@@ -151,7 +151,7 @@ public sealed class ClientBuildTests : IDisposable
     }
 
     [Fact]
-    public void APylonFromTheBuildMenuIsCabledToAKilnAndCutAndAGateIsSetAndWiredWithTheSignalTool()
+    public void APylonFromTheBuildMenuIsCabledToAKilnAndCutAndAGateIsSetAndWiredToAnotherWithTheSignalTool()
     {
         using var client = StartSolo();
         client.Send("key f9", "wait 2");
@@ -171,7 +171,7 @@ public sealed class ClientBuildTests : IDisposable
         client.Send("down 1", "wait 2", "up 1", "wait 10", Aim(5, 0), "wait 3");
         Assert.DoesNotContain("Power grid", Hover(client.ShowUntil("Blast Kiln: ")));
 
-        client.Send("key b", "wait 2", "click Learn everything (admin)", "wait 10", "key b", "wait 2", "key q", "wait 2", "click build-tab-Production", "wait 2", "click Logic Gate", "wait 2", Aim(-3, 0), "wait 2", "down 0", "wait 2", "up 0", "wait 5", "key escape", "wait 3");
+        client.Send("key b", "wait 2", "click Learn everything (admin)", "wait 10", "key b", "wait 2", "key q", "wait 2", "click build-tab-Production", "wait 2", "click Logic Gate", "wait 2", Aim(-6, 0), "wait 2", "down 0", "wait 2", "up 0", "wait 2", Aim(-3, 0), "wait 2", "down 0", "wait 2", "up 0", "wait 5", "key escape", "wait 3");
         client.ShowUntil("Logic Gate (AND: 1 when every input is above 0): signal 0");
         client.Send("down 0", "wait 2", "up 0", "wait 10");
         client.ShowUntil("Logic Gate (OR: 1 when any input is above 0)");
@@ -179,9 +179,15 @@ public sealed class ClientBuildTests : IDisposable
         client.ShowUntil("Logic Gate (1 when the inputs add up to more than 0): signal 0");
         client.Send("hold leftShift", "down 0", "wait 2", "up 0", "wait 2", "release leftShift", "wait 10");
         client.ShowUntil("Logic Gate (1 when the inputs add up to more than 1): signal 0");
+        client.Send("down 0", "wait 2", "up 0", "wait 10");
+        client.ShowUntil("Logic Gate (1 when the inputs add up to less than 1): signal 1");
+
+        // Wired into the AND gate beside it, the gate's 1 turns that one on.
         client.Send("key l", "wait 2");
-        client.ShowUntil("Signal tool: click to start a wire from this Logic Gate (signal 0)");
-        client.Send("down 0", "wait 2", "up 0", "wait 2", Aim(5, 0), "wait 3");
-        client.ShowUntil("Click: wire (or unwire) Logic Gate → Blast Kiln");
+        client.ShowUntil("Signal tool: click to start a wire from this Logic Gate (signal 1)");
+        client.Send("down 0", "wait 2", "up 0", "wait 2", Aim(-6, 0), "wait 3");
+        client.ShowUntil("Click: wire (or unwire) Logic Gate → Logic Gate");
+        client.Send("down 0", "wait 2", "up 0", "wait 10", "key l", "wait 3");
+        client.ShowUntil("Logic Gate (AND: 1 when every input is above 0): signal 1");
     }
 }
