@@ -56,6 +56,7 @@ namespace FenraTix.UI
         private VisualElement _adminTools;
         private ScrollView _adminPlayers;
         private ScrollView _adminOutput;
+        private GameClient _adminClient;
         private string _shownPlayers;
         private TextField _saveName;
         private ScrollView _saveList;
@@ -336,10 +337,13 @@ namespace FenraTix.UI
             if (_runner != null)
             {
                 _runner.Notice -= AddNotice;
-                if (_runner.Session != null)
-                {
-                    _runner.Session.Client.AdminOutput -= OnAdminOutput;
-                }
+            }
+
+            // A loaded save rebuilds the scene around the same client, and the runner may go
+            // first: the client this HUD listened to is let go without asking the runner.
+            if (_adminClient != null)
+            {
+                _adminClient.AdminOutput -= OnAdminOutput;
             }
 
             _buildMenuAction?.Disable();
@@ -1435,6 +1439,7 @@ namespace FenraTix.UI
                 }
             });
 
+            _adminClient = client;
             client.AdminOutput += OnAdminOutput;
             RefreshAdminPanel();
         }
