@@ -24,7 +24,7 @@ public sealed class ClientHudTests : IDisposable
     }
 
     /// <summary>Sends a chat line, as Enter, typing and Enter do.</summary>
-    private static void Chat(ClientHost client, string line) => client.Send("key enter", "wait 5", "type chat-input " + line, "key enter", "wait 20");
+    internal static void Chat(ClientHost client, string line) => client.Send("key enter", "wait 5", "type chat-input " + line, "key enter", "wait 20");
 
     [Fact]
     public void ThePauseMenuSavesByNameLoadsFromTheMenuSavesOnLeavingAndQuits()

@@ -110,7 +110,7 @@ public sealed class ClientJoinTests : IDisposable
         }
     }
 
-    private static string ServerLog(string server)
+    internal static string ServerLog(string server)
     {
         string logs = Path.Combine(server, "logs");
         return Directory.Exists(logs) ? string.Join("\n", Directory.GetFiles(logs, "server-*.log").Select(File.ReadAllText)) : "";

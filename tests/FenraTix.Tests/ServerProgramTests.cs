@@ -18,7 +18,7 @@ public sealed class ServerProgramTests : IDisposable
     public ServerProgramTests()
     {
         Directory.CreateDirectory(_folder);
-        WriteConfig("");
+        WriteConfig(_folder, _port, "");
     }
 
     public void Dispose()
@@ -47,7 +47,7 @@ public sealed class ServerProgramTests : IDisposable
     [Fact]
     public void TheCliRunsACommandOnTheRunningServerAndChecksTheAdminPassword()
     {
-        WriteConfig("secret");
+        WriteConfig(_folder, _port, "secret");
         var runner = new ServerRunner(_folder);
         var cli = new CliListener(runner);
         runner.Start();
@@ -134,12 +134,13 @@ public sealed class ServerProgramTests : IDisposable
         Assert.Contains("sc.exe failed.", again);
 
         string[] calls = File.ReadAllLines(scLog);
-        Assert.Equal($"create WellaVelServer binPath= \"\\\"{typeof(ServerRunner).Assembly.Location}\\\" -service -data \\\"{_folder}\\\"\" start= auto DisplayName= \"WellaVel Server\"", calls[0]);
+        Assert.Equal($"create WellaVelServer binPath= \"\\\"{ServerExe}\\\" -service -data \\\"{_folder}\\\"\" start= auto DisplayName= \"WellaVel Server\"", calls[0]);
         Assert.Equal("delete WellaVelServer", calls[1]);
     }
 
-    private void WriteConfig(string adminPassword) => File.WriteAllText(Path.Combine(_folder, "server_config.json"),
-        "{\"schemaVersion\":5,\"network\":{\"serverName\":\"WellaVel server\",\"port\":" + _port + ",\"password\":\"\",\"adminPassword\":\"" + adminPassword +
+    /// <summary>A config for the data folder: the test's port, the admin password given, players without Steam let in, no master server.</summary>
+    internal static void WriteConfig(string folder, int port, string adminPassword) => File.WriteAllText(Path.Combine(folder, "server_config.json"),
+        "{\"schemaVersion\":5,\"network\":{\"serverName\":\"WellaVel server\",\"port\":" + port + ",\"password\":\"\",\"adminPassword\":\"" + adminPassword +
         "\",\"maxPlayers\":6,\"allowNonSteam\":true,\"pauseWhenEmpty\":false,\"welcomeMessage\":\"\",\"masterServer\":\"\",\"showPlayerNamesOnWeb\":true}," +
         "\"world\":{\"activeWorld\":\"world\",\"startSave\":\"\",\"newWorldSeed\":3,\"newWorldHalfSize\":128,\"autosaveMinutes\":5}}");
 
@@ -169,25 +170,35 @@ public sealed class ServerProgramTests : IDisposable
         }
     }
 
-    /// <summary>Starts the built Server.exe under Mono with the sc.exe stand-in first on the PATH.</summary>
+    /// <summary>The built Server.exe beside the tests (the loaded assembly may be a shadow copy without its neighbours).</summary>
+    private static string ServerExe => Path.Combine(AppContext.BaseDirectory, "Server.exe");
+
+    /// <summary>Runs the built Server.exe to its end and returns its exit code and output.</summary>
     private static int RunServerExe(string scLog, out string output, params string[] args)
+    {
+        using Process process = StartServerExe(scLog, args);
+        output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
+    /// <summary>Starts the built Server.exe under Mono with the sc.exe stand-in first on the PATH.</summary>
+    internal static Process StartServerExe(string scLog, params string[] args)
     {
         string root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "FenraTix.sln")))
         {
             root = Path.GetDirectoryName(root);
         }
-        var start = new ProcessStartInfo("mono", "\"" + typeof(ServerRunner).Assembly.Location + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+        var start = new ProcessStartInfo("mono", "\"" + ServerExe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
         {
             UseShellExecute = false,
+            RedirectStandardInput = true,
             RedirectStandardOutput = true,
         };
         start.EnvironmentVariables["PATH"] = Path.Combine(root, "stubs", "sc") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
         start.EnvironmentVariables["SC_STUB_LOG"] = scLog;
-        using Process process = Process.Start(start);
-        output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return process.ExitCode;
+        return Process.Start(start);
     }
 
     /// <summary>Runs the window's message loop until the condition holds.</summary>
