@@ -56,7 +56,6 @@ namespace FenraTix.UI
         private VisualElement _adminTools;
         private ScrollView _adminPlayers;
         private ScrollView _adminOutput;
-        private GameClient _adminClient;
         private string _shownPlayers;
         private TextField _saveName;
         private ScrollView _saveList;
@@ -337,13 +336,10 @@ namespace FenraTix.UI
             if (_runner != null)
             {
                 _runner.Notice -= AddNotice;
-            }
-
-            // A loaded save rebuilds the scene around the same client, and the runner may go
-            // first: the client this HUD listened to is let go without asking the runner.
-            if (_adminClient != null)
-            {
-                _adminClient.AdminOutput -= OnAdminOutput;
+                if (_runner.Session != null)
+                {
+                    _runner.Session.Client.AdminOutput -= OnAdminOutput;
+                }
             }
 
             _buildMenuAction?.Disable();
@@ -1439,7 +1435,6 @@ namespace FenraTix.UI
                 }
             });
 
-            _adminClient = client;
             client.AdminOutput += OnAdminOutput;
             RefreshAdminPanel();
         }
