@@ -391,10 +391,7 @@ namespace UnityEngine
             {
                 if (behaviour.Awoken && !behaviour.IsDestroyed) Call(behaviour, behaviour.Messages.OnApplicationQuit);
             }
-            foreach (GameObject go in Objects.ToArray())
-            {
-                if (!go.IsDestroyed && go.transform.parent == null) DestroyNow(go);
-            }
+            DestroyTrees(Objects.Where(go => !go.IsDestroyed && go.transform.parent == null).ToList());
             Sweep();
             PlayerPrefs.Save();
         }
