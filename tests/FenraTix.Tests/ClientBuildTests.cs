@@ -3,6 +3,8 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
+using static FenraTix.Tests.ClientHudTests;
+
 namespace FenraTix.Tests;
 
 /// <summary>The camera, building and tools of a solo game, driven through the example host as a player uses them.</summary>
@@ -13,16 +15,6 @@ public sealed class ClientBuildTests : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(_data, true); } catch (IOException) { }
-    }
-
-    /// <summary>Starts a solo world with seed 42 and waits for its terrain.</summary>
-    private ClientHost StartSolo()
-    {
-        var client = new ClientHost(_data);
-        client.Send("click play-solo-button", "type solo-world-name Bench", "type solo-seed 42", "click solo-new");
-        client.ShowUntil("Solo  ·  Bench  ·  ");
-        client.Send("wait 60");
-        return client;
     }
 
     /// <summary>"mouse" at the centre of ground cell (x, z), seen from the rig's start pose (focus 0,0, distance 30, yaw 0, pitch 55, 60° view, 1920×1080).</summary>
@@ -41,7 +33,7 @@ public sealed class ClientBuildTests : IDisposable
     [Fact]
     public void TheCameraPansZoomsWithinItsLimitsGrabsAndOrbitsAndKeepsItsPoseForTheWorldAndTheDroneLampIsPutOut()
     {
-        using (var client = StartSolo())
+        using (var client = StartSolo(_data))
         {
             client.Send("hold d", "wait 30", "release d");
             for (int i = 0; i < 20; i++) client.Send("scroll 1", "wait 1");
@@ -56,7 +48,7 @@ public sealed class ClientBuildTests : IDisposable
 
         string prefs = File.ReadAllText(Path.Combine(_data, "FenraTix", "WellaVel", "PlayerPrefs.txt"));
         Assert.Matches(@"WellaVel\.DroneLamp\t0", prefs);
-        string[] pose = Regex.Match(prefs, @"camera\|[^\t]*\|Bench\|1\t([^\r\n]*)").Groups[1].Value.Split(';');
+        string[] pose = Regex.Match(prefs, @"camera\|[^\t]*\|Testland\|1\t([^\r\n]*)").Groups[1].Value.Split(';');
         Assert.True(pose.Length == 5 && float.Parse(pose[0], CultureInfo.InvariantCulture) is > 11f and < 13f, string.Join(";", pose)); // 0.5 s of D at 0.8 × 30 units a second
         Assert.True(float.Parse(pose[1], CultureInfo.InvariantCulture) > 0f, "the middle-button grab moved the focus north");
         Assert.Equal("6", pose[2]); // twenty notches in stop at the nearest distance
@@ -70,7 +62,7 @@ public sealed class ClientBuildTests : IDisposable
     [Fact]
     public void BuildingsArePlacedRefusedWithAReasonOnLevelsDrawnAsBeltLinesAndRemoved()
     {
-        using var client = StartSolo();
+        using var client = StartSolo(_data);
         client.Send(Aim(0, 0), "key 6", "wait 3");
         Assert.Contains("Can't afford: missing 30 Cast Iron", Hover(client.ShowUntil("#tool-name: Container")));
         for (int i = 0; i < 11; i++) client.Send("scroll -1", "wait 1"); // out to 30 × 1.15^11, where a lake and hills are in view
@@ -108,7 +100,7 @@ public sealed class ClientBuildTests : IDisposable
     [Fact]
     public void RAndShiftRTurnWhatIsPlacedAndTheHotbarTakesABuildingDraggedFromTheMenuTillARightClick()
     {
-        using var client = StartSolo();
+        using var client = StartSolo(_data);
         // R, R, Shift+R: the Container faces east, taking in on its west side and giving out on its east side.
         client.Send("key f9", "wait 2", "click Cast Iron", "click +100", "key f9", "wait 2", "key 6", "wait 2", "key r", "wait 2", "key r", "wait 2",
             "hold leftShift", "key r", "wait 2", "release leftShift", Aim(0.5, 0.5), "wait 2", "down 0", "wait 2", "up 0", "wait 10", "key 1", Aim(-1, 0), "wait 3");
@@ -128,7 +120,7 @@ public sealed class ClientBuildTests : IDisposable
     [Fact]
     public void TheMoveSignalHandDrillAndScanToolsDoWhatTheySay()
     {
-        using var client = StartSolo();
+        using var client = StartSolo(_data);
         client.Send("key f9", "wait 2", "click Cast Iron", "click +100", "key f9", "wait 2", Aim(0, 0), "key 6", "wait 2", "down 0", "wait 2", "up 0", "wait 2", "key 6", "wait 5");
         client.ShowUntil("Container (0/5000)");
         client.Send("key m", "wait 3");
@@ -153,7 +145,7 @@ public sealed class ClientBuildTests : IDisposable
     [Fact]
     public void APylonFromTheBuildMenuIsCabledToAKilnAndCutAndAGateIsSetAndWiredToAnotherWithTheSignalTool()
     {
-        using var client = StartSolo();
+        using var client = StartSolo(_data);
         client.Send("key f9", "wait 2");
         foreach (string item in new[] { "Cast Iron", "Refined Copper", "Copper Wire", "Basalt Stone", "Ferrite", "Iron Rod" })
             client.Send("click " + item, "click +100");
