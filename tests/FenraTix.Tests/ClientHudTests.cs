@@ -55,6 +55,7 @@ public sealed class ClientHudTests : IDisposable
         client.ShowUntil("Solo  ·  Testland");
         client.Send("key escape", "wait 5", "click pause-quit");
         Assert.Equal(0, client.WaitForExit());
+        Assert.DoesNotContain("Exception:", client.Output);
     }
 
     [Fact]

@@ -34,7 +34,7 @@ namespace FenraTix.Game
         /// <summary>The running session, whichever mode this is.</summary>
         public GameSession Session => EnsureSession()?.Session;
 
-        public SimWorld World => Session.Client.World;
+        public SimWorld World => Session?.Client.World;
 
         /// <summary>The cell this player owns in a cell game, or the fixed cell in a single-player one.</summary>
         public int LocalPlayerId => Session.Client.PlayerId;
