@@ -449,6 +449,14 @@ namespace FenraTix.Networking
             }
             _verifying.Clear();
 
+            // Connections whose hello has not come yet are turned away too.
+            foreach (var pending in _pending)
+            {
+                pending.Send(NetMessages.Reject(reason));
+                pending.Close();
+            }
+            _pending.Clear();
+
             // This works on a copy because Leave removes from _players.
             foreach (var player in _players.ToArray())
             {

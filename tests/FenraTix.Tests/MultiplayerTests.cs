@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using FenraTix.Networking;
 using FenraTix.Networking.Discovery;
@@ -7,6 +9,8 @@ using FenraTix.Networking.Identity;
 using FenraTix.Networking.Master;
 using FenraTix.Simulation;
 using FenraTix.Simulation.Buildings;
+using FenraTix.Simulation.Commands;
+using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.World;
 using Xunit;
 
@@ -62,6 +66,17 @@ public sealed class MultiplayerTests : IDisposable
         ada.Client.SendChat("hello");
         Loopback.Play(host, new[] { ada, bob }, () => heard.Contains("Ada: hello"));
         lock (_log) Assert.Contains("[chat] Ada: hello", _log);
+
+        // A join given up while it still connects leaves no socket open: the other end reads to its close.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        GameSession.Join(Definitions, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "Cy", "").Dispose();
+        using TcpClient accepted = listener.AcceptTcpClient();
+        listener.Stop();
+        accepted.ReceiveTimeout = 5000;
+        while (accepted.GetStream().Read(new byte[256], 0, 256) > 0)
+        {
+        }
     }
 
     [Fact]
@@ -94,6 +109,11 @@ public sealed class MultiplayerTests : IDisposable
     {
         string folder = StartMasterServer(out int masterPort);
         ServerHost host = Host(new ServerSettings { ServerName = "Listed", MasterServer = "127.0.0.1:" + masterPort });
+        // A Shaper cabled to a Solar Array: a grid whose demand is the Shaper's 3000 kW.
+        Worlds.Run(host.World, Enumerable.Range(1, 19).Select(node => (SimCommand)new UnlockNodeCommand(0, node))
+            .Prepend(new SetUnlimitedMaterialsCommand(0, 1, true)).Concat(new[] { Worlds.Place(30, 0, 0), Worlds.Place(4, 3, 0) }).ToArray());
+        Worlds.Run(host.World, new ConnectCableCommand(1, new GridPos(0, 0), 0, new GridPos(3, 0), 0));
+        Assert.Equal(3000, host.World.Power.Grids.Sum(grid => grid.DemandKw));
         host.StartMasterLink("dedicated");
         Loopback.Play(host, new GameSession[0], () => host.MasterStatus?.StartsWith("Listed") == true);
 
@@ -108,6 +128,7 @@ public sealed class MultiplayerTests : IDisposable
         using JsonDocument details = JsonDocument.Parse(File.ReadAllText(Path.Combine(games, "details.json")));
         Assert.Equal("9", details.RootElement.GetProperty("world").GetProperty("seed").GetString());
         Assert.Equal(256, details.RootElement.GetProperty("world").GetProperty("sizeStuds").GetInt32());
+        Assert.Equal(3000, details.RootElement.GetProperty("power").GetProperty("demandKw").GetDouble());
         foreach (string map in new[] { "area.png", "world.png" })
         {
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(Path.Combine(games, map)).Take(4));
@@ -137,6 +158,14 @@ public sealed class MultiplayerTests : IDisposable
     {
         ServerHost host = Host(new ServerSettings { ServerName = "On the LAN" });
         Assert.Null(host.DiscoveryError);
+        // A query cut short after its header is not answered, and the server goes on answering.
+        using (var stray = new UdpClient())
+        {
+            stray.Send(new byte[] { (byte)'T', (byte)'G', (byte)'L', (byte)'N', 1, 1, 7 }, 7, new IPEndPoint(IPAddress.Loopback, DiscoveryProtocol.Port));
+        }
+        // A reply whose name has a length prefix that never ends is not one.
+        byte[] reply = DiscoveryProtocol.Reply(1, new ServerAnnouncement { Name = "x" }).Take(6 + 8 + 8 + 4).Concat(Enumerable.Repeat((byte)0xFF, 5)).ToArray();
+        Assert.False(DiscoveryProtocol.TryReadReply(reply, out _, out _));
         var browser = Own(new ServerBrowser());
         browser.Refresh(new (string, int)[0]);
         Loopback.Play(host, new GameSession[0], () =>

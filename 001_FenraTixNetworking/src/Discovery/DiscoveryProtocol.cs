@@ -53,9 +53,15 @@ namespace FenraTix.Networking.Discovery
             nonce = 0;
             using var reader = Open(data, QueryType);
             if (reader == null) return false;
-            // A query cut short after its header throws here; nothing catches it in this method.
-            nonce = reader.ReadInt64();
-            return true;
+            try
+            {
+                nonce = reader.ReadInt64();
+                return true;
+            }
+            catch (EndOfStreamException)
+            {
+                return false; // A query cut short after its header.
+            }
         }
 
         /// <summary>A reply's nonce and description, or false when the message is not one.</summary>
@@ -82,10 +88,10 @@ namespace FenraTix.Networking.Discovery
                 };
                 return true;
             }
-            catch (Exception exception) when (exception is IOException or EndOfStreamException)
+            catch (Exception exception) when (exception is IOException or EndOfStreamException or FormatException)
             {
-                // A short reply throws EndOfStreamException, which is an IOException. Bad UTF-8 or
-                // a bad string length may throw something else.
+                // A short reply throws EndOfStreamException, which is an IOException; a string
+                // length prefix that runs past five bytes throws FormatException.
                 return false; // Something else's broadcast that happens to share the port.
             }
         }

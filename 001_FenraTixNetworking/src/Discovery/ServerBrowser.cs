@@ -181,7 +181,7 @@ public sealed class ServerBrowser : IDisposable
         }
 
         byte[] b = parsed.GetAddressBytes();
-        bool lan = b.Length == 4 && ((b[0] == 192 && b[1] == 168) || b[0] == 10);
+        bool lan = b.Length == 4 && ((b[0] == 192 && b[1] == 168) || b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31));
         return lan ? 2 : 1;
     }
 

@@ -191,7 +191,7 @@ namespace FenraTix.Networking.Master
                 topBuilders = topBuilders,
                 entities = new { total = world.Entities.Count, crafters, crafting, byKind = kinds.OrderByDescending(p => p.Value).ThenBy(p => p.Key).Take(40).Select(p => new { name = p.Key, count = p.Value }).ToList() },
                 automation = new { conveyors, pipes, rail, locomotives, extractors },
-                power = new { capacityKw = capacity / 1000.0, demandKw = demand / 1000.0, grids = world.Power.Grids.Count, cableLinks = world.Power.Links.Count },
+                power = new { capacityKw = capacity, demandKw = demand, grids = world.Power.Grids.Count, cableLinks = world.Power.Links.Count },
                 rates = rates.Take(40).ToList(),
                 produced = topProduced,
                 stored = topStored,

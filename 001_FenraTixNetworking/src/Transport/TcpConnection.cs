@@ -108,6 +108,12 @@ namespace FenraTix.Networking.Transport
                 lock (_sendLock)
                 {
                     Attach(client);
+                    // Close found no client while the connect was under way, so this one closes it.
+                    if (!_open)
+                    {
+                        client.Close();
+                        return;
+                    }
                     foreach (var frame in _pendingSends)
                     {
                         WriteFrame(frame);
