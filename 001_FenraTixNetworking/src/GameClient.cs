@@ -250,6 +250,9 @@ namespace FenraTix.Networking
                     for (int i = 0; i < count; i++)
                         _players.Add(new PlayerInfo(r.ReadInt32(), r.ReadString(),
                             r.ReadString(), r.ReadBoolean(), r.ReadInt32()));
+                    // A player who has left takes their drone pose along.
+                    foreach (int id in new List<int>(_otherDrones.Keys))
+                        if (!_players.Exists(p => p.Id == id)) _otherDrones.Remove(id);
                     break;
                 }
                 case MessageType.Chat:

@@ -139,7 +139,7 @@ namespace FenraTix.Networking
                     if (give.Length != 3 || !int.TryParse(give[0], out int giveTarget) ||
                         !int.TryParse(give[2], out int giveCount) || giveCount <= 0 ||
                         !Enum.TryParse(give[1].Replace("_", ""), ignoreCase: true, out ItemType giveType) ||
-                        giveType == ItemType.None)
+                        giveType == ItemType.None || !Enum.IsDefined(typeof(ItemType), giveType))
                     {
                         output.Add("Usage: /give <player id> <item> <count>   e.g. /give 1 CastIron 200 (items: " +
                                    string.Join(", ", Enum.GetNames(typeof(ItemType)).Skip(1)) + ")");

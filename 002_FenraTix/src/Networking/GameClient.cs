@@ -315,6 +315,9 @@ public sealed class GameClient : IDisposable
                     _players.Add(new PlayerInfo(reader.ReadInt32(), reader.ReadString(),
                                                 reader.ReadString(), reader.ReadBoolean(), reader.ReadInt32()));
                 }
+                // A player who has left takes their drone pose along.
+                foreach (int id in new List<int>(_otherDrones.Keys))
+                    if (!_players.Exists(p => p.Id == id)) _otherDrones.Remove(id);
                 break;
             }
 
@@ -342,7 +345,7 @@ public sealed class GameClient : IDisposable
                 int id = reader.ReadInt32();
                 var pose = (reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(),
                             reader.ReadSingle(), reader.ReadSingle());
-                // Keeps only the latest pose for each player. Entries are never removed here.
+                // Keeps only the latest pose for each player; a player list without them removes it.
                 if (id != PlayerId) _otherDrones[id] = pose;
                 break;
             }

@@ -465,7 +465,8 @@ public sealed class ServerConsole
                 // are dropped and the case is ignored, so "cast_iron" parses as CastIron.
                 // ItemType.None is refused.
                 if (giveParts.Length != 3 || !int.TryParse(giveParts[0], out var giveTo) || !int.TryParse(giveParts[2], out var giveCount) || giveCount <= 0 ||
-                    !Enum.TryParse<ItemType>(giveParts[1].Replace("_", ""), true, out var giveItem) || giveItem == ItemType.None)
+                    !Enum.TryParse<ItemType>(giveParts[1].Replace("_", ""), true, out var giveItem) || giveItem == ItemType.None ||
+                    !Enum.IsDefined(typeof(ItemType), giveItem))
                 {
                     output.Add("Usage: /give <player id> <item> <count>   e.g. /give 1 CastIron 200 (items: " +
                         string.Join(", ", Enum.GetNames(typeof(ItemType)).Skip(1)) + ")");

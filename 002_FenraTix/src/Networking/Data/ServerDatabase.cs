@@ -85,10 +85,11 @@ namespace FenraTix.Networking.Data
             else if (database.UserVersion > SchemaVersion)
             {
                 // The instance is disposed before the throw, because the caller never receives it
-                // to dispose.
+                // to dispose; the version is read first.
+                int version = database.UserVersion;
                 database.Dispose();
                 throw new InvalidDataException(
-                    $"{System.IO.Path.GetFileName(Path)} was written by a newer version (schema {database.UserVersion}).");
+                    $"{System.IO.Path.GetFileName(Path)} was written by a newer version (schema {version}).");
             }
 
             return database;
