@@ -131,6 +131,12 @@ public sealed class ClientBuildTests : IDisposable
         Assert.StartsWith("Container (0/5000)", Hover(client.ShowUntil("Container (0/5000)")));
         client.Send(Aim(0, 0), "wait 3");
         Assert.Equal("", Hover(client.ShowUntil("#sim-status")));
+        // A belt is moved with one click, as a line of one cell.
+        client.Send("key 1", Aim(-4, 2), "wait 3", "down 0", "wait 3", "up 0", "wait 10", "key 1", "wait 3", "key m", "wait 3", "down 0", "wait 2", "up 0", "wait 3");
+        client.ShowUntil("Moving Beltway");
+        client.Send(Aim(-7, 2), "wait 3", "down 0", "wait 2", "up 0", "wait 10", "key m", "wait 3", Aim(-7, 2), "wait 3");
+        Assert.StartsWith("Beltway: 0 items", Hover(client.ShowUntil("Beltway: 0 items")));
+        Assert.DoesNotContain("Exception", client.Output);
 
         client.Send("key l", "wait 3");
         client.ShowUntil("Signal tool: click a sensor or a Logic Gate to start a wire");

@@ -1059,7 +1059,8 @@ namespace FenraTix.Building
 
         private void CommitLine()
         {
-            foreach (var step in _linePath) SubmitPlace(step.Cell, step.Facing);
+            // A copy is walked: a move's placement ends the move with Select(null), which clears the path.
+            foreach (var step in _linePath.ToArray()) SubmitPlace(step.Cell, step.Facing);
             // After a line of more than one cell, the next placement faces the way the line ended.
             if (_linePath.Count > 1) _facing = _linePath[_linePath.Count - 1].Facing;
             CancelLine();

@@ -509,10 +509,12 @@ namespace FenraTix.Building
                 }
 
                 // Destroying the old view and making a new one replaces the whole rail model with
-                // the shape of its new mask; its pick box and lamp entries are not rebuilt here.
+                // the shape of its new mask; its pick box goes with it and is made anew.
                 Object.Destroy(old);
+                if (_pickBoxes.TryGetValue(rail.Id, out Collider box)) _pickEntities.Remove(box);
                 _entityViews[rail.Id] = _factory.CreateEntityView(
                     rail, _runner.World.Map, RailMask(rail.Origin));
+                AddPickBox(rail, _entityViews[rail.Id]);
             }
         }
 

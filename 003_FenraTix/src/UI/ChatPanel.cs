@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -162,12 +163,18 @@ namespace FenraTix.UI
         }
 
         // Text goes through this before it is wrapped in a `noparse` tag, so a player typing `<b>`
-        // ends up on the screen as the characters they typed. Removing `noparse` tags from the text
-        // keeps a player from closing the wrapper early.
+        // ends up on the screen as the characters they typed. Removing `noparse` tags from the text,
+        // in any case and until none is left, keeps a player from closing the wrapper early.
         private static string Plain(string text)
         {
             // A null name or text becomes empty rather than throwing.
-            return (text ?? "").Replace("</noparse>", "").Replace("<noparse>", "");
+            string plain = text ?? "";
+            for (string last = null; last != plain;)
+            {
+                last = plain;
+                plain = Regex.Replace(plain, "</?noparse>", "", RegexOptions.IgnoreCase);
+            }
+            return plain;
         }
 
         private void Add(string markup, bool isNotice, float now)

@@ -776,6 +776,16 @@ namespace FenraTix.UI
                 return;
             }
 
+            // One full-screen window at a time: the build menu closes the others.
+            if (open)
+            {
+                CloseMatrix();
+                CloseHandbook();
+                CloseStats();
+                CloseShop();
+                CloseSpawnMenu();
+            }
+
             if (IsBuildMenuOpen != open)
             {
                 // The click sound plays only on a real change, so calling this with the current
