@@ -7,7 +7,7 @@ namespace FenraTix.Networking.Data;
 
 /// <summary>
 /// A durable ban by cryptographic player identity or transport address. The addon that banned them
-/// built this before TERRA-GRID shipped (terra-grid ADR-0012).
+/// built this before TERRA-GRID shipped.
 /// </summary>
 public sealed class BanEntry
 {
@@ -27,7 +27,7 @@ public sealed class BanEntry
     public DateTime BannedUtc { get; set; }
 }
 
-/// <summary>The ban list, persisted as one LiteDB collection (ADR-0003).</summary>
+/// <summary>The ban list, persisted as one LiteDB collection.</summary>
 public sealed class BanList
 {
     /// <summary>Loads once at world open; pass no database for an in-memory list (tests).</summary>
@@ -88,7 +88,7 @@ public sealed class BanList
     }
 
     /// <summary>
-    /// Adds the addon's bans.json entries over an empty list (ADR-0003's one-time import). Returns the
+    /// Adds the addon's bans.json entries over an empty list (the one-time import). Returns the
     /// ban count afterwards.
     /// </summary>
     internal int Import(BanListFile file)

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace FenraTix.Networking.Data;
 
 /// <summary>
-/// The ban-list DTO the addon wrote before TERRA-GRID existed (terra-grid ADR-0012): the import format.
-/// Read whole by System.Text.Json as of <see cref="CurrentSchemaVersion"/> (ADR-0008).
+/// The ban-list DTO the addon wrote before TERRA-GRID existed: the import format.
+/// Read whole by System.Text.Json as of <see cref="CurrentSchemaVersion"/>.
 /// </summary>
 public sealed class BanListFile
 {

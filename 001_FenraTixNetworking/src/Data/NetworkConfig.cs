@@ -1,7 +1,7 @@
 namespace FenraTix.Networking.Data;
 
 /// <summary>
-/// The network section of TheWellaVel.json as it lived at schema version 2 (terra-grid ADR-0013):
+/// The network section of TheWellaVel.json as it lived at schema version 2:
 /// the nested shape the import reads and the render tier's globe.js writes back.
 /// </summary>
 public sealed class NetworkConfig

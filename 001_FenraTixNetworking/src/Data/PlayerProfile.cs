@@ -6,9 +6,9 @@ using LiteDB;
 namespace FenraTix.Networking.Data;
 
 /// <summary>
-/// A player account as the server remembers it (ADR-0022): a number a deleted avatar's eyes can still
+/// A player account as the server remembers it: a number a deleted avatar's eyes can still
 /// carry, the seen-aboard facts, and the settings the player chose. Keyed by the cryptographic identity
-/// token; this class never names the scheme, so the fade to real auth keeps this shape (ADR-0020).
+/// token; this class never names the scheme, so the fade to real auth keeps this shape.
 /// </summary>
 public sealed class PlayerProfile
 {
@@ -29,12 +29,12 @@ public sealed class PlayerProfile
 
     public bool IsAdmin { get; set; }
 
-    /// <summary>The player's chosen settings, one flat string map the client and server agree on (ADR-0022).</summary>
+    /// <summary>The player's chosen settings, one flat string map the client and server agree on.</summary>
     public Dictionary<string, string> Settings { get; set; } = new();
 }
 
 /// <summary>
-/// The player-profile store (ADR-0022): the roster the admin browser shows and the record a returning
+/// The player-profile store: the roster the admin browser shows and the record a returning
 /// player's id comes back from. One LiteDB collection with a nextId sidecar in meta, next to the avatars.
 /// </summary>
 public sealed class PlayerProfileStore
@@ -74,7 +74,7 @@ public sealed class PlayerProfileStore
 
     /// <summary>
     /// The profile for a verified identity, creating one on first sight. The caller saves after a join,
-    /// which is how connection rate meets the persistence cost (ADR-0011).
+    /// which is how connection rate meets the persistence cost.
     /// </summary>
     public PlayerProfile GetOrCreate(string identity, string displayName, DateTime nowUtc, out bool created)
     {
@@ -93,7 +93,7 @@ public sealed class PlayerProfileStore
     }
 
     /// <summary>
-    /// Adds profiles from a profiles.json (ADR-0003's import); a no-op on a non-empty store. Returns the
+    /// Adds profiles from a profiles.json (the one-time import); a no-op on a non-empty store. Returns the
     /// count. Imported ids keep their value: avatar eyes recorded at snapshot time still match.
     /// </summary>
     internal int Import(PlayerProfilesFile file)
@@ -119,7 +119,7 @@ public sealed class PlayerProfileStore
         return _profiles.Count;
     }
 
-    /// <summary>The admin's delete (ADR-0022): the account only; avatars stay, and true erasure is the edit console's job.</summary>
+    /// <summary>The admin's delete: the account only; avatars stay, and true erasure is the edit console's job.</summary>
     public bool Delete(int id)
     {
         if (!_byId.TryGetValue(id, out var profile))

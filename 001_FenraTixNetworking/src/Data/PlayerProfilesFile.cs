@@ -4,7 +4,7 @@ namespace FenraTix.Networking.Data;
 
 /// <summary>
 /// The player-profile DTO of maps/thewellavel/profiles.json as the addon's PlayerProfiles.lua wrote it
-/// (ADR-0022) — the import format, and its own envelope next to the addon's world.txt.
+/// — the import format, and its own envelope next to the addon's world.txt.
 /// </summary>
 public sealed class PlayerProfilesFile
 {

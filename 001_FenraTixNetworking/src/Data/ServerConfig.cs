@@ -3,9 +3,9 @@ using System;
 namespace FenraTix.Networking.Data;
 
 /// <summary>
-/// The whole config.json (ADR-0003): the WellaVel panel writes this, the server reads it, one renderer
+/// The whole config.json: the WellaVel panel writes this, the server reads it, one renderer
 /// target. Saves across renderer reloads; each save rewrites it reformatted. The nested Network/World
-/// shape is the addon's TheWellaVel.json at schema version 2 (terra-grid ADR-0013) — its import format;
+/// shape is the addon's TheWellaVel.json at schema version 2 — its import format;
 /// the addon's layout.json is its hand-editable split of this same config.
 /// </summary>
 public sealed class ServerConfig
@@ -66,13 +66,13 @@ public sealed class ServerConfig
 
         if (SchemaVersion < 4 && World.NewWorldHalfSize == 8192)
         {
-            World.NewWorldHalfSize = 2048; // the v3 default proved too heavy to build (ADR-0021): reads as unset
+            World.NewWorldHalfSize = 2048; // the v3 default proved too heavy to build: reads as unset
         }
 
         // Only the exact old default name is replaced; a name the user chose stays.
         if (SchemaVersion < 5 && Network.ServerName == OldDefaultServerName)
         {
-            Network.ServerName = new NetworkConfig().ServerName; // the one-time rename (ADR-0023)
+            Network.ServerName = new NetworkConfig().ServerName; // the one-time rename
         }
 
         // The version is bumped only after the migrations above, since they test the old value.

@@ -1,6 +1,6 @@
 namespace FenraTix.Networking.Discovery;
 
-/// <summary>What one server advertised: the row a client's server list draws (ADR-0023).</summary>
+/// <summary>What one server advertised: the row a client's server list draws.</summary>
 public sealed class ServerAnnouncement
 {
     /// <summary>

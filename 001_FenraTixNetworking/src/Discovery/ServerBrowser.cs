@@ -8,8 +8,8 @@ using System.Threading.Tasks;
 namespace FenraTix.Networking.Discovery;
 
 /// <summary>
-/// The client's discovery half (ADR-0023): queries that find servers on this network, queries bound for
-/// named favourites, and the replies that answer each. One UDP socket; closing it cancels every query (ADR-0009).
+/// The client's discovery half: queries that find servers on this network, queries bound for
+/// named favourites, and the replies that answer each. One UDP socket; closing it cancels every query.
 /// </summary>
 public sealed class ServerBrowser : IDisposable
 {
@@ -27,7 +27,7 @@ public sealed class ServerBrowser : IDisposable
 
     public IReadOnlyList<ServerAnnouncement> LocalServers => _local;
 
-    /// <summary>The stored answer for a favourite, null until one replies (ADR-0023): offline, not absent.</summary>
+    /// <summary>The stored answer for a favourite, null until one replies: offline, not absent.</summary>
     public ServerAnnouncement FavouriteStatus(string host, int port)
     {
         return _favourites.TryGetValue(FavouriteKey(host, port), out var info) ? info : null;
@@ -139,7 +139,7 @@ public sealed class ServerBrowser : IDisposable
             }
         }
         catch (SocketException)
-        { // the poll that reports an earlier datagram's death (ADR-0010's rule): drain again next frame
+        { // the poll that reports an earlier datagram's death: drain again next frame
         }
         catch (ObjectDisposedException)
         {
@@ -170,7 +170,7 @@ public sealed class ServerBrowser : IDisposable
     }
 
     /// <summary>
-    /// Which address to keep when one server answers more than once (ADR-0023): a LAN address beats any
+    /// Which address to keep when one server answers more than once: a LAN address beats any
     /// other address, which beats loopback or an address that does not parse.
     /// </summary>
     private static int Rank(string address)
