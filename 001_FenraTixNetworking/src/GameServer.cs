@@ -28,7 +28,7 @@ namespace FenraTix.Networking
         /// <summary>
         /// This is fixed, so the simulation runs the same whatever the frame rate is.
         /// </summary>
-        private const double StepSeconds = 1.0 / 60;
+        private const double StepSeconds = 1.0 / SimConstants.TicksPerSecond;
 
         /// <summary>
         /// Seconds a Steam login may wait for Steam's answer.
@@ -403,7 +403,7 @@ namespace FenraTix.Networking
             foreach (var player in _players)
             {
                 var info = new WelcomeInfo(player.Profile.Id, player.Name, null,
-                    reason: 1, Settings.ServerName, WorldName);
+                    reason: NetMessages.WelcomeWorldChanged, Settings.ServerName, WorldName);
                 player.Connection.Send(NetMessages.Welcome(info, snapshot));
             }
 
@@ -506,7 +506,7 @@ namespace FenraTix.Networking
             }
 
             // Every 300 ticks the players get a checksum of the world to compare with their own.
-            if (World.Tick % 300 == 0)
+            if (World.Tick % SimConstants.ChecksumIntervalTicks == 0)
             {
                 Broadcast(NetMessages.Checksum(World.Tick, World.ComputeChecksum()));
             }
@@ -551,7 +551,7 @@ namespace FenraTix.Networking
                     }
 
                     int version = reader.ReadInt32();
-                    if (version != 26)
+                    if (version != NetMessages.ProtocolVersion)
                     {
                         // The trusted mark is dropped on every refusal; otherwise it would stay
                         // behind for a connection that has been closed.
@@ -817,7 +817,7 @@ namespace FenraTix.Networking
                 playerId: profile.Id,
                 displayName: displayName,
                 lastSeenUtc: lastSeen,
-                reason: 0,
+                reason: NetMessages.WelcomeJoined,
                 Settings.ServerName,
                 WorldName);
 
@@ -967,7 +967,7 @@ namespace FenraTix.Networking
             FlushEmptyTicks();
             Log?.Invoke($"{player.Name} was out of sync at tick {World.Tick}; sending a fresh copy of the world.");
             var info = new WelcomeInfo(player.Profile.Id, player.Name, null,
-                reason: 1, Settings.ServerName, WorldName);
+                reason: NetMessages.WelcomeWorldChanged, Settings.ServerName, WorldName);
             player.Connection.Send(NetMessages.Welcome(info, Snapshot()));
         }
 

@@ -538,7 +538,7 @@ namespace FenraTix.Networking
                     break;
 
                 case "/maxplayers":
-                    if (!int.TryParse(rest, out int count) || count < 1 || count > 6)
+                    if (!int.TryParse(rest, out int count) || count < 1 || count > ServerSettings.MaxPlayerLimit)
                     {
                         output.Add($"Usage: /maxplayers <1-6>  (now {Settings.MaxPlayers})");
                     }

@@ -7,6 +7,7 @@ using FenraTix.Networking.Data;
 using FenraTix.Networking.Discovery;
 using FenraTix.Networking.Identity;
 using FenraTix.Networking.Master;
+using FenraTix.Networking.Protocol;
 using FenraTix.Networking.Saves;
 using FenraTix.Networking.Transport;
 using FenraTix.Simulation.Buildings;
@@ -63,7 +64,7 @@ namespace FenraTix.Networking
                 // kept for DiscoveryError and the game port stays open.
                 try
                 {
-                    _discovery = new DiscoveryResponder(27020);
+                    _discovery = new DiscoveryResponder(DiscoveryProtocol.Port);
                 }
                 catch (SocketException e)
                 {
@@ -112,7 +113,7 @@ namespace FenraTix.Networking
             MaxPlayers = Settings.MaxPlayers,
             HasPassword = !string.IsNullOrEmpty(Settings.Password),
             AllowNonSteam = Settings.AllowNonSteam,
-            ProtocolVersion = 26
+            ProtocolVersion = NetMessages.ProtocolVersion
         };
 
         #region The world

@@ -12,13 +12,13 @@ public sealed class NetworkConfig
     /// </summary>
     public string ServerName { get; set; } = "WellaVel server";
 
-    public int Port { get; set; } = 27015;
+    public int Port { get; set; } = ServerSettings.DefaultPort;
 
     public string Password { get; set; } = "";
 
     public string AdminPassword { get; set; } = "";
 
-    public int MaxPlayers { get; set; } = 6;
+    public int MaxPlayers { get; set; } = ServerSettings.MaxPlayerLimit;
 
     public bool AllowNonSteam { get; set; } = true;
 

@@ -22,7 +22,7 @@ public sealed class ServerConfig
         Port = Network.Port,
         Password = Network.Password ?? "",
         AdminPassword = Network.AdminPassword ?? "",
-        MaxPlayers = Math.Max(1, Math.Min(6, Network.MaxPlayers)),
+        MaxPlayers = Math.Max(1, Math.Min(ServerSettings.MaxPlayerLimit, Network.MaxPlayers)),
         AllowNonSteam = Network.AllowNonSteam,
         PauseWhenEmpty = Network.PauseWhenEmpty,
         WelcomeMessage = Network.WelcomeMessage ?? "",

@@ -214,7 +214,7 @@ public sealed class ServerData
       var schema = JsonFiles.SchemaVersionOf(path);
       // 5 is the newest schema this build understands; a newer file throws instead of being
       // downgraded.
-      if (schema > 5)
+      if (schema > ServerConfig.CurrentSchemaVersion)
          throw new InvalidDataException(
             $"{ConfigFile} was written by a newer version (schema {schema}).");
 
@@ -278,7 +278,7 @@ public sealed class ServerData
       }
 
       _notes.Add(
-         $"Upgraded {ConfigFile} to schema {5} " +
+         $"Upgraded {ConfigFile} to schema {ServerConfig.CurrentSchemaVersion} " +
          $"(the old file is {ConfigFile}.schema0.bak).");
       return config;
    }

@@ -13,7 +13,7 @@ namespace FenraTix.Networking.Discovery;
 /// </summary>
 public sealed class ServerBrowser : IDisposable
 {
-    public ServerBrowser(int discoveryPort = 27020)
+    public ServerBrowser(int discoveryPort = DiscoveryProtocol.Port)
     {
         _discoveryPort = discoveryPort;
         // Port 0 lets the OS pick a free local port, and broadcast must be enabled before sending

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using FenraTix.Networking.Protocol;
 using FenraTix.Networking.Transport;
 
 namespace FenraTix.Networking.Master
@@ -106,7 +107,7 @@ namespace FenraTix.Networking.Master
                 var facts = _describe();
                 _control = TcpConnection.Connect(_host, _port);
                 _control.Send(MasterProtocol.RegisterMessage(facts.Name, facts.World, facts.Players, facts.MaxPlayers,
-                    26, facts.HasPassword, facts.Port, _kind));
+                    NetMessages.ProtocolVersion, facts.HasPassword, facts.Port, _kind));
                 _nextUpdate = _clock + UpdateSeconds;
                 // Details go out 3 s after connecting and maps 10 s after, though only once
                 // Registered has set GameId.
