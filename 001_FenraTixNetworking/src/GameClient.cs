@@ -193,7 +193,7 @@ namespace FenraTix.Networking
                     byte[] snapshot = NetMessages.Unpack(r.ReadBytes(r.ReadInt32()));
 
                     DateTime? seen = lastSeen > 0
-                        ? new DateTime(lastSeen, DateTimeKind.Utc) : (DateTime?)null;
+                        ? new DateTime(lastSeen, DateTimeKind.Utc) : null;
                     bool replacing = State == ClientState.Connected;
                     PlayerId = id;
                     Welcome = new WelcomeInfo(id, world,

@@ -216,8 +216,7 @@ namespace FenraTix.Networking
         /// </summary>
         public (long bytesIn, long bytesOut) TrafficOf(int playerId)
         {
-            var player = _players.Find(p => p.Profile.Id == playerId);
-            return player?.Connection is TcpConnection connection ? (connection.BytesIn, connection.BytesOut) : (0, 0);
+            return _players.Find(p => p.Profile.Id == playerId)?.Connection is TcpConnection connection ? (connection.BytesIn, connection.BytesOut) : (0, 0);
         }
 
         /// <summary>
@@ -947,8 +946,7 @@ namespace FenraTix.Networking
             // on the next Update.
             if (_clock < _nextPing || _players.Count == 0) return;
             _nextPing = _clock + PingIntervalSeconds;
-            var message = NetMessages.Ping(_pingClock.ElapsedTicks);
-            Broadcast(message);
+            Broadcast(NetMessages.Ping(_pingClock.ElapsedTicks));
 
             RebuildPlayerList();
         }

@@ -186,7 +186,7 @@ namespace FenraTix.Networking
                 return seed;
             }
             long ticks = DateTime.UtcNow.Ticks * unchecked((long)0x9E3779B97F4A7C15UL);
-            return (ulong)(ticks ^ (long)(ticks >>> 29)) % 1_000_000_000 + 1;
+            return (ulong)(ticks ^ (ticks >>> 29)) % 1_000_000_000 + 1;
         }
 
         #endregion
@@ -257,8 +257,7 @@ namespace FenraTix.Networking
         /// </summary>
         public string Save(string name)
         {
-            var savedAs = (RequireSaves()).Save(World, name);
-            return Record(savedAs);
+            return Record(RequireSaves().Save(World, name));
         }
 
         /// <summary>Save to numbered slot <paramref name="slot"/>, counted from 1.</summary>

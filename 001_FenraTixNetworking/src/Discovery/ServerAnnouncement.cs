@@ -33,5 +33,5 @@ public sealed class ServerAnnouncement
     /// <summary>Stamped by the browser on replies it asked for; zero otherwise.</summary>
     public int PingMilliseconds { get; set; }
 
-    public string Endpoint => string.Concat(Address + ":" + GamePort);
+    public string Endpoint => Address + ":" + GamePort;
 }

@@ -238,9 +238,7 @@ namespace FenraTix.Networking.Master
             // starts over.
             Task<(byte[], byte[])> done = _maps;
             _maps = null;
-            (byte[] Area, byte[] World) = done.GetAwaiter().GetResult();
-            area = Area;
-            wholeWorld = World;
+            (area, wholeWorld) = done.GetAwaiter().GetResult();
             return true;
         }
 
