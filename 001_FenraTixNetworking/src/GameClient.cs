@@ -108,7 +108,7 @@ namespace FenraTix.Networking
         public event Action<ChatLine> ChatReceived;
 
         /// <summary>
-        /// Where the other players' vessels were last reported, keyed by id.
+        /// Where the other players' drones were last reported, keyed by id.
         /// </summary>
         public IReadOnlyDictionary<int, (float X, float Y, float Z, float Yaw, float Size)> OtherDrones
         { get { return _otherDrones; } }
@@ -116,7 +116,7 @@ namespace FenraTix.Networking
             new Dictionary<int, (float, float, float, float, float)>();
 
         /// <summary>
-        /// Where this client's vessel is, and how big it is, for everyone else.
+        /// Where this client's drone is, and how big it is, for everyone else.
         /// </summary>
         public void SendDronePose(float x, float y, float z, float yaw, float size)
         {
@@ -130,7 +130,7 @@ namespace FenraTix.Networking
                 _connection.Send(NetMessages.AdminCommand(commandLine));
         }
 
-        /// <summary>Keep the capstones for the frame step.</summary>
+        /// <summary>Keep the tick bundles for the frame step.</summary>
         public void Poll()
         {
             while (_connection.TryReceive(out byte[] message))
@@ -153,7 +153,7 @@ namespace FenraTix.Networking
         }
 
         /// <summary>
-        /// Run one simulation tick if the capstones for it have arrived.
+        /// Run one simulation tick if the tick bundle for it has arrived.
         /// Returns whether it did.
         /// </summary>
         public bool TryStep()
@@ -185,20 +185,20 @@ namespace FenraTix.Networking
                 case MessageType.Welcome:
                 {
                     int id = r.ReadInt32();
-                    string world = r.ReadString();
+                    string displayName = r.ReadString();
                     long lastSeen = r.ReadInt64();
-                    byte experience = r.ReadByte();
-                    string previous = r.ReadString();
-                    string identity = r.ReadString();
+                    byte reason = r.ReadByte();
+                    string serverName = r.ReadString();
+                    string worldName = r.ReadString();
                     byte[] snapshot = NetMessages.Unpack(r.ReadBytes(r.ReadInt32()));
 
                     DateTime? seen = lastSeen > 0
                         ? new DateTime(lastSeen, DateTimeKind.Utc) : null;
                     bool replacing = State == ClientState.Connected;
                     PlayerId = id;
-                    Welcome = new WelcomeInfo(id, world,
+                    Welcome = new WelcomeInfo(id, displayName,
                         replacing ? Welcome?.LastSeenUtc : seen,
-                        experience, previous, identity);
+                        reason, serverName, worldName);
                     World = SimWorld.Load(_definitions, new MemoryStream(snapshot), null);
                     _bundles.Clear();
                     _serverChecksums.Clear();
@@ -275,7 +275,7 @@ namespace FenraTix.Networking
                     long tick = r.ReadInt64();
                     int count = r.ReadInt32();
                     // One message stands for many silent frames; every one of
-                    // them gets its own capstone, with nothing in it.
+                    // them gets its own tick bundle, with nothing in it.
                     for (int i = 0; i < count; i++)
                         _bundles.Enqueue((tick + i, Array.Empty<SimCommand>()));
                     break;

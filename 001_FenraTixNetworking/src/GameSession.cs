@@ -39,7 +39,7 @@ namespace FenraTix.Networking
         public static GameSession StartLocal(SessionMode mode, ServerHost host, ClientLogin login)
         {
             // The client end goes to the client and the server end to the host; the host takes it
-            // as a stored account, so the local player skips whatever login checks other
+            // as trusted, so the local player skips whatever login checks other
             // connections get.
             LoopbackConnection.CreatePair(out LoopbackConnection clientSide, out LoopbackConnection serverSide);
             host.Accept(serverSide, isTrusted: true);

@@ -99,8 +99,8 @@ namespace FenraTix.Networking
             _master.Details = () => report.Details(this, Settings.ShowPlayerNamesOnWeb);
             // The master gets maps only when the report has them ready; otherwise the callback
             // returns null.
-            _master.Maps = () => report.TryTakeMaps(World, out var wanted, out var shown)
-                ? (wanted, shown) : null;
+            _master.Maps = () => report.TryTakeMaps(World, out var area, out var wholeWorld)
+                ? (area, wholeWorld) : null;
         }
 
         public ServerAnnouncement Describe() => new()

@@ -37,7 +37,7 @@ public sealed class ServerData
 
       // Players are imported before the config loads, but bans after it, because upgrading a
       // schema-0 config can add its own bans to the database first.
-      ImportJson(PlayersFile, path => Profiles_Import(path));
+      ImportJson(PlayersFile, path => ImportProfiles(path));
 
       Config = LoadConfig();
       // Created only after the import has saved into the database, so this store starts from the
@@ -61,7 +61,7 @@ public sealed class ServerData
    /// Uses a throwaway store so the import is written to the database before the real Profiles
    /// store exists.
    /// </summary>
-   int Profiles_Import(string path)
+   int ImportProfiles(string path)
    {
       var store = new PlayerProfileStore(Database);
       var imported = store.Import(JsonFiles.Read<PlayerProfilesFile>(path));
@@ -140,7 +140,7 @@ public sealed class ServerData
 
       // Only saves this build can still read become worlds - everything else stays
       // where it is instead of showing up as a world that cannot be opened.
-      var readable = new List<(string Path, ulong Seed, int Version, long Tick, DateTime Modified)>();
+      var readable = new List<(string Path, ulong Seed, int HalfSize, long Tick, DateTime Modified)>();
       foreach (var file in Directory.GetFiles(folder, "*" + SaveStore.Extension))
       {
          try
@@ -148,8 +148,8 @@ public sealed class ServerData
             using var stream = File.OpenRead(file);
             // Only the header is read; a file this build cannot parse throws and ends up in the
             // skipped notes.
-            SimWorld.ReadSaveHeader(stream, out var version, out var seed, out var tick);
-            readable.Add((file, seed, version, tick, File.GetLastWriteTimeUtc(file)));
+            SimWorld.ReadSaveHeader(stream, out var halfSize, out var seed, out var tick);
+            readable.Add((file, seed, halfSize, tick, File.GetLastWriteTimeUtc(file)));
          }
          catch (Exception error) when (error is IOException or InvalidDataException)
          {
@@ -161,7 +161,7 @@ public sealed class ServerData
       var bySeed = readable.GroupBy(static save => save.Seed).ToList();
       foreach (var group in bySeed)
       {
-         // The newest save by write time decides the version, tick and last save the world resumes
+         // The newest save by write time decides the half size, tick and last save the world resumes
          // from.
          var newest = group.OrderByDescending(static save => save.Modified).First();
          // With a single seed the requested name is used as is; with several, each name gets its
@@ -169,7 +169,7 @@ public sealed class ServerData
          var name = bySeed.Count == 1 ? worldName : $"{worldName} (seed {group.Key})";
 
          // Saves from before worlds existed were made with the first generator version.
-         var info = Worlds.Create(name, group.Key, newest.Version, group.Min(static save => save.Modified), 1);
+         var info = Worlds.Create(name, group.Key, newest.HalfSize, group.Min(static save => save.Modified), 1);
          info.LastPlayedUtc = newest.Modified;
          info.Tick = newest.Tick;
          info.LastSave = Path.GetFileNameWithoutExtension(newest.Path);

@@ -47,7 +47,7 @@ namespace FenraTix.Networking.Master
         /// <summary>What the master server needs for its website page. Not run while null.</summary>
         public Func<string> Details { get; set; }
         /// <summary>The maps to send every so often. Not run while null.</summary>
-        public Func<(byte[] World, byte[] Detail)?> Maps { get; set; }
+        public Func<(byte[] Area, byte[] World)?> Maps { get; set; }
 
         public MasterLink(string address, Func<(string, string, int, int, bool, int)> describe, string kind, Action<string> log)
         {
@@ -163,11 +163,11 @@ namespace FenraTix.Networking.Master
                     var maps = Maps();
                     // When either map is missing, neither is sent and _nextMap stays where it is,
                     // so it is asked for again on the next update.
-                    if (maps is { World: not null, Detail: not null })
+                    if (maps is { Area: not null, World: not null })
                     {
                         _nextMap = _clock + MapSeconds;
-                        _control.Send(MasterProtocol.MapMessage(maps.Value.World));
-                        _control.Send(MasterProtocol.WorldMapMessage(maps.Value.Detail));
+                        _control.Send(MasterProtocol.MapMessage(maps.Value.Area));
+                        _control.Send(MasterProtocol.WorldMapMessage(maps.Value.World));
                     }
                 }
             }
