@@ -421,7 +421,7 @@ public sealed class ServerConsole
 
             case "/maxplayers":
                 // The player limit is accepted only from 1 to 6.
-                if (!int.TryParse(rest, out var max) || max < 1 || max > 6)
+                if (!int.TryParse(rest, out var max) || max < 1 || max > ServerSettings.MaxPlayerLimit)
                 {
                     output.Add($"Usage: /maxplayers <1-6>  (now {Settings.MaxPlayers})");
                     break;

@@ -3,6 +3,7 @@ using FenraTix.Networking.Discovery;
 using FenraTix.Networking.Identity;
 using FenraTix.Networking.Master;
 using FenraTix.Networking.Data;
+using FenraTix.Networking.Protocol;
 using FenraTix.Networking.Saves;
 using FenraTix.Networking.Transport;
 using FenraTix.Simulation;
@@ -51,7 +52,7 @@ namespace FenraTix.Networking
                 _listener = new TcpListenerHost(settings.Port);
                 // A discovery port already in use only loses LAN discovery; the error is kept for
                 // the startup message and hosting goes on.
-                try { _discovery = new DiscoveryResponder(27020); }
+                try { _discovery = new DiscoveryResponder(DiscoveryProtocol.Port); }
                 catch (SocketException e) { _discoveryError = e.Message; }
             }
         }
@@ -97,7 +98,7 @@ namespace FenraTix.Networking
             Players = Server.Players.Count, MaxPlayers = Settings.MaxPlayers,
             HasPassword = !string.IsNullOrEmpty(Settings.Password),
             AllowNonSteam = Settings.AllowNonSteam,
-            ProtocolVersion = 26,
+            ProtocolVersion = NetMessages.ProtocolVersion,
         };
 
 

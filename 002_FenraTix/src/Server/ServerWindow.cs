@@ -53,7 +53,7 @@ sealed class ServerWindow : Form {
   readonly NumericUpDown _port = new() { Minimum = 1, Maximum = 65535, Width = 90 };
   readonly TextBox _password = new() { Width = 200, UseSystemPasswordChar = true };
   readonly TextBox _adminPassword = new() { Width = 200, UseSystemPasswordChar = true };
-  readonly NumericUpDown _maxPlayers = new() { Minimum = 1, Maximum = 6, Width = 60 };
+  readonly NumericUpDown _maxPlayers = new() { Minimum = 1, Maximum = ServerSettings.MaxPlayerLimit, Width = 60 };
   readonly CheckBox _allowNonSteam = new() { Text = "Anyone may \"Connect without Steam\" (testing; otherwise only admins, with the admin password)", AutoSize = true };
   readonly CheckBox _pauseWhenEmpty = new() { Text = "Pause while nobody is connected", AutoSize = true };
   readonly NumericUpDown _autosave = new() { Minimum = 1, Maximum = 120, Width = 60 };
@@ -616,7 +616,7 @@ sealed class ServerWindow : Form {
     _port.Value = Math.Max(_port.Minimum, Math.Min(_port.Maximum, s.Port));
     _password.Text = s.Password;
     _adminPassword.Text = s.AdminPassword;
-    _maxPlayers.Value = Math.Max(1, Math.Min(6, s.MaxPlayers));
+    _maxPlayers.Value = Math.Max(1, Math.Min(ServerSettings.MaxPlayerLimit, s.MaxPlayers));
     _allowNonSteam.Checked = s.AllowNonSteam;
     _pauseWhenEmpty.Checked = s.PauseWhenEmpty;
     _autosave.Value = Math.Max(1, Math.Min(120, s.AutosaveMinutes));

@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using System.Text;
+using FenraTix.Networking;
 
 namespace FenraTix.Server;
 
@@ -19,7 +20,7 @@ internal static class WellaVelCli
     /// The command port is derived from this (game port + 2), so -port takes the game port, not the
     /// command port.
     /// </summary>
-    private const int DefaultGamePort = 27015;
+    private const int DefaultGamePort = ServerSettings.DefaultPort;
 
     public static int Run(string[] args)
     {
@@ -97,7 +98,7 @@ internal static class WellaVelCli
         try
         {
             // the server puts the command port on the game port + 2
-            using var client = new TcpClient("127.0.0.1", gamePort + 2) { ReceiveTimeout = 20000 };
+            using var client = new TcpClient("127.0.0.1", gamePort + CliListener.PortOffset) { ReceiveTimeout = 20000 };
             using var stream = client.GetStream();
             var utf8 = new UTF8Encoding(false);
             using var reader = new StreamReader(stream, utf8);
@@ -115,7 +116,7 @@ internal static class WellaVelCli
         }
         catch (Exception ex) when (ex is System.Net.Sockets.SocketException or IOException)
         {
-            Console.WriteLine($"No WellaVel server answered on 127.0.0.1:{gamePort + 2} ({ex.Message}).");
+            Console.WriteLine($"No WellaVel server answered on 127.0.0.1:{gamePort + CliListener.PortOffset} ({ex.Message}).");
             return false;
         }
     }

@@ -268,7 +268,7 @@ namespace FenraTix.Networking.Data
             int version = JsonFiles.SchemaVersionOf(path);
             // Schema 5 is the newest this code reads. A higher number throws, which aborts the
             // constructor without touching the file.
-            if (version > 5)
+            if (version > ServerConfig.CurrentSchemaVersion)
             {
                 throw new InvalidDataException(
                     $"{ConfigFile} was written by a newer version (schema {version}).");
@@ -345,9 +345,7 @@ namespace FenraTix.Networking.Data
                 config.World.ActiveWorld = imported[0]; // The folder held the one world this server served.
                 config.World.StartSave = oldLoadSave;
             }
-            // The schema number in this message is written as a literal, so it has to match the
-            // limit checked in LoadConfig.
-            _notes.Add($"Upgraded {ConfigFile} to schema {5} (the old file is {ConfigFile}.schema0.bak).");
+            _notes.Add($"Upgraded {ConfigFile} to schema {ServerConfig.CurrentSchemaVersion} (the old file is {ConfigFile}.schema0.bak).");
             return config;
         }
     }

@@ -52,7 +52,7 @@ namespace FenraTix.Networking.Data
         public long Tick { get; set; }
 
         /// <summary>File format number for this record.</summary>
-        public int SchemaVersion { get; set; } = 1;
+        public int SchemaVersion { get; set; } = CurrentSchemaVersion;
 
         /// <summary>The world's name: also its folder under the worlds folder.</summary>
         public string Name { get; set; } = "";

@@ -414,8 +414,8 @@ public sealed class GameReport
 public sealed class MasterBrowser : IDisposable
 {
     private const double TimeoutSeconds = 8;
-    private const byte GameListKind = 12;
-    private const byte FailedKind = 14;
+    private const byte GameListKind = MasterProtocol.GameList;
+    private const byte FailedKind = MasterProtocol.Refused;
     private Transport.TcpConnection? _connection;
     private double _waited;
 
