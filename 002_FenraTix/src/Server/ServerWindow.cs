@@ -376,13 +376,13 @@ sealed class ServerWindow : Form {
       if (note is not null) cell.Controls.Add(new Label { Text = note, AutoSize = true, ForeColor = System.Drawing.Color.DimGray, Margin = new Padding(8, 7, 3, 3) });
       grid.Controls.Add(cell, 1, r);
     }
-    Row("Server name", _serverName, null as string);
+    Row("Server name", _serverName, null);
     Row("Port", _port, "Takes effect when the server restarts.");
     Row("Password", _password, "Empty = anyone can join.");
     Row("Admin password", _adminPassword, "Lets players log in as admin from the game (Esc → Server Admin). Empty = off.");
     Row("Max players", _maxPlayers, "1–6");
-    Row("Steam", _allowNonSteam, null as string);
-    Row("", _pauseWhenEmpty, null as string);
+    Row("Steam", _allowNonSteam, null);
+    Row("", _pauseWhenEmpty, null);
     Row("Autosave every", _autosave, "minutes (24 rolling slots per world)");
     Row("Welcome message", _welcome, "Shown to each player who joins.");
     Row("Master server", _masterServer,

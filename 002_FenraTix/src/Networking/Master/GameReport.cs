@@ -202,8 +202,7 @@ public sealed class GameReport
         _maps = null;
         // The task has already completed, so this does not block; an exception thrown by the
         // render is rethrown here.
-        var (a, w) = finished.GetAwaiter().GetResult();
-        (area, wholeWorld) = (a, w);
+        (area, wholeWorld) = finished.GetAwaiter().GetResult();
         return true;
     }
 

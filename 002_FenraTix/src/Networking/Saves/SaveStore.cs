@@ -138,8 +138,7 @@ namespace FenraTix.Networking.Saves
         public static string Sanitize(string name)
         {
             var valid = new System.Text.StringBuilder();
-            string trimmed = (name ?? "").Trim();
-            foreach (char c in trimmed)
+            foreach (char c in (name ?? "").Trim())
             {
                 // Only letters, digits, space, '-' and '_' survive, so no path separator or ".."
                 // can reach PathOf.
