@@ -201,11 +201,11 @@ public sealed class GameClient : IDisposable
             case MessageType.Welcome:
             {
                 int playerId = reader.ReadInt32();
-                string serverName = reader.ReadString();
+                string displayName = reader.ReadString();
                 long seenTicks = reader.ReadInt64();
-                byte role = reader.ReadByte();
-                string band = reader.ReadString();
-                string motd = reader.ReadString();
+                byte reason = reader.ReadByte();
+                string serverName = reader.ReadString();
+                string worldName = reader.ReadString();
                 byte[] worldBytes = NetMessages.Unpack(reader.ReadBytes(reader.ReadInt32()));
 
                 // A zero or negative value means no last-seen time, which becomes null.
@@ -218,8 +218,8 @@ public sealed class GameClient : IDisposable
 
                 // On a replacement Welcome, the last-seen time from the first Welcome is kept
                 // instead of the new one.
-                Welcome = new WelcomeInfo(playerId, serverName, wasConnected ? Welcome?.LastSeenUtc : lastSeen,
-                                          role, band, motd);
+                Welcome = new WelcomeInfo(playerId, displayName, wasConnected ? Welcome?.LastSeenUtc : lastSeen,
+                                          reason, serverName, worldName);
 
                 // Buffered bundles and checksums refer to the old world's ticks. Keeping them
                 // would trip the tick check in TryStep or give false mismatches.

@@ -10,7 +10,7 @@ using FenraTix.Simulation.Items;
 
 /// <summary>
 /// The commands typed at the server, both in its console window and to an admin who is playing
-/// (<see cref="ServerMessages.RemoteCommand"/>).
+/// (<see cref="MessageType.AdminCommand"/>).
 /// </summary>
 public sealed class ServerConsole
 {

@@ -40,7 +40,7 @@ namespace FenraTix.Networking
             Console = new ServerConsole(this);
             // Admin commands typed in-game run through the same console as the host's, tagged with
             // who sent them.
-            Server.AdminCommandHandler = (caller, line) => Console.Execute(line, console: false, caller: caller);
+            Server.AdminCommandHandler = (caller, line) => Console.Execute(line, fromConsole: false, caller: caller);
             // Counting the starting tick as saved means an untouched world is never autosaved or
             // saved on exit.
             TickOfLastSave = world.Tick;
@@ -85,8 +85,8 @@ namespace FenraTix.Networking
 
             var report = new GameReport();
             _master.Details = () => report.Details(this, Settings.ShowPlayerNamesOnWeb);
-            _master.Maps = () => report.TryTakeMaps(World, out var full, out var basic)
-                ? (full, basic) : null;
+            _master.Maps = () => report.TryTakeMaps(World, out var area, out var wholeWorld)
+                ? (area, wholeWorld) : null;
         }
 
         /// <summary>Everything the LAN browser is told about this game.</summary>
@@ -111,10 +111,10 @@ namespace FenraTix.Networking
         /// <summary>The game server running the current world.</summary>
         public GameServer Server { get; }
 
-        /// <summary>The Source-style admin console (see ServerConsole): vars, commands, log.</summary>
+        /// <summary>The admin console (see ServerConsole).</summary>
         public ServerConsole Console { get; }
 
-        /// <summary>The live settings — shared with <see cref="Server"/>, edited from the menu or /cvars.</summary>
+        /// <summary>The live settings — shared with <see cref="Server"/>, edited from the menu or the console.</summary>
         public ServerSettings Settings => Server.Settings;
         public SimWorld World => Server.World;
 
@@ -311,7 +311,7 @@ namespace FenraTix.Networking
             Log?.Invoke($"Running the world \"{info.Name}\"{(loadedSave != null ? " from " + loadedSave : " (new)")}, tick {world.Tick}.");
         }
 
-        /// <summary>Push the server's settings down into the shared folder (for <c>host_writeconfig</c>).</summary>
+        /// <summary>Push the server's settings down into the shared folder.</summary>
         public void StoreSettings()
         {
             Data.Config.CopyFrom(Settings);

@@ -475,11 +475,11 @@ internal sealed class ServerRunner : IDisposable
         // The row objects are shared with _worlds, but RefreshSlowParts clears and makes new rows
         // each time, so published rows are never changed.
         snapshot.Worlds.AddRange(_worlds);
-        foreach (var kind in _saves)
+        foreach (var entry in _saves)
         {
             // Each list is the one RefreshSlowParts made, and RefreshSlowParts makes new lists
             // rather than changing old ones.
-            snapshot.Saves[kind.Key] = kind.Value;
+            snapshot.Saves[entry.Key] = entry.Value;
         }
 
         foreach (var ban in server.Bans.All)

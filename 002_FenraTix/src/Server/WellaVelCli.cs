@@ -8,8 +8,8 @@ namespace FenraTix.Server;
 /// Talks to the *running* server over its localhost command port (a password authenticates).
 /// Used in two modes:
 ///
-/// * one-shot: `ServerHost.exe -cli /who`, `ServerHost.exe -cli /say hello` — for scripts and cron
-/// * interactive: `ServerHost.exe -cli` with no command — a prompt that stays open until exit
+/// * one-shot: `Server.exe -cli /who`, `Server.exe -cli /say hello` — for scripts and cron
+/// * interactive: `Server.exe -cli` with no command — a prompt that stays open until exit
 ///
 /// Opening another server here would fight over the port and the database, so sending
 /// commands to the one that is running is the only sensible design.

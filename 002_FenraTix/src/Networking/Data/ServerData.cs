@@ -56,7 +56,7 @@ namespace FenraTix.Networking.Data
             Bans = new BanList(Database);
             // Players are imported before the config is loaded and before Profiles is built, so
             // the store that Profiles opens already holds the imported rows.
-            ImportJson(PlayersFile, path => Profiles_Import(path));
+            ImportJson(PlayersFile, path => ImportProfiles(path));
             // Loading a schema-0 config adds its bans through Bans and moves saves through Worlds,
             // so both must be set before this line.
             Config = LoadConfig();
@@ -79,7 +79,7 @@ namespace FenraTix.Networking.Data
         /// A store of its own, separate from Profiles, is used here because Profiles has not been
         /// assigned yet when the import runs.
         /// </summary>
-        private int Profiles_Import(string path)
+        private int ImportProfiles(string path)
         {
             var store = new PlayerProfileStore(Database);
             int moved = store.Import(JsonFiles.Read<PlayerProfilesFile>(path));

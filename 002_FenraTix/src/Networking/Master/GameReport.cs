@@ -142,7 +142,7 @@ public sealed class GameReport
 
         // TimeOfDayPermille maps 0..999 onto the 1440 minutes of a day; 500 gives 720, shown as
         // 12:00.
-        int startedMinute = world.TimeOfDayPermille * 24 * 60 / 1000;
+        int minuteOfDay = world.TimeOfDayPermille * 24 * 60 / 1000;
         var freightArray = world.FreightArray;
         return System.Text.Json.JsonSerializer.Serialize(new
         {
@@ -153,7 +153,7 @@ public sealed class GameReport
                 mapSize = world.Map.HalfSize * 2,
                 generatorVersion = world.Map.GeneratorVersion,
                 minutesPlayed = world.Tick / 60,
-                timeOfDay = $"{startedMinute / 60:00}:{startedMinute % 60:00}",
+                timeOfDay = $"{minuteOfDay / 60:00}:{minuteOfDay % 60:00}",
                 daylight = world.DaylightPermille > 0,
                 day = world.Tick / 86400 + 1,
             },

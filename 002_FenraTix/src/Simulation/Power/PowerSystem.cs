@@ -78,11 +78,11 @@ public sealed class PowerSystem
     }
 
     /// <summary>
-    /// Why a cable from point <paramref name="pa"/> of <paramref name="a"/> to point
-    /// <paramref name="pb"/> of <paramref name="b"/> cannot be laid, as the end of a sentence
+    /// Why a cable from point <paramref name="pointA"/> of <paramref name="a"/> to point
+    /// <paramref name="pointB"/> of <paramref name="b"/> cannot be laid, as the end of a sentence
     /// after "Can't: "; null when it can. What it costs is the player's matter.
     /// </summary>
-    public string ConnectProblem(Entity a, int pa, Entity b, int pb)
+    public string ConnectProblem(Entity a, int pointA, Entity b, int pointB)
     {
         if (a == null || b == null)
         {
@@ -92,7 +92,7 @@ public sealed class PowerSystem
         {
             return "a cable joins two different buildings.";
         }
-        string problem = PointProblem(a, pa) ?? PointProblem(b, pb);
+        string problem = PointProblem(a, pointA) ?? PointProblem(b, pointB);
         if (problem != null)
         {
             return problem;
@@ -120,9 +120,9 @@ public sealed class PowerSystem
         => world.MachinesNeedPower && entity.Definition.Kind == BuildingKind.Drill && entity.PowerSatisfaction == 0;
 
     /// <summary>Lays a cable that <see cref="ConnectProblem"/> allows.</summary>
-    internal void Connect(Entity a, int pa, Entity b, int pb)
+    internal void Connect(Entity a, int pointA, Entity b, int pointB)
     {
-        _links.Add(new CableLink(a, pa, b, pb));
+        _links.Add(new CableLink(a, pointA, b, pointB));
         Changed();
     }
 
