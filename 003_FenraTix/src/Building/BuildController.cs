@@ -489,7 +489,7 @@ namespace FenraTix.Building
             if (_gridOverlay != null && _gridOverlay.activeSelf)
             {
                 var focus = _cameraRig.Focus;
-                _gridOverlay.transform.position = new Vector3(Mathf.Round(focus.x), PlacementLevel * 1.25f, Mathf.Round(focus.z));
+                _gridOverlay.transform.position = new Vector3(Mathf.Round(focus.x), PlacementLevel * TerrainHeights.LevelHeight, Mathf.Round(focus.z));
             }
         }
 
@@ -936,7 +936,7 @@ namespace FenraTix.Building
             var have = World.PlayerInventory(_runner.LocalPlayerId)?.CountOf(ItemType.CopperWire) ?? 0;
             // One cable costs 2 Copper Wire: with 1 in the inventory this returns 1; a missing
             // inventory counts as 0.
-            return Mathf.Max(0, 2 - have);
+            return Mathf.Max(0, BuildCosts.CableCopperWire - have);
         }
 
         private string CableHoverText()
@@ -1117,16 +1117,16 @@ namespace FenraTix.Building
                 _hoverIndex = _hoverOptions.Count == 0 ? 0 : Wrap(_hoverIndex, _hoverOptions.Count);
                 if (_hoverOptions.Count > 0) facing = _hoverOptions[_hoverIndex].Steps[0].Facing;
                 // Each level is 1.25 units above the terrain at the cell centre.
-                centre.y = TerrainHeights.CellCentre(World.Map, origin) + PlacementLevel * 1.25f;
+                centre.y = TerrainHeights.CellCentre(World.Map, origin) + PlacementLevel * TerrainHeights.LevelHeight;
             }
             else if (_selected.Kind == BuildingKind.Locomotive || PlacementLevel > 0)
             {
-                centre.y = TerrainHeights.CellCentre(World.Map, origin) + PlacementLevel * 1.25f;
+                centre.y = TerrainHeights.CellCentre(World.Map, origin) + PlacementLevel * TerrainHeights.LevelHeight;
             }
             else if (_selected.CanBeElevated)
             {
                 // Raises elevatable buildings by half a level, on top of the chosen level.
-                centre.y = TerrainHeights.CellCentre(World.Map, origin) + (PlacementLevel + 0.5f) * 1.25f;
+                centre.y = TerrainHeights.CellCentre(World.Map, origin) + (PlacementLevel + 0.5f) * TerrainHeights.LevelHeight;
             }
             else
             {
@@ -1173,7 +1173,7 @@ namespace FenraTix.Building
                 if (i == _lineGhosts.Count) _lineGhosts.Add(_worldView.Factory.CreateGhost(_selected));
                 var step = _linePath[i];
                 var centre = GridMath.FootprintCenter(step.Cell, 1);
-                centre.y = TerrainHeights.CellCentre(World.Map, step.Cell) + PlacementLevel * 1.25f;
+                centre.y = TerrainHeights.CellCentre(World.Map, step.Cell) + PlacementLevel * TerrainHeights.LevelHeight;
                 _lineGhosts[i].Show(centre, GridMath.Rotation(step.Facing), World.CanPlace(_selected, step.Cell, PlacementLevel));
             }
             HideLineGhosts(_linePath.Count);
@@ -1349,9 +1349,9 @@ namespace FenraTix.Building
             var filter = sorter.FilterOf(output);
             // Negative filter codes are special outputs; 0 takes nothing; other values are item
             // types.
-            if (filter == -1) return "everything else";
-            if (filter == -2) return "overflow";
-            if (filter == 0) return "nothing";
+            if (filter == SplitterEntity.FilterEverythingElse) return "everything else";
+            if (filter == SplitterEntity.FilterOverflow) return "overflow";
+            if (filter == SplitterEntity.FilterNothing) return "nothing";
             return BuildingStyle.ItemName((ItemType)filter);
         }
 

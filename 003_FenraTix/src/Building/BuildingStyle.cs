@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using FenraTix.Simulation;
 using FenraTix.Simulation.Buildings;
 using FenraTix.Simulation.Items;
 using FenraTix.Simulation.World;
@@ -176,7 +177,7 @@ namespace FenraTix.Building
                 text.Append(i == 0 ? "" : " + ").Append(Stack(recipe.Inputs[i]));
             // Ticks are shown as seconds on the basis of 60 ticks per second with at most one
             // decimal: 90 ticks prints "1.5 s" and 120 ticks prints "2 s".
-            return text.Append("  →  ").Append(Stack(recipe.Output)).Append($"  ({recipe.Ticks / 60f:0.#} s)").ToString();
+            return text.Append("  →  ").Append(Stack(recipe.Output)).Append($"  ({recipe.Ticks / (float)SimConstants.TicksPerSecond:0.#} s)").ToString();
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace FenraTix.Building
             {
                 // Pipes, tracks and machines raised by platform levels sit on the ground at their origin,
                 // 1.25 higher per level.
-                centre.y = TerrainHeights.CellCentre(map, entity.Origin) + entity.Level * 1.25f;
+                centre.y = TerrainHeights.CellCentre(map, entity.Origin) + entity.Level * TerrainHeights.LevelHeight;
             }
 
             root.SetPositionAndRotation(centre, rotation);
@@ -521,9 +521,9 @@ namespace FenraTix.Building
             go.transform.SetParent(_parent, false);
             go.AddComponent<MeshFilter>().sharedMesh = _cube;
             var r = go.AddComponent<MeshRenderer>();
-            // Kind 2 glows, kind 0 is dark grey and any other value gets the near-white colour.
-            r.sharedMaterial = kind == 2 ? _materials.FireGlow
-                : _materials.Paint(kind == 0 ? new Color(0.24f, 0.24f, 0.25f) : new Color(0.90f, 0.92f, 0.95f));
+            // Sparks glow, smoke is dark grey and any other kind gets the near-white colour.
+            r.sharedMaterial = kind == FactoryParticles.Sparks ? _materials.FireGlow
+                : _materials.Paint(kind == FactoryParticles.Smoke ? new Color(0.24f, 0.24f, 0.25f) : new Color(0.90f, 0.92f, 0.95f));
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             return go.transform;
         }

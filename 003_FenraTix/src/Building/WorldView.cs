@@ -251,7 +251,7 @@ namespace FenraTix.Building
             {
                 // One emitter, of the first kind the model has.
                 _particles.Add(entity.Id, smoke ?? steam ?? sparks,
-                    smoke != null ? 0 : (steam != null ? 1 : 2));
+                    smoke != null ? FactoryParticles.Smoke : (steam != null ? FactoryParticles.Steam : FactoryParticles.Sparks));
             }
 
             Transform lamp = view.transform.Find("StatusLamp");
@@ -461,7 +461,7 @@ namespace FenraTix.Building
             SimWorld w = _runner.World;
             // Ticks since lift-off, at 60 ticks per unit. With a lift-off 120 ticks ago, aloft is
             // 2.
-            float aloft = (w.Tick - w.Contracts.LastLiftOffTick) / 60f;
+            float aloft = (w.Tick - w.Contracts.LastLiftOffTick) / (float)SimConstants.TicksPerSecond;
             foreach ((Entity entity, Transform part) in _projectParts.Values)
             {
                 if (entity is FreightArrayEntity array)
@@ -488,10 +488,10 @@ namespace FenraTix.Building
             SimWorld w = _runner.World;
             int mask = 0;
             // Bits: North 1, East 2, South 4, West 8. Rails to the north and south give 1 | 4 = 5.
-            if (w.EntityAt(cell.Step(Direction.North)) is RailEntity) mask |= 1;
-            if (w.EntityAt(cell.Step(Direction.East)) is RailEntity) mask |= 2;
-            if (w.EntityAt(cell.Step(Direction.South)) is RailEntity) mask |= 4;
-            if (w.EntityAt(cell.Step(Direction.West)) is RailEntity) mask |= 8;
+            if (w.EntityAt(cell.Step(Direction.North)) is RailEntity) mask |= BuildingModels.RailNorth;
+            if (w.EntityAt(cell.Step(Direction.East)) is RailEntity) mask |= BuildingModels.RailEast;
+            if (w.EntityAt(cell.Step(Direction.South)) is RailEntity) mask |= BuildingModels.RailSouth;
+            if (w.EntityAt(cell.Step(Direction.West)) is RailEntity) mask |= BuildingModels.RailWest;
             return mask;
         }
 
@@ -530,7 +530,7 @@ namespace FenraTix.Building
                 }
 
                 // Progress is in ten-thousandths of a cell; 5000 is halfway.
-                float along = train.Progress / 10000f;
+                float along = train.Progress / (float)SimConstants.SubunitsPerTile;
                 IReadOnlyList<GridPos> trail = train.Trail;
                 // trail[0] holds the engine, and car i sits one cell behind at trail[i + 1],
                 // facing from that cell toward the one ahead.
@@ -1053,15 +1053,15 @@ namespace FenraTix.Building
 
             foreach (BeltItem item in conveyor.Items)
             {
-                float processing = item.Progress / 10000f;
-                Vector2 point = ConveyorGeometry.Point(conveyor.Shape, processing);
+                float progress = item.Progress / (float)SimConstants.SubunitsPerTile;
+                Vector2 point = ConveyorGeometry.Point(conveyor.Shape, progress);
                 Vector2 tangent = ConveyorGeometry.Point(conveyor.Shape,
-                    Mathf.Min(processing + 0.05f, 1f))
-                    - ConveyorGeometry.Point(conveyor.Shape, Mathf.Max(processing - 0.05f, 0f));
+                    Mathf.Min(progress + 0.05f, 1f))
+                    - ConveyorGeometry.Point(conveyor.Shape, Mathf.Max(progress - 0.05f, 0f));
                 Vector3 position = origin + normalRotation * new Vector3(point.x, 0f, point.y);
                 // Ramps ease in and out rather than climb linearly.
                 float t = conveyor.Definition.IsRamp
-                    ? Mathf.SmoothStep(0f, 1f, processing) : processing;
+                    ? Mathf.SmoothStep(0f, 1f, progress) : progress;
                 position.y = Mathf.Lerp(fromHeight, toHeight, t) + ItemHeight;
                 Quaternion rotation = normalRotation
                     * Quaternion.LookRotation(new Vector3(tangent.x, 0f, tangent.y));

@@ -60,7 +60,7 @@ namespace FenraTix.Game
         /// <summary>
         /// One tick is 1/60 s (about 16.7 ms); the accumulator is measured against this.
         /// </summary>
-        private const double StepSeconds = 1.0 / 60;
+        private const double StepSeconds = 1.0 / SimConstants.TicksPerSecond;
 
         /// <summary>Accept this many buffered ticks before the game resorts to fast-forwarding.</summary>
         private const int CatchUpThreshold = 3;

@@ -1,3 +1,5 @@
+using FenraTix.Networking;
+
 namespace FenraTix.Online
 {
     /// <summary>A server the player keeps among their favourites.</summary>
@@ -8,6 +10,6 @@ namespace FenraTix.Online
         /// <summary>
         /// 27015 is the default port both here and in LocalProfile.JoinPort.
         /// </summary>
-        public int Port { get; set; } = 27015;
+        public int Port { get; set; } = ServerSettings.DefaultPort;
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using FenraTix.Networking;
 using FenraTix.Networking.Data;
 using FenraTix.Networking.Identity;
 
@@ -129,7 +130,7 @@ namespace FenraTix.Online
         public int SchemaVersion { get; set; } = CurrentSchemaVersion;
         public string DisplayName { get; set; } = "";
         public string JoinAddress { get; set; } = "127.0.0.1";
-        public int JoinPort { get; set; } = 27015;
+        public int JoinPort { get; set; } = ServerSettings.DefaultPort;
         public string TestName { get; set; } = "";
         public List<FavouriteServer> Favourites { get; set; } = new();
 

@@ -71,7 +71,7 @@ namespace FenraTix.UI
 
             // Caps typed lines at 200 characters. Text passed to AddChat or AddNotice is not
             // limited here.
-            input.maxLength = 200;
+            input.maxLength = Networking.GameServer.MaxChatLength;
 
             // Hidden until someone asks to type - a box sitting there the whole time would swallow the
             // W key walking would otherwise want.

@@ -13,6 +13,7 @@ using FenraTix.Simulation.Commands;
 using FenraTix.Simulation.Entities;
 using FenraTix.Simulation.Grid;
 using FenraTix.Simulation.Items;
+using FenraTix.Simulation.World;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -499,9 +500,9 @@ namespace FenraTix.UI
             var bindings = _buildController.Hotbar;
             // The hotbar always has 20 slots in two rows of ten. The second row is marked from
             // slot 10 on. Bindings are read by index, so Hotbar must hold at least 20 entries.
-            for (var slot = 0; slot < 20; slot++)
+            for (var slot = 0; slot < BuildController.HotbarSize; slot++)
             {
-                if (slot % 10 == 0)
+                if (slot % BuildController.HotbarRow == 0)
                 {
                     rowElement = new VisualElement { pickingMode = PickingMode.Ignore }.WithClass("build-group__buttons");
                     rowElement.EnableInClassList("build-group__buttons--second", slot > 0);
@@ -513,8 +514,8 @@ namespace FenraTix.UI
                 // The digit printed on a slot follows the number-row layout. Slot 0 shows 1, slot
                 // 8 shows 9, slot 9 shows 0, and slot 10 starts again at 1 with an "S" prefix for
                 // Shift.
-                var number = (slot % 10 + 1) % 10;
-                var key = slot < 10 ? $"{number}" : $"S{number}";
+                var number = (slot % BuildController.HotbarRow + 1) % BuildController.HotbarRow;
+                var key = slot < BuildController.HotbarRow ? $"{number}" : $"S{number}";
                 Button button;
                 if (definition != null)
                 {
@@ -757,7 +758,7 @@ namespace FenraTix.UI
 
                 // The key hint appears only for the first ten catalog entries, with the same digit
                 // mapping as the hotbar: index 0 shows key 1, index 9 shows key 0.
-                tile.Add(new Label($"{definition.Size}×{definition.Size}{(hotkeyIndex >= 0 && hotkeyIndex < 10 ? $"   ·   key {(hotkeyIndex + 1) % 10}" : string.Empty)}") { pickingMode = PickingMode.Ignore }.WithClass("build-tile__meta"));
+                tile.Add(new Label($"{definition.Size}×{definition.Size}{(hotkeyIndex >= 0 && hotkeyIndex < BuildController.HotbarRow ? $"   ·   key {(hotkeyIndex + 1) % BuildController.HotbarRow}" : string.Empty)}") { pickingMode = PickingMode.Ignore }.WithClass("build-tile__meta"));
                 tile.Add(new Label(FirstSentence(BuildingStyle.Description(definition))) { pickingMode = PickingMode.Ignore }.WithClass("build-tile__description"));
 
                 // The selection is toggled only when the tile is not already held, so clicking the
@@ -935,11 +936,11 @@ namespace FenraTix.UI
                 _containerTitle.text = container switch
                 {
                     CrateEntity crate => $"{container.Definition.Name} ({crate.TotalCount}/{crate.Capacity})",
-                    DrillEntity drill => $"{container.Definition.Name}: keeps up to {100} {BuildingStyle.ItemName(drill.Depot.Resource)} when nothing takes them ({drill.Stored} now)",
-                    AnalysisRigEntity rig => $"{container.Definition.Name}: tests parts for Structural Telemetry ({rig.Buffered}/{100} waiting)",
+                    DrillEntity drill => $"{container.Definition.Name}: keeps up to {ItemTypes.StackSize} {BuildingStyle.ItemName(drill.Depot.Resource)} when nothing takes them ({drill.Stored} now)",
+                    AnalysisRigEntity rig => $"{container.Definition.Name}: tests parts for Structural Telemetry ({rig.Buffered}/{ItemTypes.StackSize} waiting)",
                     CrafterEntity crafter => crafter.Recipe == null
                         ? $"{container.Definition.Name}: choose a recipe first (it only takes what its recipe uses)"
-                        : $"{container.Definition.Name}: takes up to {100} of each input its recipe uses",
+                        : $"{container.Definition.Name}: takes up to {ItemTypes.StackSize} of each input its recipe uses",
                     _ => container.Definition.Name,
                 };
             }
@@ -1657,8 +1658,8 @@ namespace FenraTix.UI
             {
                 _shownScanTick = scan.Tick;
                 AddNotice(scan.Found > 0
-                    ? $"Scan: {scan.Found} hidden Depot{(scan.Found == 1 ? string.Empty : "s")} revealed within {60} m."
-                    : $"Scan: nothing hidden within {60} m.");
+                    ? $"Scan: {scan.Found} hidden Depot{(scan.Found == 1 ? string.Empty : "s")} revealed within {WorldMap.ScanRadius} m."
+                    : $"Scan: nothing hidden within {WorldMap.ScanRadius} m.");
                 if (scan.Found > 0)
                 {
                     _sounds?.Chime();
@@ -1975,7 +1976,7 @@ namespace FenraTix.UI
             if (_sorterChoices == null)
             {
                 // Nothing and Everything could be numbers; words are what the panel shows.
-                _sorterChoices = new List<(string Name, int Filter)> { ("Nothing", 0), ("Everything else", -1), ("Overflow (when the rest is full)", -2) };
+                _sorterChoices = new List<(string Name, int Filter)> { ("Nothing", SplitterEntity.FilterNothing), ("Everything else", SplitterEntity.FilterEverythingElse), ("Overflow (when the rest is full)", SplitterEntity.FilterOverflow) };
                 _sorterChoices.AddRange(Enumerable.Range(1, ItemTypes.Count - 1)
                     .Select(i => (ItemType)i)
                     .Where(type => type != ItemType.Power) // Belts carry items, not the network.

@@ -190,8 +190,7 @@ namespace FenraTix.UI
             }
             if (type == ItemType.CopperWire)
             {
-                // The 2 is written directly into the text. It is not read from any cost table.
-                text.Append($"•  power cables ({2} each)\n");
+                text.Append($"•  power cables ({BuildCosts.CableCopperWire} each)\n");
                 uses++;
             }
             int telemetry = AnalysisRigEntity.TelemetryOf(type);
@@ -251,7 +250,7 @@ namespace FenraTix.UI
             string inputs = recipe.Inputs.Count == 0 ? "crude oil from its pipes" : string.Join(" + ", recipe.Inputs.Select(i => $"{i.Count} {BuildingStyle.ItemName(i.Type)}"));
             // Ticks are turned into seconds at 60 per second. For example, 90 ticks is shown as
             // "1.5 s".
-            text.Append($"{indent}{name} ×{recipe.Output.Count}  ←  <color={Orange}>{definition.Name}</color> ({recipe.Ticks / 60f:0.#} s): {inputs}  {LockNote(recipe)} {LockNote(definition)}\n");
+            text.Append($"{indent}{name} ×{recipe.Output.Count}  ←  <color={Orange}>{definition.Name}</color> ({recipe.Ticks / (float)SimConstants.TicksPerSecond:0.#} s): {inputs}  {LockNote(recipe)} {LockNote(definition)}\n");
 
             // The maker line is written before this check, so an item reached again on its own
             // branch, or at the depth cap, still gets its line but is not expanded. With TreeDepth
@@ -325,7 +324,7 @@ namespace FenraTix.UI
                 text.Append($"\n<color={Orange}><b>RECIPES</b></color>\n");
                 foreach (var recipe in definition.Recipes)
                 {
-                    text.Append($"•  {Describe(recipe)}  ({recipe.Ticks / 60f:0.#} s)  {LockNote(recipe)}\n");
+                    text.Append($"•  {Describe(recipe)}  ({recipe.Ticks / (float)SimConstants.TicksPerSecond:0.#} s)  {LockNote(recipe)}\n");
                 }
             }
             _detail.text = text.ToString();

@@ -7,6 +7,7 @@ using FenraTix.Networking.Data;
 using FenraTix.Networking.Discovery;
 using FenraTix.Networking.Identity;
 using FenraTix.Networking.Master;
+using FenraTix.Networking.Protocol;
 using FenraTix.Networking.Saves;
 using FenraTix.Online;
 using FenraTix.Simulation.Buildings;
@@ -100,7 +101,7 @@ namespace FenraTix.UI
       Bind("join-direct-toggle", () => ShowDirect(Find<VisualElement>("join-direct").ClassListContains(HiddenClass)));
 
       // 27020 is the LAN discovery port, the same one named in the empty-list hint.
-      _browser = new ServerBrowser(27020);
+      _browser = new ServerBrowser(DiscoveryProtocol.Port);
       _browser.Changed += () => _serverListDirty = true;
 
       _master = new MasterBrowser();
@@ -454,7 +455,7 @@ namespace FenraTix.UI
       var row = new VisualElement();
       row.AddToClassList("save-row");
 
-      bool compatible = game.GameProtocol == 26;
+      bool compatible = game.GameProtocol == NetMessages.ProtocolVersion;
       // A game whose protocol is not 26 stays listed but greyed out, with its Join button
       // disabled, so the player can see it and still save it as a favourite.
       row.EnableInClassList("server-row--other-version", !compatible);
@@ -609,7 +610,7 @@ namespace FenraTix.UI
 
       // A favourite with no answer (status is null) counts as compatible, so the player can still
       // try to join it directly.
-      bool compatible = status == null || status.ProtocolVersion == 26;
+      bool compatible = status == null || status.ProtocolVersion == NetMessages.ProtocolVersion;
       row.EnableInClassList("server-row--other-version", !compatible);
 
       string label = status == null
