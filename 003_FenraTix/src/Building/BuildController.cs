@@ -1282,16 +1282,14 @@ namespace FenraTix.Building
                     return $"{crate.Definition.Name} ({crate.TotalCount}/{crate.Capacity}): {ListCounts(crate.CountOf)}";
                 case DrillEntity drill:
                 {
-                    var reason = default(StatusReason);
-                    var status = drill.GetStatus(World, out reason);
+                    var status = drill.GetStatus(World, out var reason);
                     return "Drill: " + Lamp(status, reason, drill) + "\n"
                            + $"{BuildingStyle.ItemName(drill.Resource)}, {drill.Depot.ItemsPerMinute}/min "
                            + "(" + BuildingStyle.RichnessName(drill.Depot.Richness) + " Depot)" + PowerLine(drill);
                 }
                 case CrafterEntity crafter:
                 {
-                    var reason = default(StatusReason);
-                    var status = crafter.GetStatus(World, out reason);
+                    var status = crafter.GetStatus(World, out var reason);
                     string recipe;
                     if (crafter.Recipe == null) recipe = "no recipe chosen";
                     else if (!crafter.IsWorking) recipe = "recipe: " + BuildingStyle.ItemName(crafter.Recipe.Output.Type);
@@ -1302,16 +1300,14 @@ namespace FenraTix.Building
                 }
                 case StokerBoilerEntity boiler:
                 {
-                    var reason = default(StatusReason);
-                    var status = boiler.GetStatus(out reason);
+                    var status = boiler.GetStatus(out var reason);
                     return boiler.Definition.Name + ": " + Lamp(status, reason, boiler) + "\n"
                            + $"Giving {boiler.OutputKw / 1000f:0.0} of {boiler.Definition.PowerOutputKw / 1000} MW   ·   {BuildingStyle.ItemName(boiler.FuelType)}: {boiler.Fuel}/10"
                            + "   ·   Water: " + (boiler.HasWater ? "yes" : "no") + PowerLine(boiler);
                 }
                 case WellPumpEntity pump:
                 {
-                    var reason = default(StatusReason);
-                    var status = pump.GetStatus(out reason);
+                    var status = pump.GetStatus(out var reason);
                     return $"Well Pump (30 L/s): {Lamp(status, reason, pump)}";
                 }
                 case PowerPoleEntity pole:

@@ -670,8 +670,7 @@ namespace FenraTix.Building
             root.SetParent(_parent, false);
             // Every part of a model borrows these shared meshes, so they must outlive all models
             // built from this factory.
-            var model = new ModelParts(root, _cube, _cylinder, _conveyorMeshes.Straight, isGhost);
-            return model;
+            return new ModelParts(root, _cube, _cylinder, _conveyorMeshes.Straight, isGhost);
         }
     }
 }

@@ -160,7 +160,7 @@ namespace FenraTix.Online
             // GetFileName strips any folder part of the manifest's file name, so the installer
             // always lands in the temporary cache folder.
             _setupPath = Path.Combine(Application.temporaryCachePath,
-                                      Path.GetFileName((string.IsNullOrEmpty(_manifest.file) ? $"WellaVel-Setup-{available}.exe" : _manifest.file)));
+                                      Path.GetFileName(string.IsNullOrEmpty(_manifest.file) ? $"WellaVel-Setup-{available}.exe" : _manifest.file));
             // An installer already downloaded with a matching hash is reused without downloading
             // again.
             if (File.Exists(_setupPath) && HashOf(_setupPath) == Normalised(_manifest.sha256)) { Ready(); return; }

@@ -1931,14 +1931,12 @@ namespace FenraTix.UI
 
             _adminPlayers.Clear();
             _shownPlayers = PlayersSignature();
-            PlayerIdentity identity = default;
             foreach (var player in client.Players)
             {
                 var row = new VisualElement();
                 row.AddToClassList("admin-player-row");
-                // One identity value is reused across rows. If it cannot be parsed, the raw
-                // identity text is shown.
-                var label = PlayerIdentity.TryParse(player.Identity, out identity) ? identity.Describe() : player.Identity;
+                // If the identity cannot be parsed, the raw identity text is shown.
+                var label = PlayerIdentity.TryParse(player.Identity, out var identity) ? identity.Describe() : player.Identity;
                 row.Add(new Label($"{player.Id}: {player.Name}  [{label}]{(player.IsAdmin ? "  admin" : string.Empty)}{(player.Id == client.PlayerId ? "  (you)" : string.Empty)}"));
 
                 // No buttons against yourself.

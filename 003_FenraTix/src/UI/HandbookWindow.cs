@@ -93,7 +93,7 @@ namespace FenraTix.UI
             // This picks every enum value up to Lithium plus a few named extras. It relies on raw
             // materials coming first in the ItemType order, so reordering the enum changes this
             // section.
-            foreach (var type in Items(t => (int)t <= (int)ItemType.Lithium || t == ItemType.CrudeHydrocarbons || t == ItemType.FoundationBlock || t == ItemType.FuelCell || t == ItemType.ColonyModule).OrderBy(BuildingStyle.ItemName))
+            foreach (var type in Items(t => t <= ItemType.Lithium || t == ItemType.CrudeHydrocarbons || t == ItemType.FoundationBlock || t == ItemType.FuelCell || t == ItemType.ColonyModule).OrderBy(BuildingStyle.ItemName))
             {
                 AddEntry(BuildingStyle.ItemName(type), () => ShowItem(type));
             }

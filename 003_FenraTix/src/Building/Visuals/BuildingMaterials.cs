@@ -297,7 +297,7 @@ namespace FenraTix.Building.Visuals
                 {
                     // depth runs from 0 at the outer columns to about 0.94 in the middle. Times 3,
                     // it reaches full brightness about 5 columns in, so only the sides are shaded.
-                    var depth = (float)Mathf.Min(column, 31 - column) / 16f;
+                    var depth = Mathf.Min(column, 31 - column) / 16f;
                     var plateau = bound ? 0.24f : 0.11f;
                     var luminance = (byte)(plateau * Mathf.Lerp(0.7f, 1f, Mathf.Clamp01(depth * 3f)) * 255f);
                     pixels[row * 32 + column] = new Color32(luminance, luminance, luminance, 255);
