@@ -202,9 +202,9 @@ namespace FenraTix.Building
                 run += Vector2.Distance(previous, point);
                 previous = point;
                 // Lift the whole surface 16 cm off the profile, perpendicular to it.
-                var after = RampPoint(rise, Mathf.Min(1f, i / (float)Samples + 0.01f)) - RampPoint(rise, Mathf.Max(0f, i / (float)Samples - 0.01f));
+                var tangent = RampPoint(rise, Mathf.Min(1f, i / (float)Samples + 0.01f)) - RampPoint(rise, Mathf.Max(0f, i / (float)Samples - 0.01f));
                 // Rotate the tangent by 90 degrees to get the upward normal in the Z/Y plane.
-                var normal = new Vector2(-after.y, after.x).normalized;
+                var normal = new Vector2(-tangent.y, tangent.x).normalized;
                 const float BeltThickness = 0.16f; // over the deck underneath, not through it
                 vertices.Add(new Vector3(0f, point.y + normal.y * BeltThickness, point.x + normal.x * BeltThickness) + new Vector3(-0.395f, 0f, 0f));
                 vertices.Add(new Vector3(0f, point.y + normal.y * BeltThickness, point.x + normal.x * BeltThickness) + new Vector3(0.395f, 0f, 0f));

@@ -67,7 +67,7 @@ namespace FenraTix.Building
                 case StatusReason.NoWater: return " – no water: a Well Pump next to it or joined by pipes";
                 case StatusReason.NotConnected:
                     if (entity is WellPumpEntity) return " – no Stoker Boiler next to it or in its pipes";
-                    // NotCabled also covers missing pipe partners: a pump lacks a boiler and a
+                    // NotConnected also covers missing pipe partners: a pump lacks a boiler and a
                     // wellhead lacks a Cracker.
                     return entity is WellheadEntity ? " – no Cracker in its pipes" : " – not cabled";
                 case StatusReason.Standby: return " – standby: nothing on its grid needs power";

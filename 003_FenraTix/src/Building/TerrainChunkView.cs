@@ -325,20 +325,20 @@ namespace FenraTix.Building
                 // The interpolation between the cell centres around this texel.
                 var gx = (px + 0.5f) / PixelsPerCell - 0.5f;
                 var gz = (pz + 0.5f) / PixelsPerCell - 0.5f;
-                var cell = UnityEngine.Mathf.FloorToInt(gx);
-                var tz = UnityEngine.Mathf.FloorToInt(gz);
-                var tx = gx - cell;
-                var ty = gz - tz;
+                var cellX = UnityEngine.Mathf.FloorToInt(gx);
+                var cellZ = UnityEngine.Mathf.FloorToInt(gz);
+                var tx = gx - cellX;
+                var tz = gz - cellZ;
 
                 // The tile's first and last texels reach the padding ring, never beyond it,
-                // because cell stays between -1 and columns - 1.
-                var a = coarse[(tz + 1) * (columns + 2) + (cell + 1)];
-                var b = coarse[(tz + 1) * (columns + 2) + (cell + 2)];
-                var c = coarse[(tz + 2) * (columns + 2) + (cell + 1)];
-                var d = coarse[(tz + 2) * (columns + 2) + (cell + 2)];
+                // because cellX stays between -1 and columns - 1.
+                var a = coarse[(cellZ + 1) * (columns + 2) + (cellX + 1)];
+                var b = coarse[(cellZ + 1) * (columns + 2) + (cellX + 2)];
+                var c = coarse[(cellZ + 2) * (columns + 2) + (cellX + 1)];
+                var d = coarse[(cellZ + 2) * (columns + 2) + (cellX + 2)];
 
                 var colour = UnityEngine.Color.Lerp(
-                    UnityEngine.Color.Lerp(a, b, tx), UnityEngine.Color.Lerp(c, d, tx), ty);
+                    UnityEngine.Color.Lerp(a, b, tx), UnityEngine.Color.Lerp(c, d, tx), tz);
 
                 // Position in the world, not the page, or neighbouring tiles
                 // would show a seam.
@@ -583,16 +583,16 @@ namespace FenraTix.Building
         {
             // Both the mesh and this lerp split the cell into a bilinear patch, so placed objects
             // land within the triangles' small gap of it.
-            var cell = UnityEngine.Mathf.FloorToInt(x);
-            var tz = UnityEngine.Mathf.FloorToInt(z);
-            var tx = x - cell;
-            var ty = z - tz;
+            var cellX = UnityEngine.Mathf.FloorToInt(x);
+            var cellZ = UnityEngine.Mathf.FloorToInt(z);
+            var tx = x - cellX;
+            var tz = z - cellZ;
 
-            var a = TerrainHeights.Vertex(map, cell, tz);
-            var b = TerrainHeights.Vertex(map, cell + 1, tz);
-            var c = TerrainHeights.Vertex(map, cell, tz + 1);
-            var d = TerrainHeights.Vertex(map, cell + 1, tz + 1);
-            return UnityEngine.Mathf.Lerp(UnityEngine.Mathf.Lerp(a, b, tx), UnityEngine.Mathf.Lerp(c, d, tx), ty);
+            var a = TerrainHeights.Vertex(map, cellX, cellZ);
+            var b = TerrainHeights.Vertex(map, cellX + 1, cellZ);
+            var c = TerrainHeights.Vertex(map, cellX, cellZ + 1);
+            var d = TerrainHeights.Vertex(map, cellX + 1, cellZ + 1);
+            return UnityEngine.Mathf.Lerp(UnityEngine.Mathf.Lerp(a, b, tx), UnityEngine.Mathf.Lerp(c, d, tx), tz);
         }
 
         /// <summary>

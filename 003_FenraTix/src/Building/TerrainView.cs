@@ -231,11 +231,11 @@ namespace FenraTix.Building
             // units, down to 64-unit leaves.
             if (size > LeafSize && distance < size * SplitFactor)
             {
-                int half2 = size / 2;
-                Visit(x0, z0, half2, focus, range);
-                Visit(x0 + half2, z0, half2, focus, range);
-                Visit(x0, z0 + half2, half2, focus, range);
-                Visit(x0 + half2, z0 + half2, half2, focus, range);
+                int childSize = size / 2;
+                Visit(x0, z0, childSize, focus, range);
+                Visit(x0 + childSize, z0, childSize, focus, range);
+                Visit(x0, z0 + childSize, childSize, focus, range);
+                Visit(x0 + childSize, z0 + childSize, childSize, focus, range);
                 return;
             }
             var tile = new Tile(x0, z0, size, distance);

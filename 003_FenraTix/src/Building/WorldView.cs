@@ -262,7 +262,7 @@ namespace FenraTix.Building
 
             AddPickBox(entity, view);
 
-            // One collider per cable point, named "CablePoint 0", "CablePoint 1", .. so
+            // One collider per cable point, named "CablePoint0", "CablePoint1", .. so
             // a ring near another can still be singled out on its own.
             for (int i = 0; i < entity.Definition.CablePoints; i++)
             {
@@ -318,9 +318,9 @@ namespace FenraTix.Building
             // Point colliders are keyed by collider, not entity id, so the removed entity's
             // entries are found by scanning; the view's Destroy takes the colliders themselves.
             _staleColliders.Clear();
-            foreach (KeyValuePair<Collider, (Entity, int)> pair in _pointColliders)
+            foreach (KeyValuePair<Collider, (Entity entity, int point)> pair in _pointColliders)
             {
-                if (pair.Value.Item1 == entity)
+                if (pair.Value.entity == entity)
                 {
                     _staleColliders.Add(pair.Key);
                 }
@@ -1173,7 +1173,7 @@ namespace FenraTix.Building
                     bool burning = lamp.Shown == MachineStatus.Working
                         && (view.transform.Find("Smoke") != null
                             || view.transform.Find("Sparks") != null);
-                    Vector3 sensorPos = lamp.Renderer.transform.position;
+                    Vector3 lampPos = lamp.Renderer.transform.position;
                     if (burning)
                     {
                         _lightCandidates.Add((dist, pos + Vector3.up * 1.2f,
@@ -1187,7 +1187,7 @@ namespace FenraTix.Building
                             : new Color(0.1f, 1f, 0.15f);
                         // Status glows score 5 worse than a flame at the same distance, so nearby
                         // flames win the ten lights.
-                        _lightCandidates.Add((dist + 5f, sensorPos + Vector3.up * 0.2f,
+                        _lightCandidates.Add((dist + 5f, lampPos + Vector3.up * 0.2f,
                             colour, 3.5f, 1.5f));
                     }
                 }

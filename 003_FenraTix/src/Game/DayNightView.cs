@@ -98,19 +98,19 @@ namespace FenraTix.Game
             float day = daylightPermille / 1000f;
             Night = 1f - day;
             // Sun angle: 0 at sunrise (0.25 of the day), 180 at sunset.
-            float lowSun = (timeOfDayPermille / 1000f - 0.25f) * 360f;
-            // Example: time 500 (noon) gives lowSun 90, so the sun is at its highest elevation, 65
+            float sunAngle = (timeOfDayPermille / 1000f - 0.25f) * 360f;
+            // Example: time 500 (noon) gives sunAngle 90, so the sun is at its highest elevation, 65
             // degrees.
-            bool aboveHorizon = lowSun > 0f && lowSun < 180f;
+            bool aboveHorizon = sunAngle > 0f && sunAngle < 180f;
             float elevation = aboveHorizon
-                ? Mathf.Sin(lowSun * Mathf.Deg2Rad) * 60f + 5f
+                ? Mathf.Sin(sunAngle * Mathf.Deg2Rad) * 60f + 5f
                 : 35f;
-            float azimuth = aboveHorizon ? -90f + lowSun : 120f;
+            float azimuth = aboveHorizon ? -90f + sunAngle : 120f;
             _sun.transform.rotation = Quaternion.Euler(elevation, azimuth, 0f);
 
             // Warmer through dawn/dusk, more blue at night.
             float warmth = aboveHorizon
-                ? 1f - Mathf.Clamp01(Mathf.Sin(lowSun * Mathf.Deg2Rad) * 2.5f)
+                ? 1f - Mathf.Clamp01(Mathf.Sin(sunAngle * Mathf.Deg2Rad) * 2.5f)
                 : 0f;
             Color sunDay = Color.Lerp(new Color(1f, 0.95f, 0.86f),
                                       new Color(1f, 0.62f, 0.35f), warmth);

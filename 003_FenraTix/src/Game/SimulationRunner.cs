@@ -11,7 +11,7 @@ namespace FenraTix.Game
 {
     /// <summary>
     /// Drives the play world. In a single-player game it owns a real local host so the simulation
-    /// keeps running; in a cell game it reads the world the server already owns. Either way, world
+    /// keeps running; in a joined game it reads the world the server already owns. Either way, world
     /// scripts read state and submit commands through this component.
     /// <para>
     /// The host advances on its own clock, so the whole frame is spent stepping and the frame is
@@ -36,7 +36,7 @@ namespace FenraTix.Game
 
         public SimWorld World => Session?.Client.World;
 
-        /// <summary>The cell this player owns in a cell game, or the fixed cell in a single-player one.</summary>
+        /// <summary>The id the server gave this player in a joined game, or the fixed one in a single-player one.</summary>
         public int LocalPlayerId => Session.Client.PlayerId;
 
         /// <summary>The save this session was loaded from or created as, or null for an unsaved session.</summary>
@@ -268,7 +268,7 @@ namespace FenraTix.Game
             get => Session.Server != null && Session.Server.IsPaused;
             set
             {
-                // Silently ignored in a cell game, since only a single-player game has a local
+                // Silently ignored in a multiplayer game, since only a single-player game has a local
                 // server to pause.
                 if (CanPause) Session.Server.IsPaused = value;
             }

@@ -278,10 +278,10 @@ namespace FenraTix.UI
             {
                 // One entry per server and world, so a private world and a public one
                 // do not move the same camera.
-                var welcome = _runner.Session.Client;
+                var client = _runner.Session.Client;
                 // The key joins server name, world name and player id. A missing welcome leaves
                 // those fields blank.
-                return $"camera|{welcome.Welcome?.ServerName}|{welcome.Welcome?.WorldName}|{welcome.PlayerId}";
+                return $"camera|{client.Welcome?.ServerName}|{client.Welcome?.WorldName}|{client.PlayerId}";
             }
         }
 
@@ -461,7 +461,7 @@ namespace FenraTix.UI
             }
             UpdateDrag();
             EndStrayStackDrag();
-            UpdateMatrix();
+            UpdateWindows();
 
             if (Time.unscaledTime >= _nextCameraSave)
             {
@@ -907,10 +907,10 @@ namespace FenraTix.UI
             var player = _runner.World.PlayerInventory(_runner.LocalPlayerId);
             // The player side always shows 20 slots. With no inventory for the local player they
             // are default values, which SlotElement draws as empty cells.
-            for (var row = 0; row < 20; row++)
+            for (var slot = 0; slot < 20; slot++)
             {
                 playerSlots.Add(player != null
-                    ? new SlotView(player.TypeAt(row), player.CountAt(row), ContainerSection.Main, string.Empty)
+                    ? new SlotView(player.TypeAt(slot), player.CountAt(slot), ContainerSection.Main, string.Empty)
                     : default);
             }
 
@@ -1541,7 +1541,7 @@ namespace FenraTix.UI
         private ChatPanel _chat;
         private MatrixWindow _matrix;
         private InputAction _matrixAction;
-        private bool _matrixWasOpen;
+        private bool _anyWindowWasOpen;
         private HandbookWindow _handbook;
         private InputAction _handbookAction;
         private StatsWindow _stats;
@@ -1689,7 +1689,7 @@ namespace FenraTix.UI
         public void CloseHandbook() { if (_handbook != null) { _handbook.IsOpen = false; } }
         public void CloseMatrix() { if (_matrix != null) { _matrix.IsOpen = false; } }
 
-        private void UpdateMatrix()
+        private void UpdateWindows()
         {
             if (_matrixAction != null && _matrixAction.WasPressedThisFrame() && !IsPauseMenuOpen && !IsChatOpen)
             {
@@ -1727,9 +1727,9 @@ namespace FenraTix.UI
             // The tracked window state changes only on a transition, so the build menu and world
             // input are only touched when a window opens or closes.
             var anyOpen = IsMatrixOpen || IsHandbookOpen || IsStatsOpen || IsSpawnMenuOpen || IsShopOpen;
-            if (anyOpen != _matrixWasOpen)
+            if (anyOpen != _anyWindowWasOpen)
             {
-                _matrixWasOpen = anyOpen;
+                _anyWindowWasOpen = anyOpen;
                 if (anyOpen && IsBuildMenuOpen)
                 {
                     ShowBuildMenu(false); // One full-screen window at a time.

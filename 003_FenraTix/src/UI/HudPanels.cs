@@ -145,18 +145,18 @@ public sealed class HudPanels
             demand += grid.DemandKw;
         }
         int pumps = 0;
-        float recommendedTankPct = 0f;
+        float waterWantedLps = 0f;
         foreach (var entity in world.Entities)
         {
             if (entity is WellPumpEntity)
                 pumps++;
             else if (entity is StokerBoilerEntity boiler)
-                recommendedTankPct += boiler.OutputKw * 30f / boiler.Definition.PowerOutputKw;
+                waterWantedLps += boiler.OutputKw * 30f / boiler.Definition.PowerOutputKw;
         }
         long wanted = 0;
         int handCranked = 0;
         long sun = 0;
-        long batteryKwh = 0, batteryCapacityKwh = 0;
+        long batteryPermille = 0, batteryFullPermille = 0;
         foreach (var entity in world.Entities)
         {
             wanted += entity.Definition.PowerUseKw;
@@ -167,8 +167,8 @@ public sealed class HudPanels
                 // Each battery counts as 1000 permille of capacity. The percentage below is total
                 // permille × 100 / (1000 × batteries). For example, batteries at 500 and 1000 give
                 // 1500 × 100 / 2000 = 75%.
-                batteryKwh += battery.ChargePermille;
-                batteryCapacityKwh += 1000;
+                batteryPermille += battery.ChargePermille;
+                batteryFullPermille += 1000;
             }
             if (world.MachinesNeedPower && !entity.IsOnPowerGrid && PowerSystem.IsHandCranked(entity, world))
                 handCranked++;
@@ -176,15 +176,15 @@ public sealed class HudPanels
         // The sun segment also appears at 0 MW whenever any solar panel exists, so nightfall shows
         // a zero rather than hiding the figure. The battery segment is skipped when there are no
         // batteries, which avoids dividing by zero.
-        _powerNote.text = $"wanted {wanted / 1000f:0.#} MW" + (handCranked > 0 ? $"  ·  <color=#F0A030>{handCranked} hand-cranked</color>" : "") + (sun > 0 || world.Entities.Any(e => e.Definition.Kind == BuildingKind.SolarArray) ? $"  ·  sun {sun / 1000f:0.#} MW" : "") + (batteryCapacityKwh > 0 ? $"  ·  batteries {batteryKwh * 100 / batteryCapacityKwh}%" : "");
+        _powerNote.text = $"wanted {wanted / 1000f:0.#} MW" + (handCranked > 0 ? $"  ·  <color=#F0A030>{handCranked} hand-cranked</color>" : "") + (sun > 0 || world.Entities.Any(e => e.Definition.Kind == BuildingKind.SolarArray) ? $"  ·  sun {sun / 1000f:0.#} MW" : "") + (batteryFullPermille > 0 ? $"  ·  batteries {batteryPermille * 100 / batteryFullPermille}%" : "");
 
         // Each pump contributes 30 L/s of maximum flow.
         var waterMaxLps = pumps * 30;
         _powerGraph.Add(capacity / 1000f, demand / 1000f);
-        _waterGraph.Add(waterMaxLps, recommendedTankPct);
+        _waterGraph.Add(waterMaxLps, waterWantedLps);
 
         _powerValue.text = $"{demand / 1000f:0.#} / {capacity / 1000f:0.#} MW";
-        _waterValue.text = $"{recommendedTankPct:0} / {waterMaxLps:0} L/s";
+        _waterValue.text = $"{waterWantedLps:0} / {waterMaxLps:0} L/s";
     }
 
     void UpdateSummary(SimWorld world)

@@ -97,11 +97,11 @@ public sealed class MatrixWindow
         // Tiers are numbered from 1 in column order, so gaps in the Column values never show as
         // gaps in the tier labels.
         var tiers = BlueprintMatrix.Nodes.GroupBy(n => n.Column).OrderBy(g => g.Key);
-        int shown = 1;
+        int tierNumber = 1;
         foreach (var tier in tiers)
         {
             var column = new VisualElement().WithClass("matrix__tier");
-            column.Add(new Label($"TIER {shown++}").WithClass("matrix__tier-label"));
+            column.Add(new Label($"TIER {tierNumber++}").WithClass("matrix__tier-label"));
             var stack = new VisualElement().WithClass("matrix__tier-cards");
             foreach (MatrixNode node in tier.OrderBy(n => n.Row))
             {

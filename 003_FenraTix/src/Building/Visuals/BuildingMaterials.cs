@@ -97,7 +97,7 @@ namespace FenraTix.Building.Visuals
         public Material RangeFill { get; }
 
         /// <summary>
-        /// Any status other than Working or NoResources falls back to the error lamp.
+        /// Any status other than Working or Idle falls back to the error lamp.
         /// </summary>
         public Material Lamp(MachineStatus status)
         {

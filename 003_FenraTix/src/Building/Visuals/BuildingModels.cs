@@ -146,7 +146,7 @@ namespace FenraTix.Building.Visuals
                     break;
 
                 case BuildingKind.Locomotive:
-                    // The station is shown as a locomotive model.
+                    // A locomotive is a train car with a cab.
                     BuildTrainCar(parts, materials, paint, locomotive: true);
                     break;
 
@@ -519,7 +519,7 @@ namespace FenraTix.Building.Visuals
         private static void BuildBlastKiln(ModelParts p, BuildingMaterials m, Color brick)
         {
             Foundation(p, m, 2);
-            float dataX = ColumnX(2, 0);
+            float portX = ColumnX(2, 0);
 
             p.Box(new Vector3(0f, 0.62f, 0f), new Vector3(1.6f, 1f, 1.6f), m.Masonry(brick));
             p.Box(new Vector3(0f, 1.29f, 0f), new Vector3(1.3f, 0.34f, 1.3f), m.Masonry(brick));
@@ -531,16 +531,16 @@ namespace FenraTix.Building.Visuals
                 p.Box(new Vector3(corner.x, 0.62f, corner.y), new Vector3(0.1f, 1f, 0.1f), m.DarkSteel);
             }
 
-            p.Box(new Vector3(dataX, 0.58f, 0.805f), new Vector3(0.66f, 0.52f, 0.04f), m.PortOutput);
-            p.Box(new Vector3(dataX, 0.56f, 0.815f), new Vector3(0.48f, 0.34f, 0.04f), m.FireGlow);
+            p.Box(new Vector3(portX, 0.58f, 0.805f), new Vector3(0.66f, 0.52f, 0.04f), m.PortOutput);
+            p.Box(new Vector3(portX, 0.56f, 0.815f), new Vector3(0.48f, 0.34f, 0.04f), m.FireGlow);
 
             foreach (float offset in new[] { -0.15f, 0f, 0.15f })
             {
-                p.Box(new Vector3(dataX + offset, 0.56f, 0.845f), new Vector3(0.035f, 0.36f, 0.03f), m.DarkSteel);
+                p.Box(new Vector3(portX + offset, 0.56f, 0.845f), new Vector3(0.035f, 0.36f, 0.03f), m.DarkSteel);
             }
 
-            p.Box(new Vector3(dataX, 0.5f, -0.86f), new Vector3(0.6f, 0.4f, 0.14f), m.PortInput);
-            p.Box(new Vector3(dataX, 0.48f, -0.875f), new Vector3(0.44f, 0.28f, 0.14f), m.Rubber);
+            p.Box(new Vector3(portX, 0.5f, -0.86f), new Vector3(0.6f, 0.4f, 0.14f), m.PortInput);
+            p.Box(new Vector3(portX, 0.48f, -0.875f), new Vector3(0.44f, 0.28f, 0.14f), m.Rubber);
             StatusLamp(p, m, -0.42f, 1.46f, 0.42f);
 
             Vector2 exhaust = new Vector2(0.38f, -0.38f);
@@ -724,10 +724,10 @@ namespace FenraTix.Building.Visuals
             p.Box(ball, Vector3.zero, new Vector3(0.6f, 0.5f, 0.6f), m.Steel, Quaternion.identity);
             p.Oscillate(ball, 0.12f, 0.7f);
 
-            float dataX = ColumnX(2, 0);
+            float portX = ColumnX(2, 0);
 
-            p.Box(new Vector3(dataX, 0.45f, -0.82f), new Vector3(0.6f, 0.4f, 0.04f), m.PortInput);
-            p.Box(new Vector3(dataX, 0.43f, -0.83f), new Vector3(0.44f, 0.28f, 0.04f), m.Rubber);
+            p.Box(new Vector3(portX, 0.45f, -0.82f), new Vector3(0.6f, 0.4f, 0.04f), m.PortInput);
+            p.Box(new Vector3(portX, 0.43f, -0.83f), new Vector3(0.44f, 0.28f, 0.04f), m.Rubber);
             StatusLamp(p, m, 0.7f, 1.15f, 0.6f);
         }
 
@@ -760,10 +760,10 @@ namespace FenraTix.Building.Visuals
 
             p.Cylinder(new Vector3(-0.45f, 0.95f, 0.3f), 0.25f, 0.7f, m.Steel);
 
-            float dataX = ColumnX(2, 0);
+            float portX = ColumnX(2, 0);
 
-            p.Box(new Vector3(dataX, 0.4f, 0.86f), new Vector3(0.6f, 0.36f, 0.04f), m.PortOutput);
-            p.Box(new Vector3(dataX, 0.38f, 0.87f), new Vector3(0.44f, 0.24f, 0.04f), m.Rubber);
+            p.Box(new Vector3(portX, 0.4f, 0.86f), new Vector3(0.6f, 0.36f, 0.04f), m.PortOutput);
+            p.Box(new Vector3(portX, 0.38f, 0.87f), new Vector3(0.44f, 0.24f, 0.04f), m.Rubber);
             StatusLamp(p, m, 0.75f, 0.6f, 0.7f);
         }
 

@@ -28,7 +28,7 @@ namespace FenraTix.Building.Visuals
         }
 
         /// <summary>
-        /// Any shape other than CurveLeft returns the right-hand curve, so callers use Straight
+        /// Any shape other than CurveFromLeft returns the right-hand curve, so callers use Straight
         /// directly for straight belts.
         /// </summary>
         public Mesh SurfaceFor(ConveyorShape shape)
